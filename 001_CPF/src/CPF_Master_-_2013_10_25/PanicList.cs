@@ -1,0 +1,13 @@
+namespace CPF
+{
+    using System.IO.Ports;
+    using Microsoft.SPOT;
+    using Microsoft.SPOT.Hardware;
+    
+    class TODOList
+    {
+        public TODOList(){
+        
+        }
+    }
+}
