@@ -1,6 +1,6 @@
 using System;
 
-namespace MissionClass
+namespace MissionClasses
 {
     [Serializable]
     public class FullMission
