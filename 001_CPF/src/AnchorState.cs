@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Threading;
 
-using INOUT;
 using SWModules;
 using HWModules;
 using CPF.Profile_States;
@@ -148,13 +147,13 @@ namespace CPF.Profile_States
                 {
                     EngrLogger.writeToColumns(new Object[] { "Ending anchor with PHandNO3 timeout" });
                     SciLogger.endSampleCycle();
-                    return CPFStates.Abort;
+                    return CPFStates.StartCPMode;
                 }
                 else if (phAndNO3Done > 0)
                 {
                     EngrLogger.writeToColumns(new Object[] { "Ending anchor with PHandNO3 done" });
                     SciLogger.endSampleCycle();
-                    return CPFStates.Abort;
+                    return CPFStates.StartCPMode;
                 }
             }
             if (checkFalseAnchor())
@@ -192,7 +191,7 @@ namespace CPF.Profile_States
 
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.Abort;
+            return CPFStates.StartCPMode;
         }
 
         // action methods

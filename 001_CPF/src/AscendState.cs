@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Threading;
 
-using INOUT;
 using HWModules;
 using SWModules;
 using CPF.Profile_States;
@@ -116,7 +115,7 @@ namespace CPF.Profile_States
                 sbTemp.Append(DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss"));
                 SciLogger.appendToMsgHeader(sbTemp);
                 EngrLogger.Comment(sbTemp.ToString());
-                return CPFStates.Profile_Complete;
+                return CPFStates.Init_Profile;
             }
             return CPFStates.Ascend;
         }
@@ -152,7 +151,7 @@ namespace CPF.Profile_States
 
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.SurfaceComm;
+            return CPFStates.Init_Profile;
         }
 
         private int skipDeepStations()

@@ -1,6 +1,5 @@
 using System;
 
-using INOUT;
 using SWModules;
 using HWModules;
 using CPF.Profile_States;
@@ -60,7 +59,7 @@ namespace CPF.Profile_States
                 if (checkDeAnchorConditions())
                     return CPFStates.Ascend;
                 else 
-                    return CPFStates.Deanchor;
+                    return CPFStates.DeAnchor;
             }
 
             public override int doExitActions(bool timedOut)

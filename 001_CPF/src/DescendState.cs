@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 
-using INOUT;
 using HWModules;
 using SWModules;
 using CPF.Profile_States;
@@ -108,7 +107,7 @@ namespace CPF.Profile_States
                 return CPFStates.Anchor;
             // check for pressure table end
             else if (SV.PressureTableNum >= Mission.descendTable.Length)
-                    return CPFStates.Abort;
+                    return CPFStates.StartCPMode;
             else
                 return CPFStates.Descend;
         }      
@@ -128,7 +127,7 @@ namespace CPF.Profile_States
 
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.Abort;
+            return CPFStates.StartCPMode;
         }
 
         private bool checkForParkOrSample()

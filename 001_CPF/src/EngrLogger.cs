@@ -5,11 +5,11 @@ using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.IO;
 using GHI.IO.Storage;
+using CPF;
+using SWModules;
 
-namespace CPF
+namespace HWModules
 {
-    public delegate void SendLineDelegate(StringBuilder sbLine);
-
     public static class EngrLogger
     {
         public enum ColumnNums
@@ -52,6 +52,15 @@ namespace CPF
             GPS,
             IModem,
             SedTrap,
+            pumpMilliAmps,
+            pumpVolts,
+            pumpMicroWatts,
+            pumpMicroCoulombs,
+            pumpMilliJoules,
+            totalPumpMilliAmps,
+            totalPumpVolts,
+            totalPumpMicroCoulombs,
+            totalPumpMilliJoules,
             lastColumn
         }
 
@@ -83,7 +92,7 @@ namespace CPF
 
         public static bool filesOpen { get; private set; }
 
-        private static SendLineDelegate sendLineHandlers;
+        private static SendLineDelegate sendLineHandlers = debugLine;
         public static StateBase[] states;
 
         public static event SendLineDelegate SendConsoleLine
@@ -95,6 +104,48 @@ namespace CPF
         }
 
         private static void debugLine(StringBuilder sb) { ; }
+
+        #region Program interface
+        // name of the current state, written in the state column
+        public static StringBuilder CurrentState { get; set; }
+
+        public static bool engFileOpen { get { return filesOpen; } }
+
+        // Initializes the logger, opens the engineering (and science) file and logs the message
+        public static bool init(StringBuilder initMessage)
+        {
+            bool mounted = init((StateBase[])null);
+            writeToColumns(false, initMessage);
+            return mounted;
+        }
+
+        public static void Comment(string comment)
+        {
+            writeToColumns(false, new object[] { comment });
+        }
+
+        public static void writeToColumns(params object[] values)
+        {
+            writeToColumns(false, values);
+        }
+
+        // level: the line is written when level <= MissionConfig.verbosityLevel
+        public static void writeToColumns(int level, params object[] values)
+        {
+            if (level <= MissionConfig.verbosityLevel)
+                writeToColumns(false, values);
+        }
+
+        public static void closeEngrLogFile()
+        {
+            closeFile();
+        }
+
+        public static void openNewEngFile()
+        {
+            openFiles();
+        }
+        #endregion
 
         public static bool init(StateBase[] instates)
         {
@@ -143,6 +194,15 @@ namespace CPF
             columnName[(int)ColumnNums.PID_uCPS].Append("PID uCPS");
             columnName[(int)ColumnNums.PID_h].Append("PID h");
             columnName[(int)ColumnNums.batteryBusAmps].Append("Batt Amps");
+            columnName[(int)ColumnNums.pumpMilliAmps].Append("Pump mA");
+            columnName[(int)ColumnNums.pumpVolts].Append("Pump V");
+            columnName[(int)ColumnNums.pumpMicroWatts].Append("Pump uW");
+            columnName[(int)ColumnNums.pumpMicroCoulombs].Append("Pump uC");
+            columnName[(int)ColumnNums.pumpMilliJoules].Append("Pump mJ");
+            columnName[(int)ColumnNums.totalPumpMilliAmps].Append("Total Pump mA");
+            columnName[(int)ColumnNums.totalPumpVolts].Append("Total Pump V");
+            columnName[(int)ColumnNums.totalPumpMicroCoulombs].Append("Total Pump uC");
+            columnName[(int)ColumnNums.totalPumpMilliJoules].Append("Total Pump mJ");
 
             columnNames.Clear();
 
@@ -157,7 +217,7 @@ namespace CPF
 
             try
             {
-                if (!Directory.Exists("\\SD\\"))
+                if (!Directory.Exists(new VolumeInfo("SD").RootDirectory))
                 {
                     sdCard = new SDCard();
                     sdCard.Mount();
@@ -276,7 +336,7 @@ namespace CPF
                     sbWrite.Append(token);
                     sbWrite.Append(timeNow.ToString("HH:mm:ss.fff"));
                     sbWrite.Append(token);
-                    sbWrite.Append(states[(int)Program.CurrentState].stateName);
+                    sbWrite.Append(CurrentState);
                     sbWrite.Append(token);
                     sbWrite.Append(values[0]);
                 }
@@ -301,7 +361,7 @@ namespace CPF
                                             sbWrite.Append(timeNow.ToString("HH:mm:ss.fff"));
                                             break;
                                         case ((int)ColumnNums.state):
-                                            sbWrite.Append(states[(int)Program.CurrentState].stateName);
+                                            sbWrite.Append(CurrentState);
                                             break;
                                         case ((int)ColumnNums.comment):
                                             sbWrite.Append(values[valueNum + 1]);
@@ -332,7 +392,7 @@ namespace CPF
                         sbWrite.Append(token);
                         sbWrite.Append(timeNow.ToString("HH:mm:ss.fff"));
                         sbWrite.Append(token);
-                        sbWrite.Append(states[(int)Program.CurrentState].stateName);
+                        sbWrite.Append(CurrentState);
                         sbWrite.Append(token);
                         sbWrite.Append("Error putting values in columns in EngrLogger.writeToColumns");
                     }
@@ -349,6 +409,7 @@ namespace CPF
                     try
                     {
                         engrLogFile.Write(writeArray, 0, sbWrite.Length);
+                        engrLogFile.Flush();
                         sendLineHandlers(sbWrite);
                     }
                     catch
@@ -513,7 +574,7 @@ namespace CPF
 
             fileName.Clear();
             fileName.Append(sdVol.RootDirectory);
-            fileName.Append("\\");
+            fileName.Append(Path.DirectorySeparatorChar);
 
             fileName.Append(timeNow.Year.ToString());
             fileName.Append("-");
@@ -529,7 +590,7 @@ namespace CPF
 
             engrLogFile = new FileStream(fileName.ToString() + ".eng", FileMode.OpenOrCreate, System.IO.FileAccess.Write); 
 
-            InstrumentHandler.openSciFile(fileName);
+            SciLogger.openSciFile(fileName);
 
             filesOpen = true;
 
@@ -557,7 +618,7 @@ namespace CPF
             sbPrefix.Append(token);
             sbPrefix.Append(timeNow.ToString("HH:mm:ss.fff"));
             sbPrefix.Append(token);
-            sbPrefix.Append(Program.cpfState[(int)Program.CurrentState].stateName);
+            sbPrefix.Append(SV.CurrentStateName);
             sbPrefix.Append(token);
             sbPrefix.Append(comment);
             return sbPrefix;

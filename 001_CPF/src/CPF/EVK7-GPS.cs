@@ -6,11 +6,11 @@ using System.Runtime.CompilerServices;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using GHI.Pins;
-using CPFHardware;
+using HWModules;
 
 namespace CPF
 {
-	public static class EVK7GPS
+	public class EVK7GPS
 	{
 		static private StructQueue.qStruct qS = new StructQueue.qStruct();
 		private static System.Text.StringBuilder sbTemp = new System.Text.StringBuilder(128);
@@ -65,7 +65,11 @@ namespace CPF
 			public double lat;
 			public double lon;
 			public int numSats;
+			public StringBuilder latSB;
+			public StringBuilder lonSB;
+			public string gpsTimeOfFix;   // UTC hhmmss.ss of the fix
 		}
+		public enum sourceTypes { UART, IModem, I2C }
 		private static Position parsedPosition;
 		public static byte[] latBytes = new byte[16];
 		public static byte[] lonBytes = new byte[16];
@@ -75,6 +79,65 @@ namespace CPF
 		private static byte[] degMinBytes = new byte[16];
 
 		static public StringBuilder sbdwtGPS = new StringBuilder(64);
+
+		public EVK7GPS()
+		{
+			qS.byteArray = new byte[2048];
+			parsedPosition.latSB = new StringBuilder(16);
+			parsedPosition.lonSB = new StringBuilder(16);
+		}
+
+		/// <summary>
+		/// The position of the latest PUBX,00 reply
+		/// </summary>
+		public Position latestPosition
+		{
+			get { return parsedPosition; }
+		}
+
+		public void powerUp()
+		{
+			ON();
+		}
+
+		public void powerDown()
+		{
+			OFF();
+		}
+
+		/// <summary>
+		/// Sets the system and RTC times from the GPS's PUBX,04 reply
+		/// </summary>
+		public void synchToGPSTime()
+		{
+			StringBuilder pubx04 = sendI2CCmd(evk7PUBX04Cmd);
+			if (pubx04.ToString().IndexOf("$PUBX,04,") != 0)
+			{
+				EngrLogger.writeToColumns(false, new object[] { "GPS time not available" });
+				return;
+			}
+			pubx04.Replace(",", "", 0, 9);   // setSystemTime reads $PUBX04hhmmss.ss,ddmmyy
+			setSystemTime(pubx04);
+			sbTemp.Clear();
+			sbTemp.Append("System time set from GPS: ");
+			sbTemp.Append(pubx04DateTime.ToString());
+			EngrLogger.writeToColumns(false, new object[] { sbTemp });
+		}
+
+		/// <summary>
+		/// Asks the GPS for its position (PUBX,00) and keeps it in latestPosition.
+		/// Returns the number of satellites, -2 when the GPS does not answer, -1 for a source not read here.
+		/// </summary>
+		public int getGPSPosition(int source)
+		{
+			if (source != (int)sourceTypes.I2C)
+				return -1;
+			sendI2CCmd(evk7PUBX00Cmd);
+			if (evk7Chars[0] != (byte)'$')
+				return -2;
+			parsePUBX00(evk7Chars);
+			return parsedPosition.numSats;
+		}
 		public static void init()
 		{
 			qS.byteArray = new byte[2048];
@@ -308,6 +371,7 @@ namespace CPF
                 Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), latBytes, sbTemp.Length);
                 sbdwtGPS.Append("Lat,");
                 sbdwtGPS.Append(sbTemp);
+                parsedPosition.latSB.Clear().Append(sbTemp);
                 
 
 				//Get Lon
@@ -325,6 +389,7 @@ namespace CPF
                 Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), lonBytes, sbTemp.Length);
                 sbdwtGPS.Append(",Lon,");
                 sbdwtGPS.Append(sbTemp);
+                parsedPosition.lonSB.Clear().Append(sbTemp);
                 
                 sbTemp.Clear();
 				//Get number of satellites
@@ -334,7 +399,12 @@ namespace CPF
                 sbTemp.Append(SafeEncoding.UTF8.GetChars(fieldBytes, 0, Array.IndexOf<byte>(fieldBytes, nullByte)));
 				Array.Copy(fieldBytes, numSatsBytes, Array.IndexOf<byte>(fieldBytes, nullByte));
                 sbdwtGPS.Append(sbTemp);
+                parsedPosition.numSats = Int32.Parse(sbTemp.ToString());
 
+				//Get time of fix
+				Array.Clear(fieldBytes, 0, fieldBytes.Length);
+				Utils.getField(inBytes, comma, 2, ref fieldBytes);
+				parsedPosition.gpsTimeOfFix = new string(SafeEncoding.UTF8.GetChars(fieldBytes, 0, Array.IndexOf<byte>(fieldBytes, nullByte)));
 			}
 			catch
 			{
@@ -351,5 +421,26 @@ namespace CPF
 			}
             EngrLogger.writeToColumns(false, new object[] { sbdwtGPS });
 		}
+	}
+}
+
+namespace HWModules
+{
+	/// <summary>
+	/// u-blox GPS on the I2C bus at 0x42: the EVK7GPS driver
+	/// </summary>
+	public class gpsUBlox : CPF.EVK7GPS
+	{
+	}
+}
+
+namespace SensorModules
+{
+	/// <summary>
+	/// The float's GPS slot
+	/// </summary>
+	public class GPS1 : HWModules.gpsUBlox
+	{
+		public static readonly GPS1 Instance = new GPS1();
 	}
 }

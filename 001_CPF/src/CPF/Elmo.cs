@@ -5,6 +5,9 @@ using System.IO.Ports;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using GHI.IO.Storage;
+using SWModules;
+using HWModules;
+using configFile = SWModules.MissionConfig;
 
 namespace CPF
 {
@@ -20,6 +23,8 @@ namespace CPF
         static byte[] ElmoJV0 = Encoding.UTF8.GetBytes("JV=0;");    // jog velocity = 0
         static byte[] ElmoBegin = Encoding.UTF8.GetBytes("BG;");        // begin motion
         static byte[] ElmoVelocityMode = Encoding.UTF8.GetBytes("UM=2;");   // velocity controlled mode
+        static byte[] ElmoAccDeacc1e9 = Encoding.UTF8.GetBytes("AC=1000000000;DC=1000000000;");   // acceleration, deceleration
+        public static int jogVelocity = 0;  // last JV sent
         static byte[] semicolon = Encoding.UTF8.GetBytes(";");
         static OutputPort ELMO_PWR = new OutputPort((Cpu.Pin)83, false);
         public static bool extending = false;
@@ -69,9 +74,10 @@ namespace CPF
             closeValve();
             return 0;
         }
+        // extending the (outer) bellows raises buoyancy: the inner bellows empties toward SV's lower limit
         public static bool extendBellows(int jogVelocityCPS)
         {
-            if (!SV.BellowsAtUpperLimit)
+            if (!SV.BellowsAtLowerLimit)
             {
                 if (!isValveOpen())
                 {
@@ -92,7 +98,7 @@ namespace CPF
         }
         public static bool retractBellows(int jogVelocityCPS)
         {
-            if (!SV.BellowsAtLowerLimit)
+            if (!SV.BellowsAtUpperLimit)
             {
                 if (!isValveOpen())
                 {
@@ -183,6 +189,7 @@ namespace CPF
             ElmoPort.Write(semicolon, 0, semicolon.Length);
             ElmoPort.Write(ElmoBegin, 0, ElmoBegin.Length);
             motorStopped = false;
+            jogVelocity = jogVelocityCPS;
 
             return true;
         }
@@ -197,6 +204,7 @@ namespace CPF
             motorStopped = true;
             extending = false;
             retracting = false;
+            jogVelocity = 0;
             closeValve();
             Thread.Sleep(500); // wait for everything to fully stop
             return 0;
@@ -207,6 +215,16 @@ namespace CPF
             Thread.Sleep(500);
             closeValve();
             return 0;
+        }
+        public static void initPumpMotor()
+        {
+            if (!Program.ELMO_PWR_STAT)
+                ELMO_ON();
+            ElmoPort.Write(ElmoVelocityMode, 0, ElmoVelocityMode.Length);
+        }
+        public static void setPumpMotorAccDeacc1e9()
+        {
+            ElmoPort.Write(ElmoAccDeacc1e9, 0, ElmoAccDeacc1e9.Length);
         }
         static void portDataReceivedHandler(Object sender, SerialDataReceivedEventArgs e)
         {

@@ -3,6 +3,8 @@ using System.Text;
 using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
+using SWModules;
+using HWModules;
 
 
 namespace CPF
@@ -94,6 +96,12 @@ namespace CPF
         private static byte[] CommandReadSHT21Temperature = { 0xE3 };
         private static byte[] SHT21TemperatureValueBytes = new Byte[3];
         private static int TempReadCount = 0;
+
+        // the PTH sensors' power switch
+        static class Pin
+        {
+            public const Cpu.Pin PTE5 = (Cpu.Pin)133;
+        }
 
         static PTH()
         {

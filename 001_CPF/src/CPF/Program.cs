@@ -15,7 +15,7 @@ using SV = SWModules.SV;
 
 namespace CPF
 {
-    public class Program
+    public partial class Program
     {
         #region program variables
         // *** Begin variables ***
@@ -107,7 +107,7 @@ namespace CPF
                 // Log that we're entering this phase
                 EngrLogger.Comment("Creating Mission");
                 // Create the standard mission
-                bool result = Mission.createStandardMission(85f, 2, 6, 0);
+                Mission.createStandardMission(85f, 2, 6, 0);
                 // Save a copy of the mission descriptor for reference
                 Mission.documentMission();
                 #endregion

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Text;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
+using HWModules;
 
 namespace CPF
 {
@@ -25,6 +26,11 @@ namespace CPF
         //   object for locking parts of the Sed Trap code
         private static object SedTrapLock = new Object();
         private static StructQueue.qStruct qS = new StructQueue.qStruct();
+
+        static SedTrap()
+        {
+            init();
+        }
 
         public static void init()
         {

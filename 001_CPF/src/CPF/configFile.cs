@@ -1,28 +1,28 @@
 using System;
 
-namespace CPF
+namespace SWModules
 {
-	public static class configFile
+	public static class MissionConfig
 	{
-		public const double bellowsLowerLimit = 85.0;
-		public const double bellowsUpperLimit = 157.0;
-		public const double SOSetBellowsPosition = 153.0;
-		public const double RMSetBellowsPosition = 153.0;
+		public const double IBFillLowerLimit = 2.0;     // inner bellows % full
+		public const double IBFillUpperLimit = 98.0;
+		public const double SOSetBellowsPosition = 10.0;
+		public const double RMSetBellowsPosition = 10.0;
 		public const double ABSetBellowsPosition = 100.0;
 		public const int SOSetBellowsJV = 60000;
 		public const double ABPressureThreshold = 0.3;
 		public const double surfacePressure = 0.35;
 		public const double deanchorVelocityThreshold = 0.007;
-		public const int deanchorJV = 10000;
-		public const double deanchorVelocityLimit = 0.02;
-		public const int anchorPressureCountThreshold = 3;
-		public const double anchorPressureMinimum = 4.0;
-		public const double anchorVelocityLimit = 0.0025;
-		public const double exitAnchorPressureThreshold = 5.0;
-		public const double approachVel = 0.005;
-		public const int cpPressureCutoff = 1;
+		public const int DeanchorJV = 10000;
+		public const double DeanchorVelocityLimit = 0.02;
+		public const int AnchorPressureCountThreshold = 3;
+		public const double AnchorPressureMinimum = 4.0;
+		public const double AnchorVelocityLimit = 0.0025;
+		public const double ExitAnchorPressureThreshold = 5.0;
+		public const double ApproachVelocity = 0.005;
+		public const int CpPressureCutoff = 1;
 		public const int cpRunPumpTime = 2;
-		public const int SBE41SamplePeriod = 3000;
+		public const int SBE41CommandModeSamplePeriod = 3000;
 		public const int SBE41CPSamplePeriod = 1000;
 		public const double KPlatVel = 80.0;
 		public const double TiPlatVel = 50000.0;
@@ -40,7 +40,7 @@ namespace CPF
 
 		public static double lowerDescendBellowsLimit = 88.0;
 		public static double upperDescendBellowsLimit = 154.0;
-		public static TimeSpan SMSleepPeriod = new TimeSpan(0, 0, 0, 0, 3000);
+		public static TimeSpan smCyclePeriod = new TimeSpan(0, 0, 0, 0, 3000);
 		public static int ABSetBellowsJV = 15000;
 		public static int ABRetractJV = 2500;
 		public static bool SedTrapGo = false;
@@ -53,5 +53,13 @@ namespace CPF
 		public static bool CPMode = true;
 		public static readonly TimeSpan cpDelay = new TimeSpan(0, 0, 20);
 		public static int verbosityLevel = 5;
+
+		public static int smCyclePeriodMilliseconds { get { return (int)(smCyclePeriod.Ticks / TimeSpan.TicksPerMillisecond); } }
+		public static int ABRetractFastJV = ABSetBellowsJV;
+		public static int ABRetractSlowJV = ABRetractJV;
+		public const int DeanchorPressureCountThreshold = 3;
+		public const double DeanchorPressureMinimum = 4.0;
+		public static TimeSpan PreMissionDelayPeriod = new TimeSpan(1, 0, 0);
+		public static TimeSpan SystemDataSamplePeriod = new TimeSpan(0, 5, 0);
 	}
 }

@@ -7,6 +7,7 @@ namespace CPF {
     using Microsoft.SPOT.Hardware;
     using MissionClasses;
     using Microsoft.SPOT.IO;
+    using SWModules;
     public class StructQueue {
         private static object SQLock = new object();
 

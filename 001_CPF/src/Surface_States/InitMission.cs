@@ -292,9 +292,9 @@ namespace CPF.Surface_States
         public override CPFStates checkEvents()
         {
             if (currentAction == Action.lastAction)
-                return CPFStates.DriftSamplingDelay;
+                return CPFStates.PreMission_Delay;
             else
-                return CPFStates.InitMission;
+                return CPFStates.Init_Mission;
         }
         public override int doExitActions(bool timedOut)
         {
@@ -310,7 +310,7 @@ namespace CPF.Surface_States
         }
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.InitProfile;
+            return CPFStates.Init_Profile;
         }
 
         private void checkBellowsMovement()

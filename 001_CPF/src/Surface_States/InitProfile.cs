@@ -88,9 +88,9 @@ namespace CPF.Surface_States
          public override CPFStates checkEvents()
         {
             if (currentAction == Action.lastAction)
-                    return CPFStates.SurfaceSampling;
+                    return CPFStates.Start_of_Surface_Ops;
             else
-                return CPFStates.InitProfile;
+                return CPFStates.Init_Profile;
         }
         public override int doExitActions(bool timedOut)
         {
@@ -108,7 +108,7 @@ namespace CPF.Surface_States
 
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.DriftSamplingDelay;            
+            return CPFStates.PreMission_Delay;            
         }
     }
 }

@@ -18,6 +18,10 @@ namespace CPF
 
         protected const int MAX_SBDIX_ATTEMPTS = 5;
 
+        // return value of the state action methods, and the seconds a CTD command waits for its response
+        protected const int NORMAL = 1;
+        protected const int EC_TIMEOUT = 60;
+
         // measured state machine cycle time and the resulting sleep used for rate limiting
         static TimeSpan SMCyclePeriod;
         static int SMCycleSleepPeriod;
@@ -107,7 +111,7 @@ namespace CPF
             }
             else if (SMCyclePeriod > MissionConfig.smCyclePeriod)
             {
-                if (SV.CurrentState == CPFStates.RECOVERY_MODE)
+                if (SV.CurrentState == CPFStates.Recovery)
                     return;
 
                 sbTemp.Clear();
@@ -173,7 +177,7 @@ namespace CPF
             sendAckSBD = SbdReply.OK;
 
             // even loops to default state should reset table num
-            if (SV.PastState != CPFStates.PARK_DESCEND) 
+            if (SV.PastState != CPFStates.Park) 
                 SV.PressureTableNum = 0;
 
             MessageQueue messageQ = MessageQueue.Instance;
@@ -242,7 +246,7 @@ namespace CPF
             {
                 sbTemp.Clear().Append("Too deep. Moving to RECOVERY MODE");
                 EngrLogger.writeToColumns(sbTemp);
-                return CPFStates.RECOVERY_MODE_AMBIG;
+                return CPFStates.Recovery;
             }
 
             //check mission timeout
@@ -253,13 +257,13 @@ namespace CPF
                     SV.MissionTimedOut = true;
                     sbTemp.Clear().Append("Mission timed out. Moving to RECOVERY MODE");
                     EngrLogger.writeToColumns(sbTemp);
-                    return CPFStates.RECOVERY_MODE_AMBIG;
+                    return CPFStates.Recovery;
                 }
             }
 
             EngrLogger.writeToColumns(new object[] {"CGI getBellowsPositionStringPot()"});
             bellowsPosition = buoyancyEngine.getBellowsPositionStringPot(false);
-            if (SV.CurrentState != CPFStates.RECOVERY_MODE && SV.CurrentState != CPFStates.NEW_CONTROL_FILE)
+            if (SV.CurrentState != CPFStates.Recovery && SV.CurrentState != CPFStates.Start_of_Surface_Ops)
             {
                 if ((bellowsPosition > MissionConfig.IBFillUpperLimit) || (bellowsPosition < MissionConfig.IBFillLowerLimit))
                 {
@@ -299,7 +303,7 @@ namespace CPF
                 sbTemp.Clear();
                 sbTemp.Append("CheckGlobalIssues forcing recovery");
                 setForceRecovery(sbTemp);
-                return CPFStates.RECOVERY_MODE_AMBIG;
+                return CPFStates.Recovery;
             }
 
             checkSystemData(true);
@@ -312,7 +316,7 @@ namespace CPF
                 SV.SurfaceOpsGo = false;
                 ((SBE41CTD)ctd1).powerCycleCount = 0;
                 EngrLogger.Comment("[ERROR] Pressure isn't changing, power cycling CTD didn't work, moving to RECOVERY MODE");
-                return CPFStates.RECOVERY_MODE_AMBIG;
+                return CPFStates.Recovery;
             }
 
 
@@ -572,7 +576,7 @@ namespace CPF
             systemVIE.pumpCoulombs = emVICE.uCoulombs;
             systemVIE.pumpJoules = emVICE.milliJoules;   
 
-            if ( SV.CurrentState != CPFStates.OFF)
+            if ( SV.CurrentState != CPFStates.SM_Not_Running)
             {
                 if (systemVIE.hotelVolts < busVoltageEndMissionThreshold)
                 {
@@ -616,7 +620,7 @@ namespace CPF
             else
                 sbTemp.Append("Valve Closed, ");
 
-            if (SV.CurrentState == CPFStates.PARK_DESCEND)
+            if (SV.CurrentState == CPFStates.Park)
                 sbTemp.Append("Park, ");
 
 

@@ -5,10 +5,11 @@ using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using System.Text;
 using System.Runtime.CompilerServices;
+using CPF;
 
-namespace CPF
+namespace HWModules
 {
-    public class FLBB
+    public class WetlabsFLBB2K
     {
         private static SerialPort FLBBPort = new SerialPort("COM5", 19200, Parity.None, 8, StopBits.One);
         private static OutputPort FLBB_PWR = new OutputPort((Cpu.Pin)77, false);
@@ -53,7 +54,29 @@ namespace CPF
              EngrLogger.writeToColumns(false, sbTemp);
         }
 
-        public static void init()
+        public void powerUp()
+        {
+             FLBB_ON();
+        }
+
+        public void powerDown()
+        {
+             FLBB_OFF();
+        }
+
+        // a line without the '/' of a sample's date answers a command: it goes to the engineering log
+        public static void checkResponse(byte[] response)
+        {
+             if (Array.IndexOf(response, (byte)'/') < 0)
+             {
+                  sbTemp.Clear();
+                  sbTemp.Append("FLBB reply: ");
+                  sbTemp.Append(SafeEncoding.UTF8.GetChars(response, 0, Array.IndexOf(response, (byte)0)));
+                  EngrLogger.writeToColumns(false, sbTemp);
+             }
+        }
+
+        public void init()
         {
              
             qS.byteArray = new byte[ehBufferSize];
@@ -163,6 +186,23 @@ namespace CPF
                 qS.state = Program.CurrentState;
                 qS.qRecordType = StructQueue.QRecordType.FLBB;
                 Program.sQueue.Enqueue(qS);
+            }
+        }
+    }
+}
+
+namespace SensorModules
+{
+    public class FLBB1 : HWModules.WetlabsFLBB2K
+    {
+        static FLBB1 instance;
+        public static FLBB1 Instance
+        {
+            get
+            {
+                if (instance == null)
+                    instance = new FLBB1();
+                return instance;
             }
         }
     }

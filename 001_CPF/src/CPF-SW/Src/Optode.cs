@@ -6,10 +6,11 @@ using Microsoft.SPOT;
 using System.Text;
 using System.Runtime.CompilerServices;
 using Microsoft.SPOT.Hardware;
+using CPF;
 
-namespace CPF
+namespace HWModules
 {
-    public static class Optode
+    public class Aandera4330Optode
     {
         public static SerialPort optodePort = new SerialPort("COM6", 9600, Parity.None, 8, StopBits.One);
         private static OutputPort OPT_PWR = new OutputPort((Cpu.Pin)67, false);
@@ -107,6 +108,28 @@ namespace CPF
             sbTemp.Clear();
             sbTemp.Append("Turned OFF OPT");
             EngrLogger.writeToColumns(false, sbTemp);
+        }
+
+        public void powerUp()
+        {
+            if (optodePort.IsOpen)
+                OPT_ON();
+            else
+                init();
+        }
+
+        public void powerDown()
+        {
+            OPT_OFF();
+        }
+
+        public static void checkResponse(byte[] response)
+        {
+            if (waitingForResponse)
+            {
+                if (GHI.Utilities.Arrays.Contains(response, 0, expectedResponse, 0, expectedResponseLength) >= 0)
+                    gotResponse = true;
+            }
         }
 
         public static void init()
@@ -291,5 +314,22 @@ namespace CPF
         }//end optodeDataReceived
 
         #endregion
+    }
+}
+
+namespace SensorModules
+{
+    public class Optode1 : HWModules.Aandera4330Optode
+    {
+        static Optode1 instance;
+        public static Optode1 Instance
+        {
+            get
+            {
+                if (instance == null)
+                    instance = new Optode1();
+                return instance;
+            }
+        }
     }
 }

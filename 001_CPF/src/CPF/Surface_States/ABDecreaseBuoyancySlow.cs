@@ -70,11 +70,11 @@ namespace CPF.Surface_States
             {
                 //Done, time to go to the surface
  
-                return CPFStates.AscentSurface;
+                return CPFStates.Descend;
             }
             else
             {//Stay until press events
-                return CPFStates.ABDecreaseBuoyancySlow;
+                return CPFStates.ABD_Slow;
             }
         }
         public override int doExitActions(bool timedOut)
@@ -93,7 +93,7 @@ namespace CPF.Surface_States
         }
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.AscentSurface;            
+            return CPFStates.Descend;            
         }
 
     }

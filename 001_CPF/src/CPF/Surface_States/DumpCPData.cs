@@ -76,11 +76,11 @@ namespace CPF.Surface_States
         {
             if (currentAction == Action.lastAction)
             {
-                return CPFStates.Poweroff;
+                return CPFStates.Surface_Ops;
             }
             else
             {
-                return CPFStates.Collect_CP_Data;
+                return CPFStates.Dump_CP_Data;
             }
         }
 
@@ -98,7 +98,7 @@ namespace CPF.Surface_States
         }
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.Poweroff;
+            return CPFStates.Surface_Ops;
         }
 
         private int sendCRLFWait()

@@ -41,12 +41,12 @@ namespace CPF.Surface_States
         }
         public override CPFStates checkEvents()
         {
-            return CPFStates.CPF_EXIT;
+            return CPFStates.Exit;
         }
 
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.CPF_EXIT;            
+            return CPFStates.Exit;            
         }
     }
 }

@@ -63,10 +63,10 @@ namespace CPF.Surface_States
             if (SV.SurfaceOpsGo)
             {
                 SV.SurfaceOpsGo = false;
-                return CPFStates.InitProfile;
+                return CPFStates.Init_Profile;
             }
             else
-                return CPFStates.PreMissionDelay;
+                return CPFStates.PreMission_Delay;
         }
         public override int doExitActions(bool timedOut)
         {
@@ -82,7 +82,7 @@ namespace CPF.Surface_States
         }
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.InitProfile;            
+            return CPFStates.Init_Profile;            
         }
 
         private static int wait()

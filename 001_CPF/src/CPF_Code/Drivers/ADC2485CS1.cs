@@ -2,6 +2,7 @@ using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using GHI.Utilities; 
+using HWModules;
 
 namespace CPF
 {

@@ -3,6 +3,8 @@ using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using Microsoft.SPOT.IO;
 using System.IO.Ports;
+using HWModules;
+using SBE41 = HWModules.SBE41CTD;
 
 namespace CPF
 {

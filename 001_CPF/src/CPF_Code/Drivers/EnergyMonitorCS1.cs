@@ -3,6 +3,8 @@ using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using GHI.Utilities;
 using System.Text;
+using SWModules;
+using HWModules;
 
 namespace CPF
 {
@@ -46,7 +48,7 @@ namespace CPF
         #region constructors
         static EnergyMonitor()
         {
-            if(Program.CurrentState != CPFStates.surfaceOps)
+            if(Program.CurrentState != CPFStates.Surface_Ops)
                 underVoltageError.criticalErrorHandler += ErrorHandler.setRecoveryMode; //trigger recovery mode, if not in surface ops mode
         }
         #endregion
@@ -87,7 +89,7 @@ namespace CPF
                 //VIN = readvalue/4096 * 100 + 0;
                 EMData.voltage = 0.0250 * (registerBytes2[0] * 16 + (registerBytes2[1] >> 4)); //this = analog measurement * (25/1000) + 0
                 //only dump power for errors in telemetry gathering mode.
-                if (Program.CurrentState != CPFStates.SMNotRunning)
+                if (Program.CurrentState != CPFStates.SM_Not_Running)
                 {
                     if (EMData.voltage < minVoltage)
                         underVoltageError.logError();

@@ -34,6 +34,11 @@ namespace CPF
         {
             this.bSendExtraCRLF = true; //Blue Iridium var.
         }
+
+        public IridiumPosixSession(HWModules.NAL_A3LAR modem)
+            : this()
+        {
+        }
         #endregion
 
 

@@ -3,11 +3,12 @@ using System.IO.Ports;
 using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
+using HWModules;
 
 
 namespace CPF
 { 
-    public static class IModem
+    public class IModem
     {
         #region IModem Variables
 
@@ -21,7 +22,7 @@ namespace CPF
         public static OutputPort ISU_PWR = new OutputPort((Cpu.Pin)90, false);
         static SerialDataReceivedEventHandler hdlrDataReceived = iModemDataReceived;
 
-        public enum CallSpeed { AUTO, BPS300, BPS1200, BPS2400, BPS4800 = 6, BPS9600, BPS300V110 = 65, BPS1200V110, BPS2400V110 = 68, BPS4800V110 = 70, BPS9600V110 = 71 }
+        public enum CallSpeed { AUTO, BPS300, BPS1200, BPS2400, BPS4800 = 6, BPS9600, BPS300V110 = 65, BPS1200V110, BPS2400V110 = 68, BPS4800V110 = 70, BPS9600V110 = 71, DbsTData = 71 }
         public enum ReturnCodes { none, CSQ, SBDWT, SBDIX }
 
         private static byte[] txBytes = new byte[bufferLength];
@@ -45,6 +46,7 @@ namespace CPF
         private static readonly byte[] baPAPUBX00 = System.Text.Encoding.UTF8.GetBytes("AT+PA=A\r");
         private static readonly byte[] baPAPUBX04 = System.Text.Encoding.UTF8.GetBytes("AT+PA=C\r");
         private static readonly byte[] baATH0 = System.Text.Encoding.UTF8.GetBytes("ATH0\r");
+        private static readonly byte[] baCSQF = System.Text.Encoding.UTF8.GetBytes("AT+CSQF\r");
         private static byte LF = (byte)'\n';
 
         private static int bufferLength = 2048;    // Literal value based on the following buffers for the IModem buffer
@@ -66,7 +68,7 @@ namespace CPF
         #endregion
         #region Responses To IModem Config Commands
 
-        public static bool waitingForResponse = false;
+        public bool waitingForResponse = false;
         public static bool gotResponse = false;
 
         private static readonly System.Text.StringBuilder d0Response = new System.Text.StringBuilder("AT&D0");
@@ -91,10 +93,16 @@ namespace CPF
         private static readonly System.Text.StringBuilder noCarrierResponse = new System.Text.StringBuilder("NO CARRIER");
         private static readonly System.Text.StringBuilder connectedResponse = new System.Text.StringBuilder("CONNECT");
         private static readonly System.Text.StringBuilder okResponse = new System.Text.StringBuilder("OK");
-        public enum commands { none, d0, k0, sbdd2, creg, csq, sendSBDWT, loadSBDWT, sbdi, sbdix, papubx00, papubx04, nocarrier, connected, escapeSeq, ath0};
-        public static int sbdixMTQueued = -1;
-        public static int sbdixMTStatus = -1;
-        public static int sbdixMOStatus = -1;
+        private static readonly System.Text.StringBuilder sbdrtResponse = new System.Text.StringBuilder("+SBDRT:");
+        private static readonly System.Text.StringBuilder csqfResponse = new System.Text.StringBuilder("+CSQF:");
+        public enum commands { none, d0, k0, sbdd2, creg, csq, sendSBDWT, loadSBDWT, sbdi, sbdix, papubx00, papubx04, nocarrier, connected, escapeSeq, ath0, sbdrt, csqf,
+            // the names the states send
+            SBDD2 = sbdd2, CREG = creg, CSQ = csq, SBDWT = sendSBDWT, SBDWTBuffer = loadSBDWT, SBDIX = sbdix, SBDRT = sbdrt, CSQF = csqf };
+        // SBDIX MT status field
+        public enum MT_STATUS { NONE_PENDING = 0, RECEIVED = 1, ERROR = 2 }
+        public int sbdixMTQueued = -1;
+        public int sbdixMTStatus = -1;
+        public int sbdixMOStatus = -1;
         private static readonly System.Text.StringBuilder expectedResponseSB = new System.Text.StringBuilder(64);
         private static byte[] expectedResponse = new byte[64];
         private static int expectedResponseLength = 0;
@@ -135,11 +143,27 @@ namespace CPF
             EngrLogger.writeToColumns(false, sbTemp);
         }
 
+        /// <summary>
+        /// Turn on and configure the IModem unless its port is open already
+        /// </summary>
+        public void powerUp()
+        {
+            if (!iModemPort.IsOpen) init();
+        }
+
+        /// <summary>
+        /// SBDIX MO status 0 to 4: the MO message went out
+        /// </summary>
+        public bool MobileOriginationSuccess()
+        {
+            return sbdixMOStatus >= 0 && sbdixMOStatus <= 4;
+        }
+
 
         /// <summary>
         /// Turn on IModem, set timeout values, open port and configure the modem
         /// </summary>
-        public static void init()
+        public void init()
         {
             ON();
             Array.Clear(messageBytes, 0, messageBytes.Length);
@@ -267,7 +291,7 @@ namespace CPF
         /// <summary>
         /// The SBDWT buffer-Should be only ASCII characters AND NO COMMAS!!!!!
         /// </summary>
-        public static System.Text.StringBuilder SBDWTMsg
+        public System.Text.StringBuilder SBDWTMsg
         {
             get { return sbdwtMsg; }
             set { sbdwtMsg = value; }
@@ -330,7 +354,7 @@ namespace CPF
         /// park pressure.
         /// </summary>
         /// <returns></returns>
-        public static int sendSBDD2()
+        public int sendSBDD2()
         {
             WriteArray(baSBDD2);
             return 1;
@@ -514,7 +538,7 @@ namespace CPF
         {
         }
 
-        public static void SelectBearerServiceType(CallSpeed speed)
+        public void SelectBearerServiceType(CallSpeed speed)
         {
             int speedInt = (int)speed;
             WriteArray(System.Text.Encoding.UTF8.GetBytes("AT+CBST=" + speedInt.ToString() + ",0,1\r"));
@@ -525,7 +549,7 @@ namespace CPF
         /// </summary>
         /// <param name="commandNum"></param>
         /// <returns></returns>
-        public static int waitForResponse(commands commandNum)
+        public int waitForResponse(commands commandNum)
         {
             if (waitingForResponse)
             {
@@ -677,6 +701,22 @@ namespace CPF
                         sendEscapeSequence();
                         break;
 
+                    case commands.sbdrt:
+                        Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbdrtResponse.ToString()), expectedResponse, sbdrtResponse.Length);
+                        expectedResponseSB.Clear();
+                        expectedResponseSB.Append(sbdrtResponse);
+                        expectedResponseLength = sbdrtResponse.Length;
+                        sendSBDRT();
+                        break;
+
+                    case commands.csqf:
+                        Array.Copy(System.Text.Encoding.UTF8.GetBytes(csqfResponse.ToString()), expectedResponse, csqfResponse.Length);
+                        expectedResponseSB.Clear();
+                        expectedResponseSB.Append(csqfResponse);
+                        expectedResponseLength = csqfResponse.Length;
+                        WriteArray(baCSQF);
+                        break;
+
                 }
                 wfrStartTime = DateTime.Now;
                 numRetries++;
@@ -691,7 +731,7 @@ namespace CPF
         private static System.Text.StringBuilder sbResponse = new System.Text.StringBuilder(256);
         private static System.Text.StringBuilder sbExpectedResponse = new System.Text.StringBuilder(256);
 
-        public static void checkResponse(byte[] response)
+        public void checkResponse(byte[] response)
         {
             int responseLength = response.Length;
             if (waitingForResponse)
@@ -783,5 +823,26 @@ namespace CPF
             }
         }
         #endregion
+    }
+}
+
+namespace HWModules
+{
+    /// <summary>
+    /// NAL Research A3LA-R Iridium modem on COM3: the IModem driver
+    /// </summary>
+    public class NAL_A3LAR : CPF.IModem
+    {
+    }
+}
+
+namespace SensorModules
+{
+    /// <summary>
+    /// The float's Iridium modem slot
+    /// </summary>
+    public class IridiumModem1 : HWModules.NAL_A3LAR
+    {
+        public static readonly IridiumModem1 Instance = new IridiumModem1();
     }
 }

@@ -4,6 +4,7 @@ using System.Text;
 using SensorModules;
 using SWModules;
 using HWModules;
+using MissionClasses;
 
 namespace CPF
 {

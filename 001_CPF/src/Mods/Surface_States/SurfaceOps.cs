@@ -1,8 +1,8 @@
 namespace CPF.Surface_States
 {
-    using CPF.HWModules;
-    using CPF.SensorModules;
-    using CPF.SWModules;
+    using HWModules;
+    using SensorModules;
+    using SWModules;
     using Microsoft.SPOT.IO;
     using System;
     using System.IO;
@@ -211,7 +211,7 @@ namespace CPF.Surface_States
                     {
                         //Send off the command and then wait for it to return. It won't if below -90dB threshold so
                         //  intercept it after a time.
-                        wfrReturn = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDIXA);
+                        wfrReturn = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDIX);
                         if (wfrReturn != 0)
                         {
                             sbdiTryNum++;
@@ -289,16 +289,16 @@ namespace CPF.Surface_States
             if (SV.SurfaceOpsGo == true || currentAction == Action.lastAction)
             {
                 SV.SurfaceOpsGo = false;
-                return CPFStates.DESCEND;
+                return CPFStates.ABD_Fast;
             }
             else
-                return CPFStates.SURFACE_OPS;
+                return CPFStates.Surface_Ops;
         }
 
         public override CPFStates doTimeoutAction()
         {
             ((NAL_A3LAR)iModem1).waitingForResponse = false;
-            return CPFStates.ERROR;
+            return CPFStates.ABD_Fast;
         }
 
 
@@ -353,7 +353,7 @@ namespace CPF.Surface_States
                 }
                 else
                 {
-                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.CSQF2);
+                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.CSQF);
                 }
 
                 if (resp == 0)
@@ -505,7 +505,7 @@ namespace CPF.Surface_States
         {
             try
             {
-                sbTemp.Clear().Append(SafeEncoding.GetChars(SciLogger.DequeueFileName.byteArray));
+                sbTemp.Clear().Append(SafeEncoding.UTF8.GetChars(SciLogger.DequeueFileName.byteArray));
                 _lastFileName = sbTemp.ToString();
             }
             catch (InvalidOperationException) // Thrown when queue is empty

@@ -1,9 +1,9 @@
 namespace CPF.Surface_States
 {
     using System;
-    using CPF.SensorModules;
-    using CPF.SWModules;
-    using CPF.HWModules;
+    using SensorModules;
+    using SWModules;
+    using HWModules;
 
     public class SurfaceOpsSetBellows : StateBase
     {
@@ -96,12 +96,12 @@ namespace CPF.Surface_States
             {
                 buoyancyEngine.stopMotor();                        
                 if (SV.ProfileNum == 0)
-                    return CPFStates.SURFACE_SHALLOW;
+                    return CPFStates.PreMission_Delay;
                 else
-                    return CPFStates.SURFACE_DEEP;
+                    return CPFStates.Dump_CP_Data;
             }
             else
-                return CPFStates.BELLOWS_FORCING;
+                return CPFStates.Start_of_Surface_Ops;
         }
 
         public override int doExitActions(bool timedOut)
@@ -121,18 +121,18 @@ namespace CPF.Surface_States
         {
             if (currentAction == Action.lastAction && SV.ProfileNum == 0)
             {
-                return CPFStates.SEQ_C_RISK;
+                return CPFStates.PreMission_Delay;
             }
             else if (currentAction == Action.lastAction && SV.ProfileNum > 0)
             {
-                return CPFStates.SURFACE_DEEP;
+                return CPFStates.Dump_CP_Data;
             }
             else if (SV.ProfileNum > 0)
             {
-                return CPFStates.SURFACE_DEEP;
+                return CPFStates.Dump_CP_Data;
             }
             else
-                return CPFStates.SURFACE_OPS;
+                return CPFStates.Surface_Ops;
         }
     }
 }

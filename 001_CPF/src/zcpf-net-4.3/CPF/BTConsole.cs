@@ -7,7 +7,10 @@ using System.IO.Ports;
 using System.IO;
 using System.Text;
 using GHI.IO.Storage;
-using CPF.StructQueue;
+using static CPF.StructQueue;
+using HWModules;
+using SWModules;
+using MissionClasses;
 
 namespace CPF
 {
@@ -29,7 +32,7 @@ namespace CPF
 
         private static int uploadFileLength = 0;
         private static int maxFileSize = 524288;             // maximum file size to transfer in one piece
-        private static CPFStates CurrentState = CPFStates.SMNotRunning;
+        private static CPFStates CurrentState = CPFStates.SM_Not_Running;
 
         private static readonly byte[] baWaiting = Encoding.UTF8.GetBytes("Waiting 30 seconds. Setup your PC to receive a file using XModem-1K protocol");
         private static readonly byte[] baDoneWaitingWhole = Encoding.UTF8.GetBytes("Starting XMODEM whole file upload");
@@ -70,6 +73,71 @@ namespace CPF
 
         private static StringBuilder sbUnknownInput = new StringBuilder("Unknown Input\n");
 
+        private static BTConsole instance;
+        private ConsoleIOPort ioPort;
+
+        /// <summary>
+        /// The one console (COM2)
+        /// </summary>
+        public static BTConsole Instance
+        {
+            get
+            {
+                if (instance == null)
+                    instance = new BTConsole();
+                return instance;
+            }
+        }
+
+        public BTConsole()
+        {
+            ioPort = new ConsoleIOPort(consolePort, this.consolePortDataReceived);
+            EnqueueItem += Program.sQueue.Enqueue;       // console messages go to the queue
+        }
+
+        /// <summary>
+        /// The console port with its default data handler
+        /// </summary>
+        public ConsoleIOPort IOPort
+        {
+            get { return ioPort; }
+        }
+
+        /// <summary>
+        /// The mission's descend table, set once the mission exists
+        /// </summary>
+        public PressureTable DescendTable { get; set; }
+
+        /// <summary>
+        /// Turns on the BT module and opens the console port unless it is open already
+        /// </summary>
+        public void powerUp()
+        {
+            if (consolePort.IsOpen)
+                return;
+            ON();
+            OpenConsolePort();
+        }
+
+        /// <summary>
+        /// Acts on a console message taken from the queue: $GO lets the waiting states go on,
+        /// @@ leads to the Exit state.
+        /// </summary>
+        public void processConsoleMessage(byte[] message)
+        {
+            string command = new string(SafeEncoding.UTF8.GetChars(message)).Trim('\0', '\r', '\n', ' ');
+            if (command.StartsWith("$GO"))
+            {
+                SV.SurfaceOpsGo = true;
+                EngrLogger.writeToColumns(false, "Console $GO received");
+            }
+            else if (command.StartsWith("@@"))
+            {
+                SV.NextState = CPFStates.Exit;
+                EngrLogger.writeToColumns(false, "Console @@ received, going to Exit");
+            }
+        }
+
         public static void ON()
         {
             BT_PWR.Write(true);
@@ -92,7 +160,7 @@ namespace CPF
             EngrLogger.writeToColumns(false, sbTemp);
         }
 
-        public static bool IsOpen      
+        public bool IsOpen      
         {
             get { return consolePort.IsOpen; }
         }
@@ -243,7 +311,7 @@ namespace CPF
 
                 if (consolePortInBytesIndex == 0)
                 {
-                    if (consolePortInBytes[0] == STX)    //  Looking for BT message START
+                    if (consolePortInBytes[0] == STX || consolePortInBytes[0] == (byte)'@')    //  Looking for BT message START ('@@' too)
                     {
                         consolePortInBytesIndex++;
                     }
@@ -554,6 +622,37 @@ namespace CPF
             else
                 Debug.Print("PIECEMEAL FILE SEND FAILED!");
 
+        }
+    }
+
+    /// <summary>
+    /// The console's serial port and its default data handler, which can be released
+    /// while the port is read directly (factory mode) and attached again.
+    /// </summary>
+    public class ConsoleIOPort
+    {
+        private readonly SerialPort port;
+        private readonly SerialDataReceivedEventHandler defaultDataHandler;
+
+        public ConsoleIOPort(SerialPort port, SerialDataReceivedEventHandler defaultDataHandler)
+        {
+            this.port = port;
+            this.defaultDataHandler = defaultDataHandler;
+        }
+
+        public SerialPort Port
+        {
+            get { return port; }
+        }
+
+        public void ReleaseDefaultDataHandler()
+        {
+            port.DataReceived -= defaultDataHandler;
+        }
+
+        public void AttachDefaultDataHandler()
+        {
+            port.DataReceived += defaultDataHandler;
         }
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Text;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
-using CPF.StructQueue;
+using static CPF.StructQueue;
+using SWModules;
+using HWModules;
 
 namespace CPF
 {
@@ -22,6 +24,13 @@ namespace CPF
 			this.label.Append(label);
 		    this.errorType = errorType;
 		    qS.byteArray = new byte[2048];
+		}
+
+		// the form StateBase uses: the critical error handler comes with the constructor
+		public ErrorHandler(int maxErrors, TimeSpan timeLimit, StringBuilder label, ErrorType errorType, CriticalErrorHandler criticalHandler)
+			: this(maxErrors, timeLimit, label, errorType)
+		{
+			criticalErrorHandler += criticalHandler;
 		}
 
 		//--------------------------------
@@ -78,7 +87,7 @@ namespace CPF
 
 		public static void setRecoveryMode(object o, ErrorType e)
 		{
-			SV.ForceRecoveryMode = true;
+			SV.ForceRecoveryState = true;
 		}
 
 		public static void incrParsePOnlyErrors()
@@ -186,7 +195,7 @@ namespace CPF
 				if (stuckPressureErrors > stuckPressureErrorsLimit)
 				{
 					EngrLogger.writeToColumns(false, "Resetting SBE41 with qsr");
-					SBE41.resetSBE41();
+					SBE41CTD.resetSBE41();
                     stuckPressureErrors = -1;
                     return true;
 				}
@@ -241,7 +250,7 @@ namespace CPF
         private DateTime startTime;       // time the current error count started
         public ErrorType errorType;
 
-		public enum ErrorType { warning, nonCritical, critical  }
+		public enum ErrorType { warning, nonCritical, critical, CRITICAL = critical  }
 
 		private int maxErrors = 1;
         private TimeSpan timeLimit = new TimeSpan(0, 0, 0);

@@ -122,15 +122,15 @@ namespace CPF.Profile_States
         public override SWModules.CPFStates checkEvents()
         {
             nextState = findNextState();
-            if (nextState != CPFStates.ParkProfile)
+            if (nextState != CPFStates.Park)
             {
                 if (SciLogger.isPHandNO3Done() != 0)
                     return nextState;
                 else
-                    return CPFStates.ParkProfile;
+                    return CPFStates.Park;
             }
             else
-                return CPFStates.ParkProfile;
+                return CPFStates.Park;
         }
 
         //--------------------------------------------------------------------
@@ -209,24 +209,24 @@ namespace CPF.Profile_States
             {
                 // move ahead with the next actions:
                 SV.PressureTableNum++;
-                if (SV.PastState == CPFStates.ProfileSlowDescend)
+                if (SV.PastState == CPFStates.Descend)
                 {
                     if (SV.PressureTableNum < Mission.descendTable.Length)
-                        return CPFStates.ProfileSlowDescend;
+                        return CPFStates.Descend;
                     else
                         return CPFStates.StartCPMode;
                 }
                 else
                 {
                     if (SV.PressureTableNum < Mission.ascendTable.Length)
-                        return CPFStates.ProfileSlowAscend;
+                        return CPFStates.Ascend;
                     else
                         return CPFStates.StartCPMode;
                 }
             }
             else
             {
-                return CPFStates.ParkProfile;       // park, nothing changes
+                return CPFStates.Park;       // park, nothing changes
             }
         }
     }

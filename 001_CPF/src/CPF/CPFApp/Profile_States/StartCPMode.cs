@@ -141,14 +141,14 @@ namespace CPF.Profile_States
 
         public override CPFStates checkEvents()
         {
-            if (currentAction == Action.lastAction && SV.PastState == CPFStates.RecoveryVerify)
+            if (currentAction == Action.lastAction && SV.PastState == CPFStates.Anchor)
             {
                 buoyancyEngine.openMV();
-                return CPFStates.BuoyAdj;
+                return CPFStates.DeAnchor;
             }
             else if (currentAction == Action.lastAction)
             {
-                return CPFStates.ProfileSlowAscend;
+                return CPFStates.Ascend;
             }
             else
             {
@@ -178,13 +178,13 @@ namespace CPF.Profile_States
         {
             Profile.dumpCPData = false;
             SV.InCPMode = false;
-            if (SV.PastState == CPFStates.RecoveryVerify)
+            if (SV.PastState == CPFStates.Anchor)
             {
                 buoyancyEngine.openMV();
-                return CPFStates.BuoyAdj;
+                return CPFStates.DeAnchor;
             }
             else
-                return CPFStates.ProfileSlowAscend;          // back to Profile mode
+                return CPFStates.Ascend;          // back to Profile mode
         }
     }
 }

@@ -130,15 +130,15 @@ namespace CPF.Surface_States
                     SciLogger.appendToMsgFooter(StateBase.sbTemp);
                     EngrLogger.writeToColumns(StateBase.sbTemp.Replace('\t', ','));
 
-                    return CPFStates.ProfileSlowDescend;
+                    return CPFStates.Descend;
                 }
                 else
-                    return CPFStates.ABDecreaseBuoyancyFast;
+                    return CPFStates.ABD_Fast;
 
             }
             else
             {
-                return CPFStates.ABDecreaseBuoyancyFast;
+                return CPFStates.ABD_Fast;
             }
         }
 
@@ -166,7 +166,7 @@ namespace CPF.Surface_States
         // doExitActions
         public override CPFStates doTimeoutAction()
         {
-            return CPFStates.Abort2Surface;
+            return CPFStates.ABD_Slow;
         }
         //******************************************************************
         private bool checkForJustNegative()

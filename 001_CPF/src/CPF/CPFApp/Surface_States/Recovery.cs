@@ -43,6 +43,7 @@ namespace CPF.Surface_States
             sbdrtTryNum = 0;
 
             sendAckSBD = SbdReply.OK;
+            SV.ForceRecoveryState = false;  // the forced recovery is here now; $GO may leave it
       
             flbb1.powerDown();
             msc1.powerDown();
@@ -120,7 +121,7 @@ namespace CPF.Surface_States
                     break;
 
                 case Action.loadSBDWTBuffer:
-                    if (iModem1.waitForResponse(NAL_A3LAR.commands.LongMsg) != 0)
+                    if (iModem1.waitForResponse(NAL_A3LAR.commands.SBDWTBuffer) != 0)
                         nextAction = (int)Action.sendSBDIX;
                     break;
 
@@ -282,18 +283,18 @@ namespace CPF.Surface_States
                     SV.ForceRecoveryReason.Clear();
                     SV.ForceRecoveryReason.Append("file write issue after $GO");
                     
-                    return CPFStates.SurfaceRecovery;
+                    return CPFStates.Recovery;
                 }
 
                 SV.SurfaceOpsGo = false;
                 //exit to next state
                 if (SV.ProfileNum == 0)
-                    return CPFStates.ABAscending;
+                    return CPFStates.Init_Profile;
                 else
-                    return CPFStates.ABDecreasingBuoyancyFast;
+                    return CPFStates.ABD_Fast;
             }
             else
-                return CPFStates.SurfaceRecovery;   // stay in Recovery until told to exit
+                return CPFStates.Recovery;   // stay in Recovery until told to exit
         }
 
         //--------------------------------------------------------------------
@@ -316,7 +317,7 @@ namespace CPF.Surface_States
         public override CPFStates doTimeoutAction()
         {
             //Do nothing, this is a state with timeout disabled
-            return CPFStates.SurfaceRecovery;
+            return CPFStates.Recovery;
         }
     }
 }

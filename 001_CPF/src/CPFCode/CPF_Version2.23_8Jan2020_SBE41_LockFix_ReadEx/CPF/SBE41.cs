@@ -17,11 +17,13 @@ using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 
-using StructQueue;
+using static CPF.StructQueue;
+using CPF;
+using SWModules;
 
-namespace CPF
+namespace HWModules
 {
-    public static class SBE41
+    public class SBE41CTD
     {
         public struct LPFResults
         {
@@ -31,6 +33,8 @@ namespace CPF
             public double diffVelocity;
             public double diff2Velocity;
             public double slope;
+            public double RawPressure { get { return Pressure; } }
+            public double Diff2Velocity { get { return diff2Velocity; } }
         }
 
         //*****************************************************
@@ -152,7 +156,7 @@ namespace CPF
         static double[] lpfPressureArrayTimeStamps = new double[128];
         static int filterIndex;
 
-        static SBE41.LPFResults SBE41LPFResults;
+        static LPFResults SBE41LPFResults;
 
         static int filterType = 0;
         static int ss = 40;
@@ -174,11 +178,12 @@ namespace CPF
         static int expectedResponseLength = 0;
 
         static int numRetries = 0;
-        readonly static int maxNumRetries = 3;
-        public enum commands { none, crlf, ds, dc, startProfile, stopProfile, binaverage, dd, da, dah };
+        static int maxNumRetries = 3;
+        public enum commands { none, crlf, ds, dc, startProfile, stopProfile, binaverage, dd, da, dah,
+            CR = crlf, CRLF = crlf, DS = ds, DC = dc, startprofile = startProfile, DD = dd, DA = da, DAH = dah };
 
         static TimeSpan wfrStartTime;
-        readonly static TimeSpan wfrTimeout = new TimeSpan(0, 0, 40);
+        static TimeSpan wfrTimeout = new TimeSpan(0, 0, 40);
 
         readonly static string wfrFail = "SBE41 waitingForResponse expended all retries";
 
@@ -187,7 +192,84 @@ namespace CPF
         //               Public Functions
         //****************************************************
 
-        public static void init()
+        #region Members the states call through ctd1
+        public const int GOOD_RESPONSE = 1;
+        public const int NO_RESPONSE = 0;
+        public static bool runAscendPVPID = false;
+        public int powerCycleCount = 0;
+
+        public static SBE41CTD Instance { get { return SensorModules.CTD1.Instance; } }
+        public LPFResults SBE41LPF { get { return SBE41LPFResults; } }
+        public LPFResults lpfResults { get { return SBE41LPFResults; } }
+
+        public void powerUp()
+        {
+            setCommandMode();
+            sbTemp.Clear();
+            sbTemp.Append("Turned on SBE41");
+            EngrLogger.writeToColumns(false, sbTemp);
+        }
+
+        public void powerCycleSBE41()
+        {
+            powerCycleCount++;
+            sbTemp.Clear();
+            sbTemp.Append("Power cycling SBE41, count ");
+            sbTemp.Append(powerCycleCount);
+            EngrLogger.writeToColumns(false, sbTemp);
+            exitCommandMode();
+            powerUp();
+            sendCRLF();
+        }
+
+        // samplePeriod in milliseconds, as MissionConfig gives it
+        public void startCommandModeTimer(double samplePeriod)
+        {
+            ctdSamplePeriod = samplePeriod / 1000.0;
+            if (SBE41Timer == null)
+                startSBE41CommandModeTimer();
+            else
+                restartTimer(500, 3000);
+        }
+
+        public void stopCommandModeTimer()
+        {
+            stopTimer();
+        }
+
+        // timeout in seconds per try; retries after the first try
+        public int waitForResponse(commands commandNum, int timeout, int retries)
+        {
+            wfrTimeout = new TimeSpan(0, 0, timeout);
+            maxNumRetries = retries;
+            return waitForResponse(commandNum);
+        }
+
+        // samplePeriod in milliseconds; a new sample (not a priming) shows the CTD answers, so power cycles start over
+        public LPFResults LPFPressure(double pressureSample, double timeStamp, double samplePeriod, bool initialize)
+        {
+            ctdSamplePeriod = samplePeriod / 1000.0;
+            if (!initialize) powerCycleCount = 0;
+            return LPFPressure(pressureSample, timeStamp, initialize);
+        }
+
+        // the raw pressures in the LPF delay line start over from 0 (surface)
+        public void clearRawPresureDL()
+        {
+            Array.Clear(PFilterDelayLine, 0, PFilterDelayLine.Length);
+        }
+
+        // true when the last three raw pressures (delay line 1..3 after a filter step) reached the AB pressure threshold
+        public bool checkForJustNegative()
+        {
+            for (int i = 1; i <= 3; i++)
+                if (PFilterDelayLine[i] < MissionConfig.ABPressureThreshold) return false;
+            return true;
+        }
+
+        #endregion
+
+        public void init()
         {
             var ds = new OutputPort((Cpu.Pin)91, false);
             ds.Write(true);
@@ -259,7 +341,7 @@ namespace CPF
             Thread.Sleep(500);
         }
 
-        public static void startSBE41CommandModeTimer()
+        public void startSBE41CommandModeTimer()
         {
             SBE41Timer = new Timer(SBE41CommandModeTimerCallback, null, 500, 3000);
             SBE41TimerStopped = false;
@@ -277,7 +359,7 @@ namespace CPF
             SBE41TimerStopped = false;
         }
 
-        public static void sendFastPressure()
+        public void sendFastPressure()
         {
             SBE41Port.Write(fpCommand, 0, fpCommand.Length);
         }
@@ -303,7 +385,7 @@ namespace CPF
         {
             sendQSR();
             Thread.Sleep(2000);
-            sendCRLF();
+            Instance.sendCRLF();
         }
 
         public static void sendQSR()
@@ -350,7 +432,7 @@ namespace CPF
             SBE41Port.Write(startProfileCommandBytes, 0, startProfileCommandBytes.Length);
         }
 
-        public static void sendStopProfile()
+        public void sendStopProfile()
         {
             EngrLogger.writeToColumns(false, "Sending SBE41 stopProfile");
             SBE41Port.Write(stopProfileCommand, 0, stopProfileCommand.Length);
@@ -386,7 +468,7 @@ namespace CPF
             SBE41Port.Write(ptsCommand, 0, ptsCommand.Length);
         }
 
-        public static void sendCRLF()
+        public void sendCRLF()
         {
             SBE41Port.Write(crlfCommand, 0, crlfCommand.Length);
         }
@@ -408,7 +490,7 @@ namespace CPF
             DR.Write(true); // should be TRUE for set active
         }
 
-        private static void SBE41CommandModeTimerCallback(object state)  // Triggered by Timer.  allows for periodically sending fp to prevent timing out of host mode
+        private void SBE41CommandModeTimerCallback(object state)  // Triggered by Timer.  allows for periodically sending fp to prevent timing out of host mode
         {
             if (SV.SbeTimerOn)
             {
@@ -435,12 +517,12 @@ namespace CPF
                         case 0:
                             sendFastPressure();
                             timerState = 1;
-                            SBE41Timer.Change(0, 1000);
+                            SBE41Timer.Change(1000, 1000);
                             break;
                         case 1:
                             sendCRLF();
                             timerState = 2;
-                            SBE41Timer.Change(0, 500);
+                            SBE41Timer.Change(500, 500);
                             break;
                         case 2:
                             timerState = 0;
@@ -458,7 +540,7 @@ namespace CPF
                             }
                             else
                             {
-                                SBE41Timer.Change(0, 1500); // start timer
+                                SBE41Timer.Change(1500, 1500); // start timer
                                 SBE41TimerStopped = false;
                             }
 
@@ -615,7 +697,7 @@ namespace CPF
             int sa;
             int s1 = 0;
 
-            if (Program.CurrentState == CPFStates.dumpCPData) return double.NaN;
+            if (Program.CurrentState == CPFStates.Dump_CP_Data) return double.NaN;
 
             // with 2 / 2014 version firmware run commands 'outputformat=0' to turn off ts and "S>" response, setup=1 turns on volts response??
             // with tswait=2 and outputpts=y new response from fp command is:   1276142.30,880.86,25.5021
@@ -625,7 +707,7 @@ namespace CPF
             // in c# with startindex = 0 this is commaloc != 10 and lfloc != 20
             // char ' ' = 32
 
-            idx = System.Array.IndexOf(inBytes, 0); //get first index of 0
+            idx = System.Array.IndexOf(inBytes, (byte)0); //get first index of 0
 
             if ((inBytes[0] == 32) && (idx <= 10) && (idx >= 8))  // 8 num chars before 0 qualifying response
             {
@@ -633,8 +715,8 @@ namespace CPF
                 inSB.Append(SafeEncoding.UTF8.GetChars(inBytes));
                 try
                 {
-                    loc = System.Array.IndexOf(inBytes, 13);
-                    loc2 = System.Array.IndexOf(inBytes, 10);
+                    loc = System.Array.IndexOf(inBytes, (byte)13);
+                    loc2 = System.Array.IndexOf(inBytes, (byte)10);
                     if ((loc >= 8) && (loc2 >= 9))  // after removing \r we need to verify there was data to parse
                     {
                         try {
@@ -672,14 +754,14 @@ namespace CPF
                 sbTemp.Append(inSB);
                 
                 try {
-                    s1 = System.Array.IndexOf(inBytes, 44);  // First Comma in message
+                    s1 = System.Array.IndexOf(inBytes, (byte)44);  // First Comma in message
                     sbTemp.Clear();
                     sbTemp.Append(inSB);
                     sbTemp.Remove(s1, (sbTemp.Length - s1));
                     parsedReturnVal = double.Parse(sbTemp.ToString());
 
-                    loc = System.Array.IndexOf(inBytes, 44);
-                    sa = System.Array.IndexOf(inBytes, 44, loc + 1);
+                    loc = System.Array.IndexOf(inBytes, (byte)44);
+                    sa = System.Array.IndexOf(inBytes, (byte)44, loc + 1);
                     sbTemp.Clear();
                     sbTemp.Append(inSB);
                     sbTemp.Remove(sa, (sbTemp.Length - sa));
@@ -927,7 +1009,7 @@ namespace CPF
             return SBE41LPFResults;
         }
 
-        public static int waitForResponse(commands commandNum)
+        public int waitForResponse(commands commandNum)
         {
             if (waitingForResponse)
             {
@@ -1051,6 +1133,23 @@ namespace CPF
                         gotResponse = true;
                     }
                 }
+            }
+        }
+    }
+}
+
+namespace SensorModules
+{
+    public class CTD1 : HWModules.SBE41CTD
+    {
+        static CTD1 instance;
+        public static new CTD1 Instance
+        {
+            get
+            {
+                if (instance == null)
+                    instance = new CTD1();
+                return instance;
             }
         }
     }
