@@ -226,6 +226,7 @@ namespace CPF
                         // Check if state needs to do entry initialization
                         do
                         {
+                            TimeSpan cycleStartTime = Utility.GetMachineTime();
                             if (SWModules.SV.DoStateEntry)
                             {
                                 cpfStatesArray[(int)SWModules.SV.CurrentState].doStateEntryActions();
@@ -256,6 +257,8 @@ namespace CPF
                                 cpfStatesArray[(int)SWModules.SV.CurrentState].doExitActions(false);
                             }
                             #endregion
+                            // keep the state machine to its cycle period
+                            StateBase.StateMachinePacer(cycleStartTime);
                         }
                         while (SWModules.SV.NextState == SWModules.SV.CurrentState && missionRun);
                     }
