@@ -31,7 +31,9 @@ namespace CPF {
             FileReceived,
             FileSent,
             SedTrap,
-            Error
+            Error,
+            MSC,
+            OCR504
         };
         public struct qStruct {
             public QRecordType qRecordType;

@@ -34,7 +34,7 @@ namespace HWModules
         private readonly static byte[] errorHeader = Encoding.UTF8.GetBytes("Error: MSC EH Message Overrun");
 
         // record type of MSC lines in the message queue
-        public const StructQueue.QRecordType mscRecordType = StructQueue.QRecordType.InstrumentHandler;
+        public const StructQueue.QRecordType mscRecordType = StructQueue.QRecordType.MSC;
 
         // command waiting for its answer, and the answer
         private static string pendingCmd = null;

@@ -30,7 +30,7 @@ namespace HWModules
         private readonly static byte[] errorHeader = Encoding.UTF8.GetBytes("Error: OCR504 EH Message Overrun");
 
         // record type of OCR-504 lines in the message queue
-        public const StructQueue.QRecordType ocrRecordType = StructQueue.QRecordType.ADC;
+        public const StructQueue.QRecordType ocrRecordType = StructQueue.QRecordType.OCR504;
 
         public static SatlanticOCR504 Instance
         {
