@@ -40,7 +40,7 @@ namespace SWModules
         #region pressure and buoyancy
         public static double Pressure = double.NaN;
         public static TimeSpan PressureTimeStamp;       // machine time of the last CTD pressure
-        public static bool SbeTimerOn = false;          // lets the CTD command mode timer send its commands
+        public static bool SbeTimerOn = true;           // lets the CTD command mode timer send its commands (older states turned it off)
         public static bool RunPVPID = false;
         public static double PVSetPoint = 0.0;
         public static double BellowsPosition = double.NaN;

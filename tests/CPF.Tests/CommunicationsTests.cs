@@ -1,0 +1,192 @@
+using System;
+using System.Text;
+using CPF;
+using HWModules;
+using SensorModules;
+using StandIns;
+using SWModules;
+using Xunit;
+
+namespace CPF.Tests
+{
+    // Communications: the Iridium modem driver (COM3), the u-blox GPS (I2C 0x42), the Bluetooth console (COM2)
+    // with its console commands through MessageQueue, and factory mode.
+    public class CommunicationsTests
+    {
+        // A device on a serial port that answers nothing: keeps what the firmware wrote, sends what a test types.
+        class RecordingDevice : SerialDevice
+        {
+            readonly StringBuilder written = new StringBuilder();
+
+            public string Written { get { lock (written) return written.ToString(); } }
+
+            public void Type(string text) { Send(text); }
+
+            protected override void Received(byte[] data, int offset, int count)
+            {
+                lock (written) written.Append(Encoding.ASCII.GetString(data, offset, count));
+            }
+        }
+
+        // An I2C address where nothing answers: every read gives zeros.
+        class SilentI2C : I2CSlave
+        {
+            public override void Write(byte[] data) { }
+            public override void Read(byte[] buffer) { Array.Clear(buffer, 0, buffer.Length); }
+        }
+
+        static IridiumModem1 modem { get { return IridiumModem1.Instance; } }
+
+        // the modem on COM3 powered, with no wait left over
+        static void modemReady(SerialDevice device)
+        {
+            Devices.Attach("COM3", device);
+            modem.powerUp();
+            TestFloat.waitFor(() => false, 0.5);     // init's replies are handled before a command starts
+            modem.waitingForResponse = false;
+        }
+
+        // sends the command as the states do and calls waitForResponse until it returns non-zero
+        static int runCommand(IModem.commands command, double seconds)
+        {
+            int result = modem.waitForResponse(command);
+            if (result != 0) return result;
+            TestFloat.waitFor(() => (result = modem.waitForResponse(command)) != 0, seconds);
+            return result;
+        }
+
+        // the console on COM2 is a test device before BTConsole writes to it
+        static RecordingDevice consoleReady()
+        {
+            RecordingDevice terminal = new RecordingDevice();
+            Devices.Attach("COM2", terminal);
+            BTConsole.Instance.powerUp();
+            TestFloat.waitFor(() => false, 0.2);
+            return terminal;
+        }
+
+        [Fact]
+        public void modemRepliesSetSignalQualityAndTheSbdixStatusFields()
+        {
+            IridiumModemDevice iridium = new IridiumModemDevice { SignalQuality = 3 };
+            iridium.QueueMT("$PARKTIME,5;");
+            iridium.QueueMT("$PARKPRESSURE,30;");
+            iridium.QueueMT("$GO;");
+            modemReady(iridium);
+
+            NAL_A3LAR.SignalQuality = -1;
+            Assert.Equal(1, runCommand(IModem.commands.CSQ, 5));
+            Assert.Equal(3, NAL_A3LAR.SignalQuality);
+
+            modem.SBDWTMsg = new StringBuilder("CPF status 42");
+            Assert.Equal(1, runCommand(IModem.commands.SBDWT, 5));
+            Assert.Equal(1, runCommand(IModem.commands.SBDWTBuffer, 5));
+            Assert.Equal(1, runCommand(IModem.commands.SBDIX, 5));
+            Assert.Equal("CPF status 42", iridium.LastMOMessage);
+            Assert.Equal(0, modem.sbdixMOStatus);
+            Assert.True(modem.MobileOriginationSuccess());
+            Assert.Equal((int)IModem.MT_STATUS.RECEIVED, modem.sbdixMTStatus);
+            Assert.Equal(2, modem.sbdixMTQueued);
+        }
+
+        [Fact]
+        public void waitForResponseTimesOutAndResendsTheCommand()
+        {
+            // a successful command first, so the retry count starts from zero
+            IridiumModemDevice iridium = new IridiumModemDevice();
+            modemReady(iridium);
+            Assert.Equal(1, runCommand(IModem.commands.CSQ, 5));
+
+            // IModem's per-try timeout is a fixed 40 s (no parameter): one try is waited for
+            RecordingDevice silent = new RecordingDevice();
+            Devices.Attach("COM3", silent);
+            DateTime start = DateTime.Now;
+            Assert.Equal(-2, runCommand(IModem.commands.CSQ, 45));
+            Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(40));
+            Assert.False(modem.waitingForResponse);
+            Assert.Equal("AT+CSQ\r", silent.Written);
+
+            // the next call sends the command again; a modem that answers ends the retries
+            Devices.Attach("COM3", iridium);
+            Assert.Equal(1, runCommand(IModem.commands.CSQ, 5));
+        }
+
+        [Fact]
+        public void pubx00ReplyGivesTheLatestPositionAndNoAnswerGivesMinusTwo()
+        {
+            string position = Environment.GetEnvironmentVariable("CPF_POSITION");
+            string sats = Environment.GetEnvironmentVariable("CPF_GPS_SATS");
+            try
+            {
+                Environment.SetEnvironmentVariable("CPF_POSITION", "1234.5678S,00123.4567E");
+                Environment.SetEnvironmentVariable("CPF_GPS_SATS", "6");
+                Devices.Attach(0x42, new UBloxGpsDevice());
+
+                Assert.Equal(6, GPS1.Instance.getGPSPosition((int)gpsUBlox.sourceTypes.I2C));
+                EVK7GPS.Position fix = GPS1.Instance.latestPosition;
+                Assert.Equal("1234.5678,S", fix.latSB.ToString());
+                Assert.Equal("00123.4567,E", fix.lonSB.ToString());
+                Assert.Equal(6, fix.numSats);
+                Assert.Matches(@"^\d{6}\.\d{2}$", fix.gpsTimeOfFix);
+
+                // a GPS that does not answer: -2, and the last fix is kept
+                Devices.Attach(0x42, new SilentI2C());
+                Assert.Equal(-2, GPS1.Instance.getGPSPosition((int)gpsUBlox.sourceTypes.I2C));
+                Assert.Equal("1234.5678,S", GPS1.Instance.latestPosition.latSB.ToString());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CPF_POSITION", position);
+                Environment.SetEnvironmentVariable("CPF_GPS_SATS", sats);
+                Devices.Attach(0x42, new UBloxGpsDevice());
+            }
+        }
+
+        [Fact]
+        public void typedGoSetsSurfaceOpsGoAndDoubleAtLeadsToExit()
+        {
+            RecordingDevice terminal = consoleReady();
+            SV.SurfaceOpsGo = false;
+            SV.NextState = CPFStates.PreMission_Delay;
+
+            terminal.Type("$GO\r\n");
+            Assert.True(TestFloat.waitFor(() => SV.SurfaceOpsGo, 5));
+            Assert.Equal(CPFStates.PreMission_Delay, SV.NextState);
+
+            terminal.Type("@@\r\n");
+            Assert.True(TestFloat.waitFor(() => SV.NextState == CPFStates.Exit, 5));
+        }
+
+        [Fact]
+        public void dollarsEnterAndDashesLeaveFactoryModeWhichSendsEngineeringLines()
+        {
+            RecordingDevice terminal = consoleReady();
+            ConsoleIOPort ioPort = BTConsole.Instance.IOPort;
+            ioPort.ReleaseDefaultDataHandler();
+            FactoryConsole factoryConsole = new FactoryConsole(ioPort);
+            EngrLogger.SendConsoleLine += factoryConsole.SendLine;
+            try
+            {
+                EngrLogger.writeToColumns(false, "line before factory mode");
+                Assert.DoesNotContain("line before factory mode", terminal.Written);
+
+                terminal.Type("$$$");
+                factoryConsole.readUntilLN();
+                Assert.True(factoryConsole.Enabled);
+                EngrLogger.writeToColumns(false, "line in factory mode");
+                Assert.Contains("line in factory mode", terminal.Written);
+
+                terminal.Type("---\r");
+                factoryConsole.readUntilLN();
+                Assert.False(factoryConsole.Enabled);
+                EngrLogger.writeToColumns(false, "line after factory mode");
+                Assert.DoesNotContain("line after factory mode", terminal.Written);
+            }
+            finally
+            {
+                EngrLogger.SendConsoleLine -= factoryConsole.SendLine;
+                ioPort.AttachDefaultDataHandler();
+            }
+        }
+    }
+}
