@@ -434,6 +434,7 @@ namespace CPF
 
         public void checkSystemData(bool doTimeCheck = true)
         {
+            timeNow = DateTime.Now;
             if (doTimeCheck == true)
             {
                 timeNow = DateTime.Now;
