@@ -313,8 +313,9 @@ namespace CPF
         {
             if (sciFile == null)
                 return;
+            string text = line.ToString();      // line may be sbLine itself (updateLatLon)
             sbLine.Clear();
-            sbLine.Append(line);
+            sbLine.Append(text);
             sbLine.Append("\r\n");
             writeToFile(sciFile, sbLine);
         }

@@ -448,6 +448,7 @@ namespace CPF
             EngrLogger.Comment("CSD get pump and hotel IVWTCE()");
             pumpIVWTCEData = emPump.getIVWTCE();
             hotelIVWTCEData = emHotel.getIVWTCE();
+            systemVICEData = getSystemVICE();
 
             EngrLogger.Comment("CSD getBellowsPositionStringPot()");
             bellowsPosition = buoyancyEngine.getBellowsPositionStringPot(false);
