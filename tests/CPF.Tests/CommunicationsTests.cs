@@ -13,21 +13,6 @@ namespace CPF.Tests
     // with its console commands through MessageQueue, and factory mode.
     public class CommunicationsTests
     {
-        // A device on a serial port that answers nothing: keeps what the firmware wrote, sends what a test types.
-        class RecordingDevice : SerialDevice
-        {
-            readonly StringBuilder written = new StringBuilder();
-
-            public string Written { get { lock (written) return written.ToString(); } }
-
-            public void Type(string text) { Send(text); }
-
-            protected override void Received(byte[] data, int offset, int count)
-            {
-                lock (written) written.Append(Encoding.ASCII.GetString(data, offset, count));
-            }
-        }
-
         // An I2C address where nothing answers: every read gives zeros.
         class SilentI2C : I2CSlave
         {
@@ -56,9 +41,9 @@ namespace CPF.Tests
         }
 
         // the console on COM2 is a test device before BTConsole writes to it
-        static RecordingDevice consoleReady()
+        static TestTerminal consoleReady()
         {
-            RecordingDevice terminal = new RecordingDevice();
+            TestTerminal terminal = new TestTerminal();
             Devices.Attach("COM2", terminal);
             BTConsole.Instance.powerUp();
             TestFloat.waitFor(() => false, 0.2);
@@ -98,7 +83,7 @@ namespace CPF.Tests
             Assert.Equal(1, runCommand(IModem.commands.CSQ, 5));
 
             // IModem's per-try timeout is a fixed 40 s (no parameter): one try is waited for
-            RecordingDevice silent = new RecordingDevice();
+            TestTerminal silent = new TestTerminal();
             Devices.Attach("COM3", silent);
             DateTime start = DateTime.Now;
             Assert.Equal(-2, runCommand(IModem.commands.CSQ, 45));
@@ -145,7 +130,7 @@ namespace CPF.Tests
         [Fact]
         public void typedGoSetsSurfaceOpsGoAndDoubleAtLeadsToExit()
         {
-            RecordingDevice terminal = consoleReady();
+            TestTerminal terminal = consoleReady();
             SV.SurfaceOpsGo = false;
             SV.NextState = CPFStates.PreMission_Delay;
 
@@ -160,7 +145,7 @@ namespace CPF.Tests
         [Fact]
         public void dollarsEnterAndDashesLeaveFactoryModeWhichSendsEngineeringLines()
         {
-            RecordingDevice terminal = consoleReady();
+            TestTerminal terminal = consoleReady();
             ConsoleIOPort ioPort = BTConsole.Instance.IOPort;
             ioPort.ReleaseDefaultDataHandler();
             FactoryConsole factoryConsole = new FactoryConsole(ioPort);

@@ -16,12 +16,6 @@ namespace CPF.Tests
     {
         static bool ocrInitialised;
 
-        // an MSC on COM7 that takes commands and never answers
-        class SilentMsc : SerialDevice
-        {
-            protected override void Received(byte[] data, int offset, int count) { }
-        }
-
         // fresh engineering and science files as Program opens them (EngrLogger.init, SciLogger.openNewFiles); the science file's path
         static string openFreshLogs()
         {
@@ -46,7 +40,7 @@ namespace CPF.Tests
             MSC1 msc = MSC1.Instance;
             try
             {
-                Devices.Attach("COM7", new SilentMsc());
+                Devices.Attach("COM7", new TestTerminal());
                 Assert.Equal(SendReturn.Fail, msc.SequenceSimple(msc.InitMsc));
 
                 Devices.Attach("COM7", new MscDevice());
@@ -97,7 +91,7 @@ namespace CPF.Tests
                 SciLogger.endSampleCycle();
 
                 // the MSC stays silent: waiting until the timeout, then timed out
-                Devices.Attach("COM7", new SilentMsc());
+                Devices.Attach("COM7", new TestTerminal());
                 MSC.t1t2Timeout = TimeSpan.FromSeconds(1);
                 SciLogger.startNewSampleCycle(SciLogger.Instruments.MSC);
                 TestFloat.waitFor(() => { msc.SequenceT1T2Samples(); return false; }, 0.5);

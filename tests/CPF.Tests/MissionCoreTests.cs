@@ -19,18 +19,6 @@ namespace CPF.Tests
     {
         static bool ctdInitialised, flbbInitialised;
 
-        // a CTD on COM1 that takes commands and never answers
-        class SilentCTD : SerialDevice
-        {
-            public int commandsReceived;
-
-            protected override void Received(byte[] data, int offset, int count)
-            {
-                for (int i = offset; i < offset + count; i++)
-                    if (data[i] == '\r') commandsReceived++;
-            }
-        }
-
         // the SBE41 stand-in on COM1 and the driver's init (port open, reply handler), once per test run (init takes ~15 s)
         static void ctdUp()
         {
@@ -119,7 +107,7 @@ namespace CPF.Tests
             Assert.Equal(SBE41CTD.GOOD_RESPONSE, waitForCTD(SBE41CTD.commands.ds, 2, 1, results));
             Assert.Equal(SBE41CTD.NO_RESPONSE, results[0]);
 
-            SilentCTD silent = new SilentCTD();
+            TestTerminal silent = new TestTerminal();
             Devices.Attach("COM1", silent);
             try
             {
@@ -129,12 +117,12 @@ namespace CPF.Tests
                 Assert.Equal(-1, waitForCTD(SBE41CTD.commands.ds, 1, 1, results));
                 Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(2));
                 Assert.All(results.Take(results.Count - 1), r => Assert.Equal(SBE41CTD.NO_RESPONSE, r));
-                Assert.Equal(2, silent.commandsReceived);
+                Assert.Equal(2, silent.Written.Split('\r').Length - 1);
                 Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("SBE41 waitingForResponse expended all retries"), 3));
 
                 // the next command starts afresh
                 Assert.Equal(SBE41CTD.NO_RESPONSE, CTD1.Instance.waitForResponse(SBE41CTD.commands.ds, 1, 1));
-                Assert.Equal(3, silent.commandsReceived);
+                Assert.Equal(3, silent.Written.Split('\r').Length - 1);
             }
             finally
             {

@@ -19,23 +19,6 @@ namespace CPF.Tests
     // StateBase's global checks and the system data report (MAP jobs 1, 2, 17, 18, 19, 20, 21).
     public class ProgramTests
     {
-        // The Bluetooth console (COM2) as a terminal the test reads and types on.
-        sealed class ConsoleTerminal : SerialDevice
-        {
-            readonly StringBuilder seen = new StringBuilder();
-
-            protected override void Received(byte[] data, int offset, int count)
-            {
-                lock (seen)
-                    for (int i = offset; i < offset + count; i++)
-                        if (data[i] != 0) seen.Append((char)data[i]);
-            }
-
-            public string Text { get { lock (seen) return seen.ToString(); } }
-
-            public void Type(string line) { Send(line); }
-        }
-
         // waits for a condition the program's own thread brings about (no queue processing here: Main does that)
         static bool until(Func<bool> condition, double seconds)
         {
@@ -90,7 +73,7 @@ namespace CPF.Tests
         [Fact]
         public void mainStartsOffersFactoryModeRunsInitMissionLogsAndExitsOnAtAt()
         {
-            var console = new ConsoleTerminal();
+            var console = new TestTerminal();
             Devices.Attach("COM2", console);
             SV.FailedInitialization = false;
             SV.ForceRecoveryState = false;
@@ -104,18 +87,18 @@ namespace CPF.Tests
             main.Start();
 
             // Job 2: "$$$" in the 5 s window enters factory mode, engineering lines reach the console, "---" leaves it
-            Assert.True(until(() => console.Text.Contains("Press $$$<CR> to enter factory mode. You have 5 seconds..."), 15));
+            Assert.True(until(() => console.Written.Contains("Press $$$<CR> to enter factory mode. You have 5 seconds..."), 15));
             console.Type("$$$\r\n");
-            Assert.True(until(() => console.Text.Contains("Factory mode. Send --- to leave."), 10));
+            Assert.True(until(() => console.Written.Contains("Factory mode. Send --- to leave."), 10));
             EngrLogger.Comment("engineering line in factory mode");
-            Assert.Contains("engineering line in factory mode", console.Text);
+            Assert.Contains("engineering line in factory mode", console.Written);
             console.Type("---\r\n");
-            Assert.True(until(() => console.Text.Contains("Leaving factory mode"), 5));
+            Assert.True(until(() => console.Written.Contains("Leaving factory mode"), 5));
 
             // Job 1: the welcome with the build; the engineering lines no longer go to the console
-            Assert.True(until(() => console.Text.Contains("OBVAREX Coastal Profiling Float\r\nBuild " + typeof(Program).Assembly.FullName), 15));
+            Assert.True(until(() => console.Written.Contains("OBVAREX Coastal Profiling Float\r\nBuild " + typeof(Program).Assembly.FullName), 15));
             EngrLogger.Comment("engineering line after factory mode");
-            Assert.DoesNotContain("engineering line after factory mode", console.Text);
+            Assert.DoesNotContain("engineering line after factory mode", console.Written);
 
             // Job 1 and 21: the state machine runs Init Mission after the start-up documented in the .eng file
             Assert.True(until(() => read(engFile).Contains("Init Mission: Setting Execution Constraint = 900000"), 30),
@@ -134,7 +117,7 @@ namespace CPF.Tests
                 "Init Mission: Setting Execution Constraint");
             string science = EngrLogger.fileName.ToString() + ".sci", messages = EngrLogger.fileName.ToString() + ".msg";
             Assert.True(File.Exists(science) && File.Exists(messages));
-            Assert.Contains("System Check, State: Init Mission", console.Text);
+            Assert.Contains("System Check, State: Init Mission", console.Written);
 
             // "@@" is acted on once Init Mission's entry is done and its actions run (global checks)
             Assert.True(until(() => { string e = read(engFile); int r = e.IndexOf("Initializing Radiometer 1");
@@ -280,7 +263,7 @@ namespace CPF.Tests
         [Fact]
         public void checkSystemDataLogsTheSystemDataAndReportsToTheConsole()
         {
-            var console = new ConsoleTerminal();
+            var console = new TestTerminal();
             Devices.Attach("COM2", console);
             BTConsole.Instance.powerUp();
             if (!EngrLogger.engFileOpen)
@@ -310,7 +293,7 @@ namespace CPF.Tests
             DateTime logged = DateTime.ParseExact(columns[1] + " " + columns[2], "dd-MMM-yyyy HH:mm:ss.fff", CultureInfo.CurrentCulture);
             Assert.InRange(logged, before, DateTime.Now);       // the line carries the time of this check
             Assert.Contains("12.300000", line);
-            string report = console.Text;
+            string report = console.Written;
             Assert.Contains("System Check, State: PreMission Delay", report);
             Assert.Equal(12.3, reported(report, "CTD Pressure (dBar):"));
             Assert.Equal(812.5, reported(report, "Can Pressure (mBar):"), 0.5);

@@ -18,25 +18,10 @@ namespace CPF.Tests
     {
         static bool engineInitialised;
 
-        // a device that keeps what the firmware writes and sends what a test types
-        class Terminal : SerialDevice
-        {
-            readonly StringBuilder written = new StringBuilder();
-
-            public string Written { get { lock (written) return written.ToString(); } }
-
-            public void Type(string text) { Send(text); }
-
-            protected override void Received(byte[] data, int offset, int count)
-            {
-                lock (written) written.Append(Encoding.ASCII.GetString(data, offset, count));
-            }
-        }
-
         // true when the driver's port is open: what it writes reaches a device on that port
         static bool portOpen(string port, Action write)
         {
-            Terminal probe = new Terminal();
+            TestTerminal probe = new TestTerminal();
             Devices.Attach(port, probe);
             write();
             return probe.Written.Length > 0;
@@ -142,9 +127,9 @@ namespace CPF.Tests
         }
 
         // the console on COM2, powered as the program has it
-        static Terminal consoleUp()
+        static TestTerminal consoleUp()
         {
-            Terminal console = new Terminal();
+            TestTerminal console = new TestTerminal();
             Devices.Attach("COM2", console);
             BTConsole.Instance.powerUp();
             return console;
@@ -155,7 +140,7 @@ namespace CPF.Tests
         public void preMissionDelayWaitsUntilGoThenInitProfile()
         {
             floatAtSurface();
-            Terminal console = consoleUp();
+            TestTerminal console = consoleUp();
             PreMissionDelay state = new PreMissionDelay("PreMission Delay");
 
             Assert.Equal(CPFStates.PreMission_Delay, run(state, CPFStates.PreMission_Delay, CPFStates.Init_Mission, 2));
@@ -320,7 +305,7 @@ namespace CPF.Tests
         public void recoveryHoldsTheBellowsSendsAnSbdMessageAndLeavesOnGo()
         {
             floatAtSurface();
-            Terminal console = consoleUp();
+            TestTerminal console = consoleUp();
             IridiumModemDevice iridium = new IridiumModemDevice();
             Devices.Attach("COM3", iridium);
             Recovery state = new Recovery("Recovery");

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Text;
 using SWModules;
+using StandIns;
 
 namespace CPF.Tests
 {
@@ -29,6 +31,23 @@ namespace CPF.Tests
             }
             MessageQueue.Instance.processQ();
             return condition();
+        }
+    }
+
+    // A device on a serial port that answers nothing itself: keeps what the firmware wrote, sends what a test types.
+    class TestTerminal : SerialDevice
+    {
+        readonly StringBuilder written = new StringBuilder();
+
+        public string Written { get { lock (written) return written.ToString(); } }
+
+        public void Type(string text) { Send(text); }
+
+        protected override void Received(byte[] data, int offset, int count)
+        {
+            lock (written)
+                for (int i = offset; i < offset + count; i++)
+                    if (data[i] != 0) written.Append((char)data[i]);
         }
     }
 }
