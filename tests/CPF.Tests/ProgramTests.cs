@@ -75,6 +75,10 @@ namespace CPF.Tests
         {
             var console = new TestTerminal();
             Devices.Attach("COM2", console);
+            // as at boot: other tests may have run states in this process
+            SV.DoStateEntry = true;
+            SV.MissionTimedOut = false;
+            SV.SurfaceOpsGo = false;
             SV.FailedInitialization = false;
             SV.ForceRecoveryState = false;
             CTD1.Instance.powerCycleCount = 0;

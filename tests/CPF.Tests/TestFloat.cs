@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Text;
 using SWModules;
 using StandIns;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("CPF.Tests.ByClassName", "CPF.Tests")]
 
 namespace CPF.Tests
 {
@@ -48,6 +54,16 @@ namespace CPF.Tests
             lock (written)
                 for (int i = offset; i < offset + count; i++)
                     if (data[i] != 0) written.Append((char)data[i]);
+        }
+    }
+
+    // The test classes run in the order of their names, wherever the checkout is: the firmware's static state
+    // carries from one class to the next.
+    public class ByClassName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
         }
     }
 }
