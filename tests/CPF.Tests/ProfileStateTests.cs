@@ -57,6 +57,7 @@ namespace CPF.Tests
                 SciLogger.openNewFiles();
             }
             Mission.createStandardMission(85f, 2, 6, 0);
+            SV.SbeTimerOn = true;
             SV.RunPVPID = false;
             SV.InCPMode = false;
             SV.ProfileNum = 2;

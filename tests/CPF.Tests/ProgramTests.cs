@@ -77,6 +77,7 @@ namespace CPF.Tests
             Devices.Attach("COM2", console);
             // as at boot: other tests may have run states in this process
             SV.DoStateEntry = true;
+            SV.SbeTimerOn = true;
             SV.MissionTimedOut = false;
             SV.SurfaceOpsGo = false;
             SV.FailedInitialization = false;
