@@ -1,4 +1,4 @@
-// Stands in for the WET Labs ECO FLBB (chlorophyll fluorescence and backscatter) on COM5: answers $pkt, $ave, $set, $run and the !!!!! stop.
+// Stands in for the WET Labs ECO FLBB (chlorophyll fluorescence and backscatter) on COM5: answers $pkt, $ave, $run and the !!!!! stop.
 using System;
 using System.Globalization;
 using System.Text;
@@ -9,7 +9,7 @@ namespace StandIns
     public class FLBBDevice : SerialDevice
     {
         readonly StringBuilder line = new StringBuilder();
-        int pkt = 1, ave = 1, set = 1;
+        int pkt = 1, ave = 1;
 
         protected internal override void Received(byte[] data, int offset, int count)
         {
@@ -34,9 +34,8 @@ namespace StandIns
             {
                 case "$pkt": if (hasNumber) pkt = int.Parse(words[1]); Send("Pkt " + pkt + "\r\n"); break;
                 case "$ave": if (hasNumber) ave = int.Parse(words[1]); Send("Ave " + ave + "\r\n"); break;
-                case "$set": if (hasNumber) set = int.Parse(words[1]); Send("Set " + set + "\r\n"); break;
                 case "$run":
-                    for (int i = 0; i < pkt * set; i++) Send(Sample());
+                    for (int i = 0; i < pkt; i++) Send(Sample());
                     break;
             }
         }

@@ -1,5 +1,5 @@
 // Stands in for the NAL Research A3LA-R Iridium modem on COM3: answers the AT commands the IModem driver sends
-// (echo, OK, READY, +CSQ/+CSQF, +CREG, +SBDIX with its status fields, +SBDRT with a queued MT message).
+// (echo, OK, READY, +CSQ, +CREG, +SBDIX with its status fields, +SBDRT with a queued MT message).
 // Settings: CPF_IRIDIUM_CSQ (signal 0-5, default 5), CPF_IRIDIUM_MT (an MT message waiting at the gateway).
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,6 @@ namespace StandIns
     {
         readonly StringBuilder line = new StringBuilder();
         readonly Queue<string> gatewayMT = new Queue<string>();    // MT messages waiting at the gateway
-        bool echo = true;
         bool takingText;            // after READY: the next bytes are the MO message
         string moBuffer = "";
         string mtBuffer = "";
@@ -53,22 +52,18 @@ namespace StandIns
                     if (c == '\r') { Command(line.ToString()); line.Clear(); }
                     else if (c != '\n') line.Append(c);
                 }
-                if (line.ToString() == "+++") { line.Clear(); Send("\r\nOK\r\n"); }
             }
         }
 
         void Command(string cmd)
         {
             if (!cmd.StartsWith("AT", StringComparison.OrdinalIgnoreCase)) return;   // a modem waits for AT
-            if (echo) Send(cmd + "\r");
+            Send(cmd + "\r");
             string at = cmd.Substring(2).ToUpperInvariant();
-            if (at == "E0" || at == "E1") echo = at == "E1";
-            if (at.Length == 0 || at == "E0" || at == "E1" || at.StartsWith("&") || at.StartsWith("+CBST") || at == "H0" || at == "H")
+            if (at.Length == 0 || at.StartsWith("&"))
                 Reply("OK");
             else if (at == "+CSQ")
                 Reply("+CSQ:" + SignalQuality, "OK");
-            else if (at == "+CSQF")
-                Reply("+CSQF:" + SignalQuality, "OK");
             else if (at == "+CREG?")
                 Reply("+CREG:000," + (SignalQuality > 0 ? "001" : "002"), "OK");
             else if (at == "+GSN")
@@ -89,12 +84,10 @@ namespace StandIns
                 takingText = true;
                 Reply("READY");
             }
-            else if (at == "+SBDIX" || at == "+SBDIXA")
+            else if (at == "+SBDIX")
                 Sbdix();
             else if (at == "+SBDRT")
                 Send("\r\n+SBDRT:\r" + mtBuffer + "\r\n\r\nOK\r\n");
-            else if (at.StartsWith("D"))
-                Reply("NO CARRIER");     // no RUDICS host here
             else
                 Reply("ERROR");
         }

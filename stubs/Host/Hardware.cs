@@ -8,7 +8,6 @@ namespace Microsoft.SPOT.Hardware
     public static class Utility
     {
         private static readonly Stopwatch sinceStart = Stopwatch.StartNew();
-        private static TimeSpan localTimeOffset;
 
         // Time since the program started.
         public static TimeSpan GetMachineTime()
@@ -16,10 +15,9 @@ namespace Microsoft.SPOT.Hardware
             return sinceStart.Elapsed;
         }
 
-        // The host clock cannot be set here; the offset from it is kept.
+        // The host clock is not set from here.
         public static void SetLocalTime(DateTime dt)
         {
-            localTimeOffset = dt - DateTime.Now;
         }
     }
 
@@ -83,12 +81,10 @@ namespace Microsoft.SPOT.Hardware
         public class Configuration
         {
             public readonly ushort Address;
-            public readonly int ClockRateKhz;
 
             public Configuration(ushort address, int clockRateKhz)
             {
                 Address = address;
-                ClockRateKhz = clockRateKhz;
             }
         }
 

@@ -17,19 +17,8 @@ namespace System.IO.Ports
         One = 1,
     }
 
-    public enum SerialData
-    {
-        Chars = 1,
-    }
-
     public class SerialDataReceivedEventArgs : EventArgs
     {
-        public readonly SerialData EventType;
-
-        internal SerialDataReceivedEventArgs(SerialData eventType)
-        {
-            EventType = eventType;
-        }
     }
 
     public class SerialErrorReceivedEventArgs : EventArgs
@@ -128,7 +117,7 @@ namespace System.IO.Ports
                 lock (eventLock)
                 {
                     SerialDataReceivedEventHandler handler = DataReceived;
-                    if (handler != null) handler(this, new SerialDataReceivedEventArgs(SerialData.Chars));
+                    if (handler != null) handler(this, new SerialDataReceivedEventArgs());
                 }
             });
         }

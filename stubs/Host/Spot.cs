@@ -19,14 +19,11 @@ namespace Microsoft.SPOT
         }
     }
 
-    // Holds the installed time limit; -1 uninstalls. A plain stand-in: the limit is kept, not enforced.
+    // A plain stand-in: the time limit is not enforced.
     public static class ExecutionConstraint
     {
-        public static int Timeout { get; private set; } = -1;
-
         public static void Install(int timeout, int priority)
         {
-            Timeout = timeout;
         }
     }
 

@@ -7,11 +7,8 @@ namespace Microsoft.SPOT.IO
 {
     public class VolumeInfo
     {
-        public readonly string Name;
-
         public VolumeInfo(string volumeName)
         {
-            Name = volumeName;
         }
 
         // The SD card's folder: setting CPF_SD, default "SD" under the working folder; made on demand.

@@ -126,19 +126,6 @@ namespace StandIns
             }
         }
 
-        // For tests: drops every attachment and pin level; standard stand-ins are made afresh on next use.
-        public static void Reset()
-        {
-            lock (sync)
-            {
-                serial.Clear();
-                i2c.Clear();
-                pinDevices.Clear();
-                pins.Clear();
-                standardDone = false;
-            }
-        }
-
         internal static SerialDevice GetSerial(string port)
         {
             EnsureStandard();

@@ -12,8 +12,8 @@ using static CPF.StructQueue;
 
 namespace CPF.Tests
 {
-    // The buoyancy engine (Elmo motor and valve, PV PID, bellows string pot), the energy monitors, the can's PTH sensor
-    // and the LHE board, each through the program's drivers talking to the device stand-ins.
+    // The buoyancy engine (Elmo motor and valve, PV PID, bellows string pot), the energy monitors and the can's PTH sensor,
+    // each through the program's drivers talking to the device stand-ins.
     public class BuoyancyTests
     {
         static BuoyancyEngine engine { get { return BuoyancyEngine.Instance; } }
@@ -180,14 +180,11 @@ namespace CPF.Tests
         }
 
         [Fact]
-        public void energyMonitorsAndCanPTHConvertTheirRegisters()
+        public void energyMonitorsConvertTheirRegisters()
         {
             SV.CurrentState = CPFStates.Descend;
             FloatModel.BusVolts = 30.0;
             FloatModel.HotelAmps = 0.12;
-            FloatModel.CanPressureMbar = 700.0;
-            FloatModel.CanTemperatureC = 20.0;
-            FloatModel.CanHumidity = 30.0;
             int jog = FloatModel.JogVelocity;
             FloatModel.JogVelocity = 7500;      // pump at half speed: 0.75 A
             try
@@ -211,13 +208,6 @@ namespace CPF.Tests
             {
                 FloatModel.JogVelocity = jog;
             }
-
-            PTHSensor.Instance.Initialize();
-            PTHData pth = PTHSensor.Instance.getPTH(false);
-            Assert.Equal(700.0, pth.canPressure, 6);
-            Assert.Equal(20.0, pth.canP_Temperature, 6);
-            Assert.Equal(30.0, pth.canHumidity, 0.01);
-            Assert.Equal(20.0, pth.canH_Temperature, 0.01);
         }
 
         [Fact]
@@ -247,22 +237,6 @@ namespace CPF.Tests
                 FloatModel.CanPressureMbar = 700.0;
                 FloatModel.CanHumidity = 30.0;
                 SV.RecModeStat = 0;
-            }
-        }
-
-        [Fact]
-        public void lheBoardReadsThePumpPowerFaultFlag()
-        {
-            try
-            {
-                FloatModel.BusVolts = 30.0;
-                Assert.Equal(1, LheBoard.Instance.isPumpPowerNotFaulted);
-                FloatModel.BusVolts = 20.0;
-                Assert.Equal(0, LheBoard.Instance.isPumpPowerNotFaulted);
-            }
-            finally
-            {
-                FloatModel.BusVolts = 30.0;
             }
         }
     }

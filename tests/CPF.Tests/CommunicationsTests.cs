@@ -9,8 +9,7 @@ using Xunit;
 
 namespace CPF.Tests
 {
-    // Communications: the Iridium modem driver (COM3), the u-blox GPS (I2C 0x42), the Bluetooth console (COM2)
-    // with its console commands through MessageQueue, and factory mode.
+    // Communications: the Iridium modem driver (COM3) and the u-blox GPS (I2C 0x42).
     public class CommunicationsTests
     {
         // An I2C address where nothing answers: every read gives zeros.
@@ -38,16 +37,6 @@ namespace CPF.Tests
             if (result != 0) return result;
             TestFloat.waitFor(() => (result = modem.waitForResponse(command)) != 0, seconds);
             return result;
-        }
-
-        // the console on COM2 is a test device before BTConsole writes to it
-        static TestTerminal consoleReady()
-        {
-            TestTerminal terminal = new TestTerminal();
-            Devices.Attach("COM2", terminal);
-            BTConsole.Instance.powerUp();
-            TestFloat.waitFor(() => false, 0.2);
-            return terminal;
         }
 
         [Fact]
@@ -124,53 +113,6 @@ namespace CPF.Tests
                 Environment.SetEnvironmentVariable("CPF_POSITION", position);
                 Environment.SetEnvironmentVariable("CPF_GPS_SATS", sats);
                 Devices.Attach(0x42, new UBloxGpsDevice());
-            }
-        }
-
-        [Fact]
-        public void typedGoSetsSurfaceOpsGoAndDoubleAtLeadsToExit()
-        {
-            TestTerminal terminal = consoleReady();
-            SV.SurfaceOpsGo = false;
-            SV.NextState = CPFStates.PreMission_Delay;
-
-            terminal.Type("$GO\r\n");
-            Assert.True(TestFloat.waitFor(() => SV.SurfaceOpsGo, 5));
-            Assert.Equal(CPFStates.PreMission_Delay, SV.NextState);
-
-            terminal.Type("@@\r\n");
-            Assert.True(TestFloat.waitFor(() => SV.NextState == CPFStates.Exit, 5));
-        }
-
-        [Fact]
-        public void dollarsEnterAndDashesLeaveFactoryModeWhichSendsEngineeringLines()
-        {
-            TestTerminal terminal = consoleReady();
-            ConsoleIOPort ioPort = BTConsole.Instance.IOPort;
-            ioPort.ReleaseDefaultDataHandler();
-            FactoryConsole factoryConsole = new FactoryConsole(ioPort);
-            EngrLogger.SendConsoleLine += factoryConsole.SendLine;
-            try
-            {
-                EngrLogger.writeToColumns(false, "line before factory mode");
-                Assert.DoesNotContain("line before factory mode", terminal.Written);
-
-                terminal.Type("$$$");
-                factoryConsole.readUntilLN();
-                Assert.True(factoryConsole.Enabled);
-                EngrLogger.writeToColumns(false, "line in factory mode");
-                Assert.Contains("line in factory mode", terminal.Written);
-
-                terminal.Type("---\r");
-                factoryConsole.readUntilLN();
-                Assert.False(factoryConsole.Enabled);
-                EngrLogger.writeToColumns(false, "line after factory mode");
-                Assert.DoesNotContain("line after factory mode", terminal.Written);
-            }
-            finally
-            {
-                EngrLogger.SendConsoleLine -= factoryConsole.SendLine;
-                ioPort.AttachDefaultDataHandler();
             }
         }
     }

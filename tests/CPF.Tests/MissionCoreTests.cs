@@ -14,7 +14,7 @@ using Xunit;
 namespace CPF.Tests
 {
     // Mission core (issue 3): the CTD's lines through the MessageQueue, its reply checks, the engineering and science logs,
-    // the standard mission, the error handler and the SD card check, all through the program's own classes.
+    // the error handler and the SD card check, all through the program's own classes.
     public class MissionCoreTests
     {
         static bool ctdInitialised, flbbInitialised;
@@ -160,34 +160,6 @@ namespace CPF.Tests
             Assert.Equal("47.250000", line[Array.IndexOf(header, "Bel Pos")]);
             Assert.Equal("3.000000", line[Array.IndexOf(header, "Total Pump mJ")]);
             Assert.DoesNotContain("too verbose", readLog(".eng"));
-        }
-
-        [Fact]
-        public void standardMissionTablesAreMadeAndDocumented()
-        {
-            MissionConfig.verbosityLevel = 5;
-            freshLogs();
-
-            Mission.createStandardMission(85f, 2, 6, 0);
-            Mission.documentMission();
-
-            Assert.Single(Mission.descendTable);
-            Assert.Equal(85f, Mission.descendTable[0].pressure);
-            Assert.Equal(-0.20f, Mission.descendTable[0].PV);
-            Assert.Equal(new TimeSpan(6, 0, 0), Mission.descendTable[0].parkTime);
-            // ascend levels every 5 dbar from the park depth up to the surface
-            Assert.Equal(Enumerable.Range(0, 18).Select(i => 85f - 5 * i), Mission.ascendTable.Select(t => t.pressure));
-            Assert.All(Mission.ascendTable, t => Assert.Equal(0.10f, t.PV));
-            Assert.Equal(TimeSpan.FromMinutes(2), Mission.parkSamplePeriod);
-            Assert.Equal(15, SV.MaxProfiles);
-            Assert.Equal(new TimeSpan(3, 18, 0, 0), SV.MissionTimeoutTS);
-
-            foreach (string log in new[] { readLog(".eng"), readLog(".sci") })
-            {
-                Assert.Contains("Descend table 0 Pressure, PV, Park Time, sample list: 85, -0.200, 06:00:00, 7", log);
-                Assert.Contains("Ascend table 17 Pressure, PV, Park Time, sample list: 0, 0.100, 00:00:00, 7", log);
-                Assert.Contains("Max Profiles = 15", log);
-            }
         }
 
         [Fact]

@@ -16,7 +16,7 @@ using Xunit;
 namespace CPF.Tests
 {
     // Program.Main from power-up through Init Mission to "@@" and Exit, the run loop's exception handling,
-    // StateBase's global checks and the system data report (MAP jobs 1, 2, 17, 18, 19, 20, 21).
+    // StateBase's global checks and the system data report (MAP jobs 1, 2, 3, 17, 18, 19, 20, 21).
     public class ProgramTests
     {
         // waits for a condition the program's own thread brings about (no queue processing here: Main does that)
@@ -124,12 +124,19 @@ namespace CPF.Tests
             Assert.True(File.Exists(science) && File.Exists(messages));
             Assert.Contains("System Check, State: Init Mission", console.Written);
 
-            // "@@" is acted on once Init Mission's entry is done and its actions run (global checks)
-            Assert.True(until(() => { string e = read(engFile); int r = e.IndexOf("Initializing Radiometer 1");
-                                      return r >= 0 && e.IndexOf("Checking Global Issues", r) >= 0; }, 120),
-                "Init Mission's entry did not finish");
-            BuoyancyEngine.Instance.decreaseBuoyancy(1000);
-            Assert.False(BuoyancyEngine.Instance.motorStopped);
+            // Job 3: Init Mission powers and initialises the sensors, exercises the valve, brings the bellows inside its limits
+            // and exercises it, reads the CTD's ds/dc, initialises the MSC and starts the CTD's command-mode timer
+            Assert.True(until(() => { string e = read(engFile); int t = e.IndexOf("started ctd1 comand mode timer");
+                                      return t >= 0 && e.IndexOf("Normal State Exit", t) >= 0; }, 360),
+                "Init Mission did not finish");
+            assertInOrder(read(engFile), "Turned on FLBB", "FLBB reply: Ave 20", "Turned on SBE41",
+                "Sending 11 bin setup commands", "Turned on OPT", "Initializing Pressure, Temperature, Humidity sensor",
+                "Initializing MSC", "OCR504: $poll,ok", "Closed valve isValveOpen = false", "Opened valve isValveOpen = true",
+                "Closed valve isValveOpen = false", "Bellows inside limits", "Extending Bellows", "Retracting Bellows",
+                "SBE41: real-time output is PTS", "POFFSET = ", "MSC: $baud,115200,ok",
+                "Init Mission started ctd1 comand mode timer", "Normal State Exit");
+
+            // Job 17: "@@" typed as Init Mission ends is read in PreMission Delay's entry, and the program still goes to Exit
             console.Type("@@\r\n");
 
             // Job 17: Exit stops the motor, closes the logs and Main returns
@@ -140,7 +147,8 @@ namespace CPF.Tests
             Assert.Equal(0, FloatModel.JogVelocity);
             Assert.False(EngrLogger.engFileOpen);
             string eng = read(engFile);
-            assertInOrder(eng, "Console @@ received, going to Exit", "Exit\tState Entry");
+            assertInOrder(eng, "PreMission Delay\tState Entry", "Console @@ received, going to Exit", "Pre-mission delay period",
+                "Exit\tState Entry");
             Assert.EndsWith("Finished Float Deployment, Exiting Program...", eng.TrimEnd());
             Assert.Contains("Max Profiles = 15", read(science));
             Assert.Contains("Build " + typeof(Program).Assembly.FullName, read(messages));
@@ -291,6 +299,9 @@ namespace CPF.Tests
 
             state.checkSystemData(false);
 
+            // the battery bus as the hotel monitor measures it (Decrease Buoyancy Fast logs it)
+            Assert.Equal(FloatModel.BusVolts, SV.busVoltage, 3);
+            Assert.Equal(FloatModel.HotelAmps, SV.busAmps, 3);
             string eng = read(engFile).Substring((int)engLength);
             string line = Array.Find(eng.Split('\n'), l => l.Contains("System Data (dBar %full Volts mAmps): "));
             Assert.NotNull(line);

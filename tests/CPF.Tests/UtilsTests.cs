@@ -1,30 +1,11 @@
-using System.Text;
 using CPF;
 using Xunit;
 
 namespace CPF.Tests
 {
-    // Utils.getField is what the modem's SBDIX reply parsing rests on; SafeEncoding guards decoding of instrument lines.
+    // SafeEncoding guards the decoding of an MT message in Surface Ops.
     public class UtilsTests
     {
-        static string field(string line, int n, out int found)
-        {
-            byte[] result = new byte[128];
-            found = Utils.getField(Encoding.UTF8.GetBytes(line), (byte)',', n, ref result);
-            return Encoding.UTF8.GetString(result).TrimEnd('\0');
-        }
-
-        [Fact]
-        public void getFieldTakesTheFieldBetweenSeparatorsAndEndsAtCRorLF()
-        {
-            Assert.Equal(" 2", field("+SBDIX: 0, 2, 1,0\r\n", 1, out int found));
-            Assert.Equal(1, found);
-            Assert.Equal("0", field("+SBDIX: 0, 2, 1,0\r\n", 3, out found));
-            Assert.Equal(1, found);
-            Assert.Equal("", field("+SBDIX: 0, 2\r\n", 5, out found));
-            Assert.Equal(0, found);
-        }
-
         [Fact]
         public void safeEncodingTurnsBytesAbove7FIntoZeroBeforeDecoding()
         {

@@ -236,7 +236,9 @@ namespace CPF
                             cpfStatesArray[(int)SWModules.SV.CurrentState].doStateActions();
 
                             // Check to see if any events have occurred or timeouts have happened
-                            SWModules.SV.NextState = cpfStatesArray[(int)SWModules.SV.CurrentState].checkEvents();
+                            // (unless a console @@ read earlier in this cycle has already set the next state)
+                            if (SWModules.SV.NextState == SWModules.SV.CurrentState)
+                                SWModules.SV.NextState = cpfStatesArray[(int)SWModules.SV.CurrentState].checkEvents();
 
                             #region State Exit Preparation
                             // Process the event queue 

@@ -66,11 +66,6 @@ namespace HWModules
         public static TimeSpan t1t2Timeout = new TimeSpan(0, 2, 0);
         #endregion
 
-        public static MSC Instance
-        {
-            get { return SensorModules.MSC1.Instance; }
-        }
-
         protected MSC()
         {
             qS.byteArray = new byte[ehBufferSize];
@@ -385,7 +380,7 @@ namespace SensorModules
     {
         private static MSC1 instance;
 
-        public static new MSC1 Instance
+        public static MSC1 Instance
         {
             get
             {

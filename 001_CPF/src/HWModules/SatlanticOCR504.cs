@@ -32,11 +32,6 @@ namespace HWModules
         // record type of OCR-504 lines in the message queue
         public const StructQueue.QRecordType ocrRecordType = StructQueue.QRecordType.OCR504;
 
-        public static SatlanticOCR504 Instance
-        {
-            get { return SensorModules.Radiometer1.Instance; }
-        }
-
         protected SatlanticOCR504()
         {
         }
@@ -182,7 +177,7 @@ namespace SensorModules
     {
         private static Radiometer1 instance;
 
-        public static new Radiometer1 Instance
+        public static Radiometer1 Instance
         {
             get
             {

@@ -78,20 +78,7 @@ namespace SWModules
         {
             for (int i = 0; i < numRecords && structQueue.Count > 0; i++)
             {
-                qStruct qS = structQueue.Dequeue();
-                try
-                {
-                    handleRecord(qS);
-                }
-                catch (Exception e)
-                {
-                    sbTemp.Clear();
-                    sbTemp.Append("[ERROR] MessageQueue handling ");
-                    sbTemp.Append(qS.qRecordType.ToString());
-                    sbTemp.Append(" record: ");
-                    sbTemp.Append(e.Message);
-                    EngrLogger.writeToColumns(sbTemp);
-                }
+                handleRecord(structQueue.Dequeue());
             }
         }
 

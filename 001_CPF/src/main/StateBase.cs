@@ -567,6 +567,8 @@ namespace CPF
             systemVIE.hotelCoulombs = emVICE.uCoulombs;
             systemVIE.hotelMilliamps = emVICE.milliAmps;
             systemVIE.hotelJoules = emVICE.milliJoules;
+            SV.busVoltage = emVICE.volts;
+            SV.busAmps = emVICE.milliAmps / 1000.0;
 
             emVICE.volts = double.NaN;
             emVICE.milliAmps = double.NaN;

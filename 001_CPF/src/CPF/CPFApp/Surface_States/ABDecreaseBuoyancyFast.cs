@@ -107,7 +107,7 @@ namespace CPF.Surface_States
         {
             if (currentAction == Action.setBellows)
             {
-                if (ctd1.checkForJustNegative())
+                if (checkForJustNegative())
                 {
                     // Stop changing buoyancy
                     buoyancyEngine.stopMotor();

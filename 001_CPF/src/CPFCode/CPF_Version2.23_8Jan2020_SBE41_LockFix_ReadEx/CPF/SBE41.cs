@@ -259,14 +259,6 @@ namespace HWModules
             Array.Clear(PFilterDelayLine, 0, PFilterDelayLine.Length);
         }
 
-        // true when the last three raw pressures (delay line 1..3 after a filter step) reached the AB pressure threshold
-        public bool checkForJustNegative()
-        {
-            for (int i = 1; i <= 3; i++)
-                if (PFilterDelayLine[i] < MissionConfig.ABPressureThreshold) return false;
-            return true;
-        }
-
         #endregion
 
         public void init()
