@@ -136,6 +136,26 @@ namespace CPF.Tests
             }
         }
 
+        // the Elmo port's receive handler takes in a burst longer than its 128-byte buffer, leaving nothing behind
+        [Fact]
+        public void elmoPortHandlerReadsABurstLongerThanItsBuffer()
+        {
+            engineReady();
+            var port = (System.IO.Ports.SerialPort)typeof(Elmo).GetField("ElmoPort",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            TestTerminal elmo = new TestTerminal();
+            Devices.Attach("COM4", elmo);
+            try
+            {
+                elmo.Type(new string('x', 200));
+                Assert.True(TestFloat.waitFor(() => port.BytesToRead == 0, 2));
+            }
+            finally
+            {
+                Devices.Attach("COM4", new ElmoDevice());
+            }
+        }
+
         // moves the bellows with moveBellowsInsideLimits as the states do each cycle, until it reports inside
         static void moveInside()
         {
@@ -237,6 +257,83 @@ namespace CPF.Tests
                 FloatModel.CanPressureMbar = 700.0;
                 FloatModel.CanHumidity = 30.0;
                 SV.RecModeStat = 0;
+            }
+        }
+
+        // an LPS331 whose one-shot conversion is done only at the third poll of CTRL_REG2
+        sealed class SlowLPS331 : LPS331Device
+        {
+            public byte[] resConf;
+            int busyPolls;
+            bool atCtrlReg2;
+
+            public override void Write(byte[] data)
+            {
+                if (data[0] == 0x10) resConf = data;
+                atCtrlReg2 = data.Length == 1 && data[0] == 0x21;
+                if (data.Length > 1 && data[0] == 0x21 && (data[1] & 1) != 0) busyPolls = 3;
+                else base.Write(data);
+            }
+
+            public override void Read(byte[] buffer)
+            {
+                if (atCtrlReg2 && busyPolls > 0)
+                {
+                    buffer[0] = 1;
+                    if (--busyPolls == 0) base.Write(new byte[] { 0x21, 0x01 });
+                }
+                else base.Read(buffer);
+            }
+        }
+
+        // an SHT21 that sets the humidity status bit (bit 1 of the low byte), as the sensor does
+        sealed class SHT21WithStatus : SHT21Device
+        {
+            bool humidity;
+            public override void Write(byte[] data) { base.Write(data); humidity = data[0] == 0xE5; }
+            public override void Read(byte[] buffer) { base.Read(buffer); if (humidity) buffer[1] |= 0x02; }
+        }
+
+        [Fact]
+        public void canPTHSetsTheResolutionWaitsForTheConversionAndMasksTheStatusBits()
+        {
+            SlowLPS331 lps331 = new SlowLPS331();
+            Devices.Attach(0x5D, lps331);
+            Devices.Attach(0x40, new SHT21WithStatus());
+            try
+            {
+                PTHSensor.Instance.Initialize();
+                Assert.Equal(new byte[] { 0x10, 0x6A }, lps331.resConf);
+
+                FloatModel.CanPressureMbar = 700.0;
+                FloatModel.CanHumidity = 25.25;     // reading 0x4000
+                PTHData pth = PTHSensor.Instance.getPTH(false);
+                Assert.Equal(700.0, pth.canPressure, 6);
+                Assert.Equal(25.25, pth.canHumidity, 6);
+            }
+            finally
+            {
+                Devices.Attach(0x5D, new LPS331Device());
+                Devices.Attach(0x40, new SHT21Device());
+                PTHSensor.Instance.Initialize();
+                FloatModel.CanHumidity = 30.0;
+                SV.RecModeStat = 0;
+            }
+        }
+
+        // with no bridge answering on the bus, the FIFO count read fails and FifoRead returns no characters
+        [Fact]
+        public void sedTrapBridgeFifoReadGetsNothingWhenTheBridgeDoesNotAnswer()
+        {
+            Devices.Attach((ushort)0x31, (I2CSlave)null);
+            try
+            {
+                Program.g400I2C.Config = new Microsoft.SPOT.Hardware.I2CDevice.Configuration(0x31, 400);
+                Assert.Equal(0, I2CUartBridge.FifoRead(Program.g400I2C, new byte[256]));
+            }
+            finally
+            {
+                Devices.Attach((ushort)0x31, new SedTrapBridgeDevice());
             }
         }
     }

@@ -63,9 +63,9 @@ namespace CPF
         }
         public static int init()
         {
-            Elmo.ELMO_ON();
             ElmoPort.ReadTimeout = 1000;
             ElmoPort.Open();
+            Elmo.ELMO_ON();
             ElmoPort.DiscardInBuffer();
             ElmoPort.DiscardOutBuffer();
             ElmoPort.DataReceived += new SerialDataReceivedEventHandler(portDataReceivedHandler);
@@ -231,7 +231,8 @@ namespace CPF
             portBytesToRead = ElmoPort.BytesToRead;
             try
             {
-                ElmoPort.Read(portReadBytes, 0, portBytesToRead);
+                for (; portBytesToRead > 0; portBytesToRead = ElmoPort.BytesToRead)
+                    ElmoPort.Read(portReadBytes, 0, Math.Min(portBytesToRead, portReadBytes.Length));
             }
             catch
             { Debug.Print("Elmo Port Read Exception"); }

@@ -121,7 +121,7 @@ namespace CPF
             byte[] xBytes;
             byte[] xBytes2;
             xBytes = new Byte[] { 0x20, 0x84 };
-            xBytes2 = new Byte[] { 0x10 };
+            xBytes2 = new Byte[] { 0x10, 0x6A };
 
             if (Program.g400I2C.Execute(new I2CDevice.I2CTransaction[] { I2CDevice.CreateWriteTransaction(xBytes2) }, 1000) == 0)
             {
@@ -154,6 +154,7 @@ namespace CPF
         {
             int ipData = 0;
             short tempData = 0;
+            bool ipLost = false, tempLost = false;  // a byte of the reading was not read
             Program.g400I2C.Config = configP;
             LPS331Data data;
             data.pressure = Double.NaN;
@@ -180,7 +181,7 @@ namespace CPF
             Program.g400I2C.Execute(xActions2Bytes, 1000);
             for (endtimer = 0; endtimer < 1000; endtimer++)
             {
-                if (Program.g400I2C.Execute(xActions2Bytes, 1000) != 0) break;
+                if (Program.g400I2C.Execute(xActions2Bytes, 1000) != 0 && (I2CReturnByte1[0] & 0x01) == 0) break;
                 Thread.Sleep(1);
             }
             if (endtimer >= 1000)
@@ -192,7 +193,7 @@ namespace CPF
                 qS.qRecordType = StructQueue.QRecordType.PTH;
                 qS.errorCode = -1;
                 Program.sQueue.Enqueue(qS);
-                ipData = 0;
+                ipLost = true;
             }
            
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
@@ -207,7 +208,7 @@ namespace CPF
                 qS.qRecordType = StructQueue.QRecordType.PTH;
                 qS.errorCode = -1;
                 Program.sQueue.Enqueue(qS);
-                ipData = 0;
+                ipLost = true;
             }
             else
                 ipData = I2CReturnByte1[0];
@@ -225,7 +226,7 @@ namespace CPF
                 qS.qRecordType = StructQueue.QRecordType.PTH;
                 qS.errorCode = -1;
                 Program.sQueue.Enqueue(qS);
-                ipData = 0;
+                ipLost = true;
             }
             else
                 ipData += (I2CReturnByte1[0] << 8);
@@ -248,7 +249,7 @@ namespace CPF
             else
             {
                 ipData += I2CReturnByte1[0] << 16;
-                data.pressure = ((double)ipData) / 4096;
+                data.pressure = ipLost ? Double.NaN : ((double)ipData) / 4096;
             }
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
             xActions2Bytes[0] = I2CDevice.CreateWriteTransaction(readTempL);
@@ -262,7 +263,7 @@ namespace CPF
                 qS.qRecordType = StructQueue.QRecordType.PTH;
                 qS.errorCode = -1;
                 Program.sQueue.Enqueue(qS);
-                tempData = 0;
+                tempLost = true;
             }
             else
                 tempData = I2CReturnByte1[0];
@@ -284,7 +285,7 @@ namespace CPF
             else
             {
                 tempData += (short)((I2CReturnByte1[0] & 0x00FF) * 256);
-                data.temperature = 42.5 + ((double)tempData) / 480;
+                data.temperature = tempLost ? Double.NaN : 42.5 + ((double)tempData) / 480;
             }
             InternalPressureReadCount++;
             return data;
@@ -368,7 +369,7 @@ namespace CPF
         }
         private static double ConvertMSBLSBToDouble(byte MSB, byte LSB)
         {
-            double LSB2Dvalue = (double)MSB + ((double)LSB / 256);
+            double LSB2Dvalue = (double)MSB + ((double)(LSB & 0xFC) / 256);  // the two low bits are status bits
             double sensorValue = LSB2Dvalue * 256;
             return sensorValue;
         }

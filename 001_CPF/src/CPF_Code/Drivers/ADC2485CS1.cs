@@ -38,7 +38,7 @@ namespace CPF
             Thread.Sleep(200);
             xActionReturn = Program.g400I2C.Execute(xActions2485, 1000);
             
-            if (xActionReturn == 0)
+            if (xActionReturn != mode4.Length + sampleBytes.Length)
             {
                 EngrLogger.writeToColumns(false, "Error executing 2485 Transaction = " + xActionReturn);
                 return double.NaN;

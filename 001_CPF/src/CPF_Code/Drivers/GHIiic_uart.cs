@@ -148,6 +148,7 @@ namespace CPF
                 if (MyI2C.Execute(xActions2, 0x3e8) == 0)  //1000ms to complete
                 {
                     Debug.Print("RegRead:  Write Fail 2: " + RegNum[0]);
+                    return (0);
                 }
             }
             return (RegNum[0]);
