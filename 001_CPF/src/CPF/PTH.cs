@@ -105,6 +105,7 @@ namespace CPF
 
         static PTH()
         {
+            qS.byteArray = new byte[2048];  // error records can be queued before init
             overHumidityError.criticalErrorHandler += new ErrorHandler.CriticalErrorHandler(ErrorHandler.setRecoveryMode);
             lossOfVacuumError.criticalErrorHandler += new ErrorHandler.CriticalErrorHandler(ErrorHandler.setRecoveryMode);
         }
@@ -154,7 +155,7 @@ namespace CPF
         {
             int ipData = 0;
             short tempData = 0;
-            bool ipLost = false, tempLost = false;  // a byte of the reading was not read
+            bool ipLost = false, tempLost = false;  // a byte of the reading was not read, or no conversion was done
             Program.g400I2C.Config = configP;
             LPS331Data data;
             data.pressure = Double.NaN;
@@ -193,7 +194,7 @@ namespace CPF
                 qS.qRecordType = StructQueue.QRecordType.PTH;
                 qS.errorCode = -1;
                 Program.sQueue.Enqueue(qS);
-                ipLost = true;
+                ipLost = tempLost = true;
             }
            
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
