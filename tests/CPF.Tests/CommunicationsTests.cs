@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using CPF;
 using HWModules;
 using SensorModules;
@@ -17,6 +19,47 @@ namespace CPF.Tests
         {
             public override void Write(byte[] data) { }
             public override void Read(byte[] buffer) { Array.Clear(buffer, 0, buffer.Length); }
+        }
+
+        // A GPS on I2C 0x42 that answers every command with the given text (0xFD/0xFE: bytes waiting, 0xFF: the bytes).
+        class ScriptedGps : I2CSlave
+        {
+            readonly string reply;
+            readonly Queue<byte> output = new Queue<byte>();
+            byte register = 0xFF;
+
+            public ScriptedGps(string reply) { this.reply = reply; }
+
+            public override void Write(byte[] data)
+            {
+                if (data.Length == 0) return;
+                if (data[0] >= 0xFD) register = data[0];
+                else foreach (byte b in Encoding.ASCII.GetBytes(reply)) output.Enqueue(b);
+            }
+
+            public override void Read(byte[] buffer)
+            {
+                for (int i = 0; i < buffer.Length; i++)
+                {
+                    if (register == 0xFD) buffer[i] = (byte)(output.Count >> 8);
+                    else if (register == 0xFE) buffer[i] = (byte)output.Count;
+                    else buffer[i] = output.Count > 0 ? output.Dequeue() : (byte)0xFF;
+                    if (register < 0xFF) register++;
+                }
+            }
+        }
+
+        // A serial device that keeps every byte written to it, zeros too.
+        class RawRecorder : SerialDevice
+        {
+            readonly List<byte> bytes = new List<byte>();
+
+            public string Text { get { lock (bytes) return Encoding.ASCII.GetString(bytes.ToArray()); } }
+
+            protected override void Received(byte[] data, int offset, int count)
+            {
+                lock (bytes) for (int i = offset; i < offset + count; i++) bytes.Add(data[i]);
+            }
         }
 
         static IridiumModem1 modem { get { return IridiumModem1.Instance; } }
@@ -83,6 +126,67 @@ namespace CPF.Tests
             // the next call sends the command again; a modem that answers ends the retries
             Devices.Attach("COM3", iridium);
             Assert.Equal(1, runCommand(IModem.commands.CSQ, 5));
+        }
+
+        [Fact]
+        public void modemReinitFromTheDataHandlerLeavesTheHandlerAttachedOnce()
+        {
+            modemReady(new IridiumModemDevice());
+            TestTerminal modemLine = new TestTerminal();
+            Devices.Attach("COM3", modemLine);
+            modemLine.Type(new string('x', 2100));      // more than the driver's buffer: the handler re-opens the port
+            Thread.Sleep(1000);
+
+            IModem.ReleaseDataHandler();                // as the POSIX session does: no handler reads the port now
+            try
+            {
+                modemLine.Type("OK\r\n");
+                Thread.Sleep(500);
+                Assert.Equal(4, IModem.iModemPort.BytesToRead);
+            }
+            finally
+            {
+                IModem.iModemPort.DiscardInBuffer();
+                IModem.AttachDataHander();
+            }
+        }
+
+        [Fact]
+        public void consoleSendLineWritesTheLineWithoutPadding()
+        {
+            Devices.Attach("COM2", new TestTerminal());
+            BTConsole.Instance.powerUp();
+            RawRecorder console = new RawRecorder();
+            Devices.Attach("COM2", console);
+
+            BTConsole.Instance.SendLine(new StringBuilder("Main Menu"));
+            Assert.Equal("Main Menu" + Environment.NewLine, console.Text);
+        }
+
+        [Fact]
+        public void gpsReplyOfAnotherSentenceOrWithoutSatelliteCountGivesNoStaleFix()
+        {
+            try
+            {
+                Devices.Attach(0x42, new UBloxGpsDevice());
+                int sats = GPS1.Instance.getGPSPosition((int)gpsUBlox.sourceTypes.I2C);
+                string lat = GPS1.Instance.latestPosition.latSB.ToString();
+
+                // another NMEA sentence first in the stream: -2, and the last fix is kept
+                Devices.Attach(0x42, new ScriptedGps("$GPGGA,081350.00,4717.11321,N,00833.91518,E,1,09,0.92,546.5,M,47.6,M,,*6B\r\n"));
+                Assert.Equal(-2, GPS1.Instance.getGPSPosition((int)gpsUBlox.sourceTypes.I2C));
+                Assert.Equal(lat, GPS1.Instance.latestPosition.latSB.ToString());
+                Assert.Equal(sats, GPS1.Instance.latestPosition.numSats);
+
+                // a PUBX,00 reply with an empty satellite field: -1, not the last fix's count
+                Devices.Attach(0x42, new ScriptedGps("$PUBX,00,081350.00,4717.11321,N,00833.91518,E,546.5,G3,2.1,2.0,0.007,77.52,0.007,,0.92,1.19,0.77,,0,0*5F\r\n"));
+                Assert.Equal(-1, GPS1.Instance.getGPSPosition((int)gpsUBlox.sourceTypes.I2C));
+                Assert.Equal(-1, GPS1.Instance.latestPosition.numSats);
+            }
+            finally
+            {
+                Devices.Attach(0x42, new UBloxGpsDevice());
+            }
         }
 
         [Fact]

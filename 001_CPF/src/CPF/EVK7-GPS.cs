@@ -126,14 +126,14 @@ namespace CPF
 
 		/// <summary>
 		/// Asks the GPS for its position (PUBX,00) and keeps it in latestPosition.
-		/// Returns the number of satellites, -2 when the GPS does not answer, -1 for a source not read here.
+		/// Returns the number of satellites (-1 for a reply not parsed), -2 when no PUBX,00 reply comes, -1 for a source not read here.
 		/// </summary>
 		public int getGPSPosition(int source)
 		{
 			if (source != (int)sourceTypes.I2C)
 				return -1;
-			sendI2CCmd(evk7PUBX00Cmd);
-			if (evk7Chars[0] != (byte)'$')
+			StringBuilder pubx00 = sendI2CCmd(evk7PUBX00Cmd);
+			if (pubx00.ToString().IndexOf("$PUBX,00,") != 0)
 				return -2;
 			parsePUBX00(evk7Chars);
 			return parsedPosition.numSats;
@@ -410,6 +410,9 @@ namespace CPF
 			{
 				parsedPosition.lat = 0.0;
 				parsedPosition.lon = 0.0;
+				parsedPosition.numSats = -1;
+				parsedPosition.latSB.Clear().Append("-1,N");
+				parsedPosition.lonSB.Clear().Append("-1,W");
 				Array.Clear(latBytes, 0, latBytes.Length);
 				byte[] zeroBytes = System.Text.Encoding.UTF8.GetBytes("0.0");
 				Array.Copy(zeroBytes, latBytes, zeroBytes.Length);

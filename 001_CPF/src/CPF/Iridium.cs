@@ -173,7 +173,7 @@ namespace CPF
             _qe.timeStamp = DateTime.Now;
             _qe.state = Program.CPFState;
             _qe.qRecordType = eventType;
-            _qe.errorCode = _terminatedStatus + 256;
+            if (eventType == StructQueue.QRecordType.MT_MessageArrived) _qe.errorCode = _terminatedStatus + 256;   // a position report keeps its status
             lock (_iridiumLock)
             {
                 Program.sQueue.Enqueue(_qe);
@@ -188,6 +188,9 @@ namespace CPF
         {
             // Shut down AwaitSufficientSignaLQuality loop
             _pollingThread.Abort();
+            _modem.PowerOff();
+            _modem.Dispose();      // releases the serial port
+            _modem = null;         // a later PowerOn starts again
         }
 
     }

@@ -38,6 +38,7 @@ namespace CPF
         /// <returns>Printable string, or null if the bytes cannot be decoded</returns>
         public override char[] GetChars(byte[] bytes)
         {
+            bytes = (byte[])bytes.Clone();    // the caller's bytes stay as they are
             for (int i = 0; i < bytes.Length; i++)
                 if (bytes[i] > 0x7F)
                     bytes[i] = Nonprintreplacement;
@@ -64,6 +65,7 @@ namespace CPF
         /// <returns>Printable string, or null if the bytes cannot be decoded</returns>
         public override char[] GetChars(byte[] bytes, int byteIndex, int byteCount)
         {
+            bytes = (byte[])bytes.Clone();    // the caller's bytes stay as they are
             for (int i = byteIndex; i < byteIndex + byteCount; i++)
                 if (bytes[i] > 0x7F)
                     bytes[i] = Nonprintreplacement;

@@ -19,7 +19,7 @@ namespace CPF
             
             token = inToken;
 
-            Array.Clear(returnBytes, 0, returnBytes.Length);
+            Array.Clear(returnField, 0, returnField.Length);
             // iterate through the bytes and count when we hit the token bytes to find the sent field
             for (int i =0; i < inBytes.Length; i++){
                 if (inBytes[i] == token && !foundField)

@@ -300,7 +300,7 @@ namespace CPF
             int i = 0;
             SendCommand(IridiumStrings.AT_ZDA);
             WaitForResponse(response, out responseLength, IridiumStrings.ZDA_RSP, IridiumStrings.OK, -1);
-            if (!Utils.Match(response, _responseLength, IridiumStrings.NMEA_GPZDA, ref i))
+            if (!Utils.Match(response, responseLength, IridiumStrings.NMEA_GPZDA, ref i))
                 return Result.Failure;
             return Result.Success;
         }
@@ -334,7 +334,7 @@ namespace CPF
             int i = 0;
 
             SendCommand(IridiumStrings.AT_SBDC);
-            responseCode = WaitForResponse(_response, out _responseLength, null, IridiumStrings.OK, -1);
+            responseCode = WaitForResponse(_response, out _responseLength, IridiumStrings.LF, IridiumStrings.OK, -1);   // the status follows the first LF
             
             int status = NumberParser.BytesToInt(_response, _responseLength, ref i, out valid, out wellformed);
             if (!wellformed) 
@@ -375,7 +375,7 @@ namespace CPF
                         throw new A3LA_Exception("A3LA::RANGE_ERROR");
                     }
             }
-            rc = WaitForResponse(_response, out _responseLength, null, IridiumStrings.OK, -1);
+            rc = WaitForResponse(_response, out _responseLength, IridiumStrings.LF, IridiumStrings.OK, -1);   // the status follows the first LF
             
             int status = NumberParser.BytesToInt(_response, _responseLength, ref i, out valid, out wf);
             
@@ -430,7 +430,7 @@ namespace CPF
             mo_Status = NumberParser.BytesToInt(_response, _responseLength, ref i, out valid, out wf);
             if (!wf) 
                 throw new A3LA_Exception("A3LA::FORMAT_ERROR");
-            if (mo_Status < 0 || mo_Status > 2) 
+            if (mo_Status < 0) 
                 throw new A3LA_Exception("A3LA::RANGE_ERROR");
 
             mo_NextSeqNum = NumberParser.BytesToInt(_response, _responseLength, ref i, out valid, out wf);

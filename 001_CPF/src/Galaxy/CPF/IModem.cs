@@ -36,6 +36,7 @@ namespace CPF
         private static readonly byte[] noEcho = System.Text.Encoding.UTF8.GetBytes("En=0\r");
         private static readonly byte[] a3laK0 = System.Text.Encoding.UTF8.GetBytes("AT&K0\r");
         private static readonly System.Text.StringBuilder sbTemp = new System.Text.StringBuilder(2000);
+        private static readonly System.Text.StringBuilder sbReceived = new System.Text.StringBuilder(2000);   // built in the data handler only
         private static System.Text.StringBuilder sbdwtMsg = new System.Text.StringBuilder(2000);
         private static readonly byte[] baSBDWT = System.Text.Encoding.UTF8.GetBytes("AT+SBDWT\r");
         private static readonly byte[] baSBDRT = System.Text.Encoding.UTF8.GetBytes("AT+SBDRT\r");
@@ -204,6 +205,7 @@ namespace CPF
             iModemPort.Open();
             iModemPort.DiscardInBuffer();
             iModemPort.DiscardOutBuffer();
+            iModemPort.DataReceived -= hdlrDataReceived;    // the handler stays attached once
             iModemPort.DataReceived += hdlrDataReceived;
         }
 
@@ -309,6 +311,7 @@ namespace CPF
             else transmitLength = sbdwtMsg.Length;
             byte[] dataToIridiumIsu = System.Text.Encoding.UTF8.GetBytes(sbdwtMsg.ToString());
             iModemPort.Write(dataToIridiumIsu, 0, transmitLength);
+            iModemPort.WriteByte((byte)'\r');    // the text ends at a carriage return
             sbTemp.Clear();
             sbTemp.Append("Loaded SBDWT Buffer");
             EngrLogger.writeToColumns(false, sbTemp);
@@ -500,8 +503,8 @@ namespace CPF
 
                     qS.timeStamp = DateTime.Now;
                     qS.state = Program.CurrentState;
-                    sbTemp.Clear();
-                    sbTemp.Append(SafeEncoding.UTF8.GetChars(messageBytes, 0, messageIndex - 1));
+                    sbReceived.Clear();
+                    sbReceived.Append(SafeEncoding.UTF8.GetChars(messageBytes, 0, messageIndex - 1));
 
                     Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                     Array.Copy(messageBytes, qS.byteArray, messageIndex + 1);

@@ -42,6 +42,7 @@ namespace CPF
 
         // Buffers used to form and send sbTemp outgoing messages
         protected static StringBuilder sbTemp = new StringBuilder(2048);  // Where communication strings are built
+        private static StringBuilder sbReceived = new StringBuilder(128);  // Where the data handler builds received messages
         private static byte[] byteTemp = new byte[2048];
 
         // Buffers formg and sendting Ping response packets
@@ -261,7 +262,7 @@ namespace CPF
                     sbTemp.AppendLine();
                     Array.Clear(byteTemp, 0, byteTemp.Length);
                     Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()),byteTemp,sbTemp.Length);
-                    consolePort.Write(byteTemp, 0, byteTemp.Length);
+                    consolePort.Write(byteTemp, 0, sbTemp.Length);
                 }
             }
         }
@@ -324,9 +325,9 @@ namespace CPF
                         Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                         Enqueue(consolePortInBytes, consolePortInBytesIndex);
 
-                        sbTemp.Clear();
-                        sbTemp.Append(SafeEncoding.UTF8.GetChars(consolePortInBytes));
-                        Debug.Print(sbTemp.ToString());
+                        sbReceived.Clear();
+                        sbReceived.Append(SafeEncoding.UTF8.GetChars(consolePortInBytes));
+                        Debug.Print(sbReceived.ToString());
 
                         consolePortInBytesIndex = 0;
                         messageNum++;
