@@ -238,5 +238,83 @@ namespace CPF.Tests
             Assert.Matches(@"(^|\n)695\t\d+\t700\t\d+\t\d+", sci);     // FLBB line without its date and time
             Assert.Contains("4330,1,", sci);                            // Optode line
         }
+
+        // the FLBB, Optode and CTD handlers on lines of every shape: one that begins with the FLBB's start byte '/', a bare
+        // line feed, a burst of more than the handler holds; the Optode's retries count per request; the fast-pressure parser
+        [Fact]
+        public void instrumentHandlersTakeEveryLineShapeAndOptodeRetriesCountPerRequest()
+        {
+            ctdUp();
+            freshLogs();
+            SV.CurrentState = CPFStates.Park;
+            SV.RunPVPID = false;
+            SciLogger.endSampleCycle();
+            if (!flbbInitialised)
+            {
+                FLBB1.Instance.init();
+                flbbInitialised = true;
+            }
+            Optode1.Instance.powerUp();
+            MessageQueue.Instance.processQ();
+            TestTerminal flbb = new TestTerminal(), optode = new TestTerminal(), ctd = new TestTerminal();
+            Devices.Attach("COM5", flbb);
+            Devices.Attach("COM6", optode);
+            Devices.Attach("COM1", ctd);
+            try
+            {
+                // three 'get all' requests answered, the fourth not: its first timeout (30 s, checked at the end) is a retry
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal(0, Aandera4330Optode.waitForResponse(Aandera4330Optode.commands.getAll));
+                    Aandera4330Optode.checkResponse(Encoding.ASCII.GetBytes("#\r"));
+                    Assert.Equal(1, Aandera4330Optode.waitForResponse(Aandera4330Optode.commands.none));
+                }
+                Assert.Equal(0, Aandera4330Optode.waitForResponse(Aandera4330Optode.commands.getAll));
+                DateTime unanswered = DateTime.Now;
+
+                flbb.Type("/05/06/24\t12:34:56\t695\t321\t700\t45\t550\r\n");
+                flbb.Type("\n");
+                flbb.Type("ab");
+                Thread.Sleep(200);
+                flbb.Type(new string('x', 2000));
+                Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("[ERROR] FLBB: Error: FLBB EH Message Overrun"), 5));
+                flbb.Type("Ave 20\r\n");
+                Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("FLBB reply: Ave 20"), 5));
+
+                optode.Type("\n");
+                optode.Type("ab");
+                Thread.Sleep(200);
+                optode.Type(new string('x', 2000));
+                Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("[ERROR] Optode: Error"), 5));
+                optode.Type("4330,1,271.500,19.600,30.400\r\n");
+
+                // 20 PTS lines at once, more than the CTD handler's 512-byte buffer, then one more line
+                StringBuilder burst = new StringBuilder();
+                for (int i = 1; i <= 20; i++)
+                    burst.Append((40.0 + i).ToString("0.00").PadLeft(8)).Append(", 17.9500, 33.4100\r\n");
+                ctd.Type(burst.ToString());
+                Thread.Sleep(200);
+                ctd.Type("   70.00, 17.9500, 33.4100\r\n");
+                Assert.True(TestFloat.waitFor(() => SV.Pressure == 70.0, 5), "SV.Pressure = " + SV.Pressure);
+
+                Assert.Equal(42.5, SBE41CTD.parsePOnly(Encoding.ASCII.GetBytes("   42.50\r\n")));
+
+                SciLogger.writeToLog(new StringBuilder("end of lines"));
+                string sci = readLog(".sci");
+                Assert.Contains("695\t321\t700\t45\t550", sci);
+                Assert.Contains("4330,1,271.500,19.600,30.400", sci);
+
+                TimeSpan left = unanswered.AddSeconds(31) - DateTime.Now;
+                if (left > TimeSpan.Zero) Thread.Sleep(left);
+                Assert.Equal(0, Aandera4330Optode.waitForResponse(Aandera4330Optode.commands.none));
+            }
+            finally
+            {
+                Aandera4330Optode.waitingForResponse = false;
+                Devices.Attach("COM5", new FLBBDevice());
+                Devices.Attach("COM6", new OptodeDevice());
+                Devices.Attach("COM1", new SBE41Device());
+            }
+        }
     }
 }

@@ -150,20 +150,22 @@ namespace HWModules
                 catch
                 {
                     Debug.Print("FLBB Read Exception");
+                    bytesToRead = 0;
                 }
                 for (int b = 0; b < bytesToRead; b++)
                 {
                     messageBytes[messageIndex] = bytesRead[b];
                     if (messageIndex == 0)
                     {
-                        if (messageBytes[0] == STX) messageIndex++;
+                        if (messageBytes[0] == STX) { messageIndex++; continue; }
                     }
                     if (messageBytes[messageIndex] == ETX)
                     {
                         qS.timeStamp = DateTime.Now;
                         qS.state = Program.CurrentState;
+                        qS.errorCode = 1;  // no error
                         Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                        Array.Copy(messageBytes, qS.byteArray, messageIndex-1);
+                        Array.Copy(messageBytes, qS.byteArray, Math.Max(messageIndex-1, 0));
                         qS.qRecordType = StructQueue.QRecordType.FLBB;
                         Program.sQueue.Enqueue(qS);
                         messageNum++;
@@ -181,11 +183,14 @@ namespace HWModules
             {
                 Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                 Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-                Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, messageIndex - 1);
+                Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, messageIndex);
                 qS.timeStamp = DateTime.Now;
                 qS.state = Program.CurrentState;
+                qS.errorCode = -1;  // error
                 qS.qRecordType = StructQueue.QRecordType.FLBB;
                 Program.sQueue.Enqueue(qS);
+                FLBBPort.DiscardInBuffer();
+                messageIndex = 0;
             }
         }
     }

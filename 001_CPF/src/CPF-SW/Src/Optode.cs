@@ -17,6 +17,7 @@ namespace HWModules
         private static byte[] txBytes = new byte[64];
         private static int messageIndex = 0, numPortBytes = 0;
         private static StructQueue.qStruct qS = new StructQueue.qStruct();
+        private static StructQueue.qStruct ehQS = new StructQueue.qStruct();  // the serial event thread's own record
         private const string doSampleCmd = "Do Sample\r\n";
         private const string doSampleHeader = "Sending Optode Do Sample";
         private const string getAllCmd = "get all\r\n";
@@ -135,6 +136,7 @@ namespace HWModules
         public static void init()
         {
             qS.byteArray = new byte[ehBufferSize];
+            ehQS.byteArray = new byte[ehBufferSize];
             OPT_ON();
             optodePort.ReadTimeout = 5000;
             optodePort.Open();
@@ -178,6 +180,7 @@ namespace HWModules
                 if(gotResponse) //state three; 
                 {
                     waitingForResponse = false;
+                    numRetries = 0;
                     return (1);
                 }
                 else //state four; waiting for response
@@ -186,6 +189,8 @@ namespace HWModules
                     {
                         if (numRetries > maxNumRetries)
                         {
+                            waitingForResponse = false;
+                            numRetries = 0;
                             Debug.Print(wfrFail);
                             Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                             Array.Copy(Encoding.UTF8.GetBytes(wfrFail), qS.byteArray, wfrFail.Length);
@@ -270,6 +275,7 @@ namespace HWModules
 
         private static void optodeDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            StructQueue.qStruct qS = ehQS;  // not the static qS that waitForResponse fills on the main thread
             numPortBytes = optodePort.BytesToRead;
             if (numPortBytes + messageIndex + 50 < ehBufferSize)
             {
@@ -280,6 +286,7 @@ namespace HWModules
                 catch
                 {
                     Debug.Print("Optode Port Read Exception");
+                    numPortBytes = 0;
                 }
                 for (int b = 0; b < numPortBytes; b++)
                 {
@@ -291,9 +298,10 @@ namespace HWModules
                     else
                     {
                         Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                        Array.Copy(messageBytes, qS.byteArray, messageIndex - 1);
+                        Array.Copy(messageBytes, qS.byteArray, Math.Max(messageIndex - 1, 0));
                         qS.timeStamp = DateTime.Now;
                         qS.state = Program.CurrentState;
+                        qS.errorCode = 1;  // no error
                         qS.qRecordType = StructQueue.QRecordType.Optode;
                         Program.sQueue.Enqueue(qS);
                         messageIndex = 0;
@@ -305,11 +313,14 @@ namespace HWModules
                 ErrorHandler.incrOptodeEHErrors();
                 Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                 Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-                Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, messageIndex - 1);
+                Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, messageIndex);
                 qS.timeStamp = DateTime.Now;
                 qS.state = Program.CurrentState;
+                qS.errorCode = -1;  // error
                 qS.qRecordType = StructQueue.QRecordType.Optode;
                 Program.sQueue.Enqueue(qS);
+                optodePort.DiscardInBuffer();
+                messageIndex = 0;
             }
         }//end optodeDataReceived
 

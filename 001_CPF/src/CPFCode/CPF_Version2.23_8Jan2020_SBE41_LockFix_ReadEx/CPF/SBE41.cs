@@ -71,6 +71,7 @@ namespace HWModules
 
         static StringBuilder sbTemp = new StringBuilder(512);
         static qStruct qS;
+        static qStruct ehQS;  // the serial event thread's own record
 
         //*********** Start Profile Commands ****************************
 
@@ -271,6 +272,7 @@ namespace HWModules
             Array.Clear(startProfileCommandBytes, 0, startProfileCommandBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(startProfileCommand.ToString()), startProfileCommandBytes, startProfileCommand.Length);
             qS.byteArray = new byte[2048];
+            ehQS.byteArray = new byte[2048];
 
             setCommandMode();
             SBE41Port.DataReceived += new SerialDataReceivedEventHandler(portDataReceivedHandler);
@@ -626,7 +628,8 @@ namespace HWModules
         private static void portDataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             // Called every time data is received on the serial port.
-            bytesToRead = SBE41Port.BytesToRead;
+            qStruct qS = ehQS;  // not the static qS that parse and waitForResponse fill on the main thread
+            bytesToRead = Math.Min(SBE41Port.BytesToRead, bufferLength);
             try
             {
                 SBE41Port.Read(bytesRead, 0, bytesToRead);
@@ -634,6 +637,7 @@ namespace HWModules
             catch
             {
                 Debug.Print("SBE41 Read Exception");
+                bytesToRead = 0;
             }
 
             // look for \n
@@ -820,8 +824,8 @@ namespace HWModules
             inSB.Append(SafeEncoding.UTF8.GetChars(inBytes));
             try
             {
-                loc = System.Array.IndexOf(inBytes, 13);
-                loc2 = System.Array.IndexOf(inBytes, 10);
+                loc = System.Array.IndexOf(inBytes, (byte)13);
+                loc2 = System.Array.IndexOf(inBytes, (byte)10);
                 if ((loc >= 8) && (loc2 >= 9))  // after removing \r we need to verify there was data to parse
                 {
                     try {
