@@ -278,8 +278,8 @@ namespace CPF.Tests
                 Thread.Sleep(200);
                 flbb.Type(new string('x', 2000));
                 Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("[ERROR] FLBB: Error: FLBB EH Message Overrun"), 5));
-                flbb.Type("Ave 20\r\n");
-                Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("FLBB reply: Ave 20"), 5));
+                flbb.Type("Ave 5\r\n");
+                Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("FLBB reply: Ave 5"), 5));
 
                 optode.Type("\n");
                 optode.Type("ab");
