@@ -274,16 +274,14 @@ namespace CPF.Tests
 
                 flbb.Type("/05/06/24\t12:34:56\t695\t321\t700\t45\t550\r\n");
                 flbb.Type("\n");
-                flbb.Type("ab");
-                Thread.Sleep(200);
+                Thread.Sleep(200);      // the bare line feed handled on its own, then the burst
                 flbb.Type(new string('x', 2000));
                 Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("[ERROR] FLBB: Error: FLBB EH Message Overrun"), 5));
                 flbb.Type("Ave 5\r\n");
                 Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("FLBB reply: Ave 5"), 5));
 
                 optode.Type("\n");
-                optode.Type("ab");
-                Thread.Sleep(200);
+                Thread.Sleep(200);      // the bare line feed handled on its own, then the burst
                 optode.Type(new string('x', 2000));
                 Assert.True(TestFloat.waitFor(() => readLog(".eng").Contains("[ERROR] Optode: Error"), 5));
                 optode.Type("4330,1,271.500,19.600,30.400\r\n");
