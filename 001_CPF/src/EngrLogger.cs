@@ -55,10 +55,13 @@ namespace HWModules
             pumpMilliAmps,
             pumpVolts,
             pumpMicroWatts,
+            pumpMilliSeconds,
             pumpMicroCoulombs,
             pumpMilliJoules,
             totalPumpMilliAmps,
             totalPumpVolts,
+            totalPumpMicroWatts,
+            totalPumpMilliSeconds,
             totalPumpMicroCoulombs,
             totalPumpMilliJoules,
             lastColumn
@@ -197,10 +200,13 @@ namespace HWModules
             columnName[(int)ColumnNums.pumpMilliAmps].Append("Pump mA");
             columnName[(int)ColumnNums.pumpVolts].Append("Pump V");
             columnName[(int)ColumnNums.pumpMicroWatts].Append("Pump uW");
+            columnName[(int)ColumnNums.pumpMilliSeconds].Append("Pump ms");
             columnName[(int)ColumnNums.pumpMicroCoulombs].Append("Pump uC");
             columnName[(int)ColumnNums.pumpMilliJoules].Append("Pump mJ");
             columnName[(int)ColumnNums.totalPumpMilliAmps].Append("Total Pump mA");
             columnName[(int)ColumnNums.totalPumpVolts].Append("Total Pump V");
+            columnName[(int)ColumnNums.totalPumpMicroWatts].Append("Total Pump uW");
+            columnName[(int)ColumnNums.totalPumpMilliSeconds].Append("Total Pump ms");
             columnName[(int)ColumnNums.totalPumpMicroCoulombs].Append("Total Pump uC");
             columnName[(int)ColumnNums.totalPumpMilliJoules].Append("Total Pump mJ");
 
@@ -405,10 +411,10 @@ namespace HWModules
                 if (SDMounted | USBMounted)
                 {
                     Array.Clear(writeArray, 0, writeArray.Length);
-                    Array.Copy(UTF8Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, sbWrite.Length);
+                    writeArray = UTF8Encoding.UTF8.GetBytes(sbWrite.ToString());
                     try
                     {
-                        engrLogFile.Write(writeArray, 0, sbWrite.Length);
+                        engrLogFile.Write(writeArray, 0, writeArray.Length);
                         engrLogFile.Flush();
                         sendLineHandlers(sbWrite);
                     }
@@ -545,6 +551,7 @@ namespace HWModules
             }
         }
         
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void closeFile()
         {
             if (filesOpen)
@@ -566,6 +573,7 @@ namespace HWModules
         //
         // HARDWARE DEPENDENCIES:       None
         //
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void openFiles()
         {
             if (filesOpen) closeFile();
@@ -607,7 +615,7 @@ namespace HWModules
 
         public static void unMount()
         {
-            if (SDMounted) sdCard.Unmount();
+            if (SDMounted && sdCard != null) sdCard.Unmount();
         }
 
         public static StringBuilder getPrefix(StringBuilder comment)

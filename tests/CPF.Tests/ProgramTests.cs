@@ -309,6 +309,11 @@ namespace CPF.Tests
             DateTime logged = DateTime.ParseExact(columns[1] + " " + columns[2], "dd-MMM-yyyy HH:mm:ss.fff", CultureInfo.CurrentCulture);
             Assert.InRange(logged, before, DateTime.Now);       // the line carries the time of this check
             Assert.Contains("12.300000", line);
+            // each pump value in its own column of the file's column names
+            string[] header = read(engFile).Split('\n')[0].Split('\t');
+            Assert.Equal(StateBase.pumpIVWTCEData.milliSeconds.ToString("f6"), columns[Array.IndexOf(header, "Pump ms")]);
+            Assert.Equal(StateBase.pumpIVWTCEData.uWatts.ToString("f6"), columns[Array.IndexOf(header, "Total Pump uW")]);
+            Assert.Equal(StateBase.pumpIVWTCEData.milliSeconds.ToString("f6"), columns[Array.IndexOf(header, "Total Pump ms")]);
             string report = console.Written;
             Assert.Contains("System Check, State: PreMission Delay", report);
             Assert.Equal(12.3, reported(report, "CTD Pressure (dBar):"));
@@ -317,6 +322,27 @@ namespace CPF.Tests
             Assert.Equal(37.0, reported(report, "Inner Bellows Position (% full)"), 0.5);
             Assert.Contains("Profile num: 2 of 6", report);
             FloatModel.BellowsPercent = 50.0;
+        }
+
+        [Fact]
+        public void buildSBDMsgThatFailsSendsWhatItBuiltAfterTheErrorMarker()
+        {
+            if (Mission.descendTable == null)
+                Mission.createStandardMission(85f, 2, 6, 0);
+            var state = new PreMissionDelay("PreMission Delay");
+            MissionClasses.PressureTable[] table = Mission.descendTable;
+            try
+            {
+                Mission.descendTable = null;        // no mission yet: the park entries throw
+                typeof(StateBase).GetMethod("buildSBDMsg", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(state, null);
+            }
+            finally
+            {
+                Mission.descendTable = table;
+            }
+            string message = typeof(StateBase).GetField("sbdwtMessage", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null).ToString();
+            Assert.StartsWith("[ERROR] in buildSBDMsg: ", message);
+            Assert.Contains(",ProfileNum,", message);
         }
     }
 }

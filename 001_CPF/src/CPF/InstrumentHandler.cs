@@ -81,7 +81,7 @@ namespace CPF
                 case StructQueue.QRecordType.SBE41:
                     if (numberOfCharsInByteArray(2, ',', instrumentBytes) || instrumentBytes.Length == 14)
                     {
-                        sciFile.Write(instrumentBytes, 0, Array.IndexOf(instrumentBytes, (byte)0) + 1); // writes out all the chars including the <cr>
+                        sciFile.Write(instrumentBytes, 0, Array.IndexOf(instrumentBytes, (byte)0)); // writes out all the chars including the <cr>
                         sbTemp.Clear();
                         sbTemp.Append(SafeEncoding.UTF8.GetChars(instrumentBytes));
                         gotCTD = true;
@@ -134,7 +134,7 @@ namespace CPF
                 }
                 else
                 {
-                    sciFile.Write(instrumentBytes, 0, Array.IndexOf(instrumentBytes, (byte)0) + 1); // writes out all the chars including the <cr>
+                    sciFile.Write(instrumentBytes, 0, Array.IndexOf(instrumentBytes, (byte)0)); // writes out all the chars including the <cr>
                     sbdwtCPData.Append(SafeEncoding.UTF8.GetChars(instrumentBytes, 0, Array.IndexOf(instrumentBytes, (byte)0)-2)); // terminating chars of /r/n
                     sbdwtCPData.Append(','); // instead of <cr> or <lf>
                 }

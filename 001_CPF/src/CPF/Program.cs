@@ -306,7 +306,7 @@ namespace CPF
             // *** Exit the Program ****
 
             // Stop any active motor
-            cpfStatesArray[(int)CPFStates.Surface_Ops].stopMotor();
+            cpfStatesArray[(int)CPFStates.Surface_Ops]?.stopMotor();
 
             // Close any open log files
             SciLogger.closeMsgFile();
@@ -349,7 +349,16 @@ namespace CPF
             // Wait until factory mode ends
             factoryConsole.writeLine("Press $$$<CR> to enter factory mode. You have 5 seconds...\r\n");
             Thread.Sleep(5000);
-            factoryConsole.readUntilLN();
+            try
+            {
+                factoryConsole.readUntilLN();
+            }
+            catch (Exception e)
+            {
+                object[] sstuff = new object[1];
+                sstuff[0] = "EXCEPTION" + e.ToString();
+                EngrLogger.writeToColumns(sstuff);
+            }
 
             while (factoryConsole.Enabled)
             {

@@ -53,10 +53,10 @@ namespace CPF
         }
         public void Write(byte data)
         {
+            if (_readPos == (_writePos + 1) % _size)
+                throw new Exception("Buffer full");
             _buffer[_writePos] = data;
             _writePos = (_writePos + 1) % _size;
-            if (_readPos == _writePos)
-                throw new Exception("Buffer full");
         }
         public byte Peek()
         {

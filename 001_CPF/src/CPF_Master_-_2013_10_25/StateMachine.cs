@@ -79,6 +79,11 @@ namespace CPF {
             }
         }
 
+        static StateMachine()
+        {
+            initStateMachine();
+        }
+
         static void initStateMachine()
         {
             currentState = default(CPFStates);

@@ -44,7 +44,7 @@ namespace CPF {
         }
         static qStruct[] queue;
         static qStruct returnStruct;
-        static qStruct qS = new qStruct();
+        static qStruct qS = new qStruct() { byteArray = new byte[byteArrayWidth] };
         static StringBuilder sbEnqueueErrorMsg = new StringBuilder("Enqueue Error: Queue full");
 
         static int head;
@@ -69,14 +69,14 @@ namespace CPF {
 
         public void Enqueue(qStruct inStruct) {
             lock (SQLock) {
-                if (count >= qDepth) {
+                if (count >= qDepth - 1 && inStruct.qRecordType != QRecordType.StructQueue) {   // the last place is kept for the error record
                     ErrorHandler.incrEnqueueErrors();
                     qS.timeStamp = DateTime.Now;
                     qS.state = Program.CurrentState;
                     Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                     Array.Copy(UTF8Encoding.UTF8.GetBytes(sbEnqueueErrorMsg.ToString()), qS.byteArray, sbEnqueueErrorMsg.Length);
                     qS.qRecordType = QRecordType.StructQueue;
-                    Program.sQueue.Enqueue(qS);
+                    if (count < qDepth) Program.sQueue.Enqueue(qS);
                 }
                 else {
                     queue[head].qRecordType = inStruct.qRecordType;

@@ -397,11 +397,11 @@ namespace CPF
                 sbdwtMessage.Append(",BBHealth,").Append(lheBoard.BatteryHealth.ToString("x4"));
 
             }
-            catch
+            catch (Exception e)
             {
-                sbdwtMessage.Clear();
-                sbdwtMessage.Append("[ERROR] in buildSBDMsg");
-                sbdwtMessage.Append(sbdwtMessage);
+                sbdwtMessage.Insert(0, ",");
+                sbdwtMessage.Insert(0, e.Message);
+                sbdwtMessage.Insert(0, "[ERROR] in buildSBDMsg: ");
 
             }
             EngrLogger.writeToColumns(sbdwtMessage);
@@ -478,7 +478,7 @@ namespace CPF
                 pumpIVWTCEData.volts,
                 EngrLiterals.ColumnNums.char89,
                 pumpIVWTCEData.uWatts,
-                EngrLiterals.ColumnNums.char88,
+                EngrLogger.ColumnNums.pumpMilliSeconds,
                 pumpIVWTCEData.milliSeconds,
                 EngrLiterals.ColumnNums.char91,
                 pumpIVWTCEData.uCoulombs,
@@ -488,9 +488,9 @@ namespace CPF
                 pumpIVWTCEData.milliAmps,
                 EngrLiterals.ColumnNums.TOTALPUMPVOLTS,
                 pumpIVWTCEData.volts,
-                EngrLiterals.ColumnNums.TOTALPUMPVOLTS,
+                EngrLogger.ColumnNums.totalPumpMicroWatts,
                 pumpIVWTCEData.uWatts,
-                EngrLiterals.ColumnNums.TOTALPUMPVOLTS,
+                EngrLogger.ColumnNums.totalPumpMilliSeconds,
                 pumpIVWTCEData.milliSeconds,
                 EngrLiterals.ColumnNums.TOTALPUMPuCoulombs,
                 pumpIVWTCEData.uCoulombs,

@@ -19,7 +19,7 @@ namespace CPF
 		public ErrorHandler(int maxErrors, TimeSpan timeLimit, StringBuilder label, ErrorType errorType)
 		{
 			this.maxErrors = maxErrors;
-			this.timeLimit = new TimeSpan(timeLimit.Hours, timeLimit.Minutes, timeLimit.Seconds);
+			this.timeLimit = new TimeSpan(timeLimit.Days, timeLimit.Hours, timeLimit.Minutes, timeLimit.Seconds);
 			this.label.Clear();
 			this.label.Append(label);
 		    this.errorType = errorType;
@@ -72,7 +72,7 @@ namespace CPF
 			    sbTemp.Append(maxErrors.ToString());
 
 			    Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-			    Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), qS.byteArray, sbTemp.Length);
+			    Encoding.UTF8.GetBytes(sbTemp.ToString()).CopyTo(qS.byteArray, 0);
 			    qS.qRecordType = StructQueue.QRecordType.Error;
 			    qS.errorCode = 0;
 			    Program.sQueue.Enqueue(qS);
