@@ -85,6 +85,7 @@ namespace CPF.Profile_States
                 TimeSpan timeSinceLastStart = (DateTime.Now - lastAnchorStartTime);
                 if ((anchorTime - timeSinceLastStart).Ticks > 0)
                     anchorTime -= timeSinceLastStart;
+                else anchorTime = TimeSpan.Zero;
             }
 
             if (SV.ProfileNum == 1)
@@ -101,8 +102,8 @@ namespace CPF.Profile_States
 
             // keep anchorTimer in scope (compiler likes it)
             anchorTimer = new Timer(anchorTimerCallback, null, anchorTime, anchorTime);
-            // initialize static flag
-            anchorPeriodExpired = false;
+            // initialize static flag (already expired when no anchor time is left)
+            anchorPeriodExpired = (anchorTime == TimeSpan.Zero);
             sbTemp.Clear();
             sbTemp.Append("Starting anchor period = ");
             sbTemp.Append(anchorTime.ToString());
@@ -166,7 +167,7 @@ namespace CPF.Profile_States
         public override int doExitActions(bool timedOut)
         {
             instrumentTimer.Change(-1, -1);
-            anchorTimer.Change(-1, -1);
+            anchorTimer.Dispose();
             if (timedOut)
             {
                 // anchor can stay on w/o watchdog reset

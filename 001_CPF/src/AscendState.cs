@@ -158,7 +158,7 @@ namespace CPF.Profile_States
         {
             for (int c = 0; c < Mission.ascendTable.Length; c++)
             {
-                if (ctd1.SBE41LPF.RawPressure < Mission.ascendTable[SV.PressureTableNum].pressure)
+                if (SV.PressureTableNum < Mission.ascendTable.Length - 1 && ctd1.SBE41LPF.RawPressure < Mission.ascendTable[SV.PressureTableNum].pressure)
                     SV.PressureTableNum++;
             }
             sbTemp.Clear();

@@ -190,6 +190,44 @@ namespace CPF.Tests
                 StateBase.instrumentTimerDelay = delay;
                 park.doExitActions(false);
             }
+
+            // parked at an ascend station: the period ends before the pH and NO3 samples are in; Park waits for them
+            // and then goes on to the next station, the table moved on once
+            setUp(85.0, 0.0, 200.0);
+            Mission.ascendTable[0].parkTime = TimeSpan.FromSeconds(1);
+            SciLogger.endSampleCycle();
+            park = new Park("Park");
+            try
+            {
+                Assert.Equal(CPFStates.Park, run(park, CPFStates.Park, CPFStates.Ascend, 2.5));
+                SciLogger.pHSampleIn = SciLogger.NO3SampleIn = true;
+                Assert.Equal(CPFStates.Ascend, park.checkEvents());
+            }
+            finally
+            {
+                park.doExitActions(false);
+            }
+            Assert.Equal(1, SV.PressureTableNum);
+
+            // a park left before its period ends: its timer does not end the next profile's park
+            setUp(85.0, 0.0, 200.0);
+            Mission.descendTable[0].parkTime = TimeSpan.FromSeconds(2);
+            park = new Park("Park");
+            SV.PastState = CPFStates.Descend;
+            SV.CurrentState = CPFStates.Park;
+            park.doStateEntryActions();
+            park.doExitActions(false);
+            SV.ProfileNum = 3;
+            Mission.descendTable[0].parkTime = TimeSpan.FromSeconds(5);
+            SciLogger.pHSampleIn = SciLogger.NO3SampleIn = true;
+            try
+            {
+                Assert.Equal(CPFStates.Park, run(park, CPFStates.Park, CPFStates.Descend, 3));
+            }
+            finally
+            {
+                park.doExitActions(false);
+            }
         }
 
         // Job 12: on the sea floor Anchor stops the CTD's command-mode sampling, samples the MSC and after the anchor
@@ -218,6 +256,18 @@ namespace CPF.Tests
             finally
             {
                 StateBase.instrumentTimerDelay = delay;
+                anchor.doExitActions(false);
+            }
+
+            // back on the bottom in the same profile (after a false anchor, its samples in) with the anchor period
+            // used up: Anchor ends at once
+            SciLogger.pHSampleIn = SciLogger.NO3SampleIn = true;
+            try
+            {
+                Assert.Equal(CPFStates.StartCPMode, run(anchor, CPFStates.Anchor, CPFStates.Descend, 2));
+            }
+            finally
+            {
                 anchor.doExitActions(false);
             }
         }
@@ -298,6 +348,24 @@ namespace CPF.Tests
                 BuoyancyEngine.Instance.stopMotor();
                 ctd.sendStopProfile();
                 SV.InCPMode = false;
+            }
+
+            // a park pressure off the 5 dbar grid: stations 87 ... 2 dbar; Ascend starts shallower than all of them
+            setUp(1.0, -15.0, 200.0);
+            Mission.createStandardMission(87f, 2, 6, 0);
+            ascend = new Ascend("Ascend");
+            SV.PastState = CPFStates.DeAnchor;
+            SV.CurrentState = CPFStates.Ascend;
+            try
+            {
+                ascend.doStateEntryActions();
+                Assert.Equal(Mission.ascendTable.Length - 1, SV.PressureTableNum);
+            }
+            finally
+            {
+                ascend.doExitActions(false);
+                BuoyancyEngine.Instance.stopMotor();
+                Mission.createStandardMission(85f, 2, 6, 0);
             }
         }
 

@@ -53,8 +53,8 @@ namespace CPF
                     // Turn on the GPS, if not already on
                     if (!Program.GPS_PWR_STAT) EVK7GPS.ON();
                     EngrLogger.writeToColumns(false, "Synching system time to GPS");
-                    EVK7GPS.setSystemTime(EVK7GPS.sendI2CCmd("$PUBX,04*37\r\n"));
                     Thread.Sleep(1000); // Give the GPS a chance to send the data between being powered on and sending the time command
+                    EVK7GPS.setSystemTime(EVK7GPS.sendI2CCmd("$PUBX,04*37\r\n"));
                     StateBase.ActionReturn = (int)Action.lastAction;
                     break;
                 case Action.lastAction:

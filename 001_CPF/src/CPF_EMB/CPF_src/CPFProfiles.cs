@@ -276,7 +276,7 @@ namespace CPF{
         //Time was overwhelmed getting to deep stations, so intermediate should be skipped in sequence
         private static int skipDeepStations(){
             for (int i=0; i<Mission.ascendTable.Length; ++i){
-                if (SV.Pressure < Mission.ascendTable[SV.PressureTableNum].pressure){
+                if (SV.PressureTableNum < Mission.ascendTable.Length - 1 && SV.Pressure < Mission.ascendTable[SV.PressureTableNum].pressure){
                     StateBase.sbTemp.Clear();
                     StateBase.sbTemp.Append("Skipping ascend table depth = ");
                     StateBase.sbTemp.Append(Mission.ascendTable[SV.PressureTableNum].pressure.ToString());
@@ -461,7 +461,6 @@ namespace CPF{
 	        FLBB.FLBB_ON();
             
             parkTimer.Change(-1,-1);
-            SV.PressureTableNum++; //increment tube counter since we are through park state
             return 1;
         }
         /// <summary>
@@ -481,10 +480,10 @@ namespace CPF{
         /// <param name="o"></param>
         private static void parkTimerCallback(Object o){
             parkPeriodExpired = true;
-            StateBase.sbTemp.Clear();
-            StateBase.sbTemp.Append("Park Timer expired.  Setting parkPeriodExpired = ");
-            StateBase.sbTemp.Append(parkPeriodExpired.ToString());
-            EngrLogger.writeToColumns(false, StateBase.sbTemp);
+            System.Text.StringBuilder sbTimer = new System.Text.StringBuilder(64);
+            sbTimer.Append("Park Timer expired.  Setting parkPeriodExpired = ");
+            sbTimer.Append(parkPeriodExpired.ToString());
+            EngrLogger.writeToColumns(false, sbTimer);
         }
         private static int findNeutralBuoyancy(){
             if(callCount >10){ //callCount in [5, 20] works fine
@@ -905,7 +904,7 @@ namespace CPF{
                 SV.InCPMode = false;
                 SBE41.ctdSamplePeriod = 3;
                 BuoyancyControl.calcPIDConstants();
-                return 6;
+                return 5;
             }
         }
         /// <summary>

@@ -349,18 +349,18 @@ namespace CPF.Surface_States
 
                 if (bEscapeSeqReceived == false)
                 {
-                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.CSQF);
+                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.escapeSeq);
                 }
                 else
                 {
-                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.CSQF);
+                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.ath0);
                 }
 
                 if (resp == 0)
                 {
                     //Do nothing
                 }
-                else if (resp == 1) //resp == 1 == Change to CSQF2 command
+                else if (resp == 1) //resp == 1 == Change to ATH0 (logout) command
                 {
                     if (bEscapeSeqReceived == false)
                         bEscapeSeqReceived = true;

@@ -60,7 +60,7 @@ namespace CPF.Surface_States
                                 EngrLogger.writeToColumns(sbTemp);
                                 buoyancyEngine.increaseBuoyancy(MissionConfig.SOSetBellowsJV, true);
                             }
-                            else if (bellowsPosition < setBellowsPosition + 3)
+                            else if (bellowsPosition < setBellowsPosition - 3)
                             {
                                 sbTemp.Clear();
                                 sbTemp.Append("Bellows Position = ");

@@ -121,7 +121,7 @@ namespace CPF.Profile_States
 
         public override SWModules.CPFStates checkEvents()
         {
-            nextState = findNextState();
+            nextState = (SciLogger.isPHandNO3Done() != 0) ? findNextState() : CPFStates.Park;
             if (nextState != CPFStates.Park)
             {
                 if (SciLogger.isPHandNO3Done() != 0)
@@ -137,6 +137,7 @@ namespace CPF.Profile_States
 
         public override int doExitActions(bool timedOut)
         {
+            if (parkTimer != null) parkTimer.Dispose();
             if (timedOut)
             {
                 basicStateExit(true);   //do basic exit actions in base class
@@ -148,9 +149,6 @@ namespace CPF.Profile_States
             }
 
             SciLogger.endSampleCycle();
-
-            // increment the pressure table
-            SV.PressureTableNum++;
 
             return 1;
         }

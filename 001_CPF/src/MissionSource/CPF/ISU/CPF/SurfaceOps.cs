@@ -561,8 +561,8 @@ namespace CPF
         Utils.getField(Encoding.UTF8.GetBytes(pubx00Return.ToString()), 44, 18, ref numSatsByteArray);
         try
         { 
-          ret = (numSatsByteArray[0] - 0x30) + (numSatsByteArray[0] - 0x30) * 10 + 
-          (numSatsByteArray[0] - 0x30) * 100 + (numSatsByteArray[0] - 0x30) * 1000;
+          ret = (numSatsByteArray[0] - 0x30);
+          if (numSatsByteArray[1] != 0) ret = ret * 10 + (numSatsByteArray[1] - 0x30);
         }
         catch
         {

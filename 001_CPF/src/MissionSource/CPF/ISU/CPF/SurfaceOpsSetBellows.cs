@@ -139,7 +139,7 @@ namespace CPF
       else
         setBellowsPosition = 153.0;
 
-      if (Program.bellowsPosition < setBellowsPosition)
+      if (Program.bellowsPosition <= setBellowsPosition)
           moveResult = Elmo.moveBellowsToPosition(setBellowsPosition, 60000, 0.5);
 
       if (Program.bellowsPosition > setBellowsPosition)
