@@ -167,7 +167,7 @@ namespace CPF.Profile_States
         public override int doExitActions(bool timedOut)
         {
             instrumentTimer.Change(-1, -1);
-            anchorTimer.Dispose();
+            anchorTimer.Change(-1, -1);
             if (timedOut)
             {
                 // anchor can stay on w/o watchdog reset

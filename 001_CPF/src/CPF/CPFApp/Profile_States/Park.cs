@@ -137,7 +137,7 @@ namespace CPF.Profile_States
 
         public override int doExitActions(bool timedOut)
         {
-            if (parkTimer != null) parkTimer.Dispose();
+            if (parkTimer != null) parkTimer.Change(Timeout.Infinite, Timeout.Infinite);   // an earlier visit's timer must not end a later park
             if (timedOut)
             {
                 basicStateExit(true);   //do basic exit actions in base class
