@@ -34,7 +34,7 @@ namespace CPF.Tests
         }
 
         // new engineering and science files for this test (the logger opens both)
-        static void freshLogs()
+        internal static void freshLogs()
         {
             if (EngrLogger.engFileOpen)
                 EngrLogger.openNewEngFile();
@@ -42,7 +42,7 @@ namespace CPF.Tests
                 EngrLogger.init(new StringBuilder("MissionCoreTests"));
         }
 
-        static string readLog(string extension)
+        internal static string readLog(string extension)
         {
             using (FileStream f = new FileStream(EngrLogger.fileName + extension, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader r = new StreamReader(f))

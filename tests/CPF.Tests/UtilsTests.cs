@@ -26,23 +26,6 @@ namespace CPF.Tests
             Assert.Equal("00", Encoding.ASCII.GetString(field).TrimEnd('\0'));
         }
 
-        // fresh engineering and science files, as Program opens them; their name without the extension
-        static string openFreshLogs()
-        {
-            if (HWModules.EngrLogger.engFileOpen)
-                HWModules.EngrLogger.openNewEngFile();
-            else
-                HWModules.EngrLogger.init(new System.Text.StringBuilder("UtilsTests"));
-            return HWModules.EngrLogger.fileName.ToString();
-        }
-
-        static string readLog(string path)
-        {
-            using (var s = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-            using (var r = new System.IO.StreamReader(s))
-                return r.ReadToEnd();
-        }
-
         // a queue record's text up to its terminating NUL
         static string recordText(byte[] bytes)
         {
@@ -109,9 +92,10 @@ namespace CPF.Tests
         [Fact]
         public void engrLoggerWritesWholeLinesInAFileThatOpensWhileOthersWrite()
         {
-            string name = openFreshLogs();
+            MissionCoreTests.freshLogs();
+            string name = HWModules.EngrLogger.fileName.ToString();
             HWModules.EngrLogger.Comment("Température ±0.5 °C");
-            Assert.Contains("Température ±0.5 °C\r\n", readLog(name + ".eng"));
+            Assert.Contains("Température ±0.5 °C\r\n", MissionCoreTests.readLog(".eng"));
 
             // a line written while another thread opens the next file comes after that file's column names
             var open = new System.Threading.Thread(HWModules.EngrLogger.openNewEngFile);
@@ -121,7 +105,7 @@ namespace CPF.Tests
             System.Threading.Thread.Sleep(300);
             HWModules.EngrLogger.Comment("written while the file opens");
             open.Join();
-            string next = readLog(HWModules.EngrLogger.fileName + ".eng");
+            string next = MissionCoreTests.readLog(".eng");
             Assert.StartsWith("$\tDate\tTime\tState", next);
             Assert.Contains("written while the file opens", next);
 
@@ -142,7 +126,7 @@ namespace CPF.Tests
         [Fact]
         public void sciLoggerWritesCtdAndCpDataLinesWithoutTheirNul()
         {
-            string sci = openFreshLogs() + ".sci";
+            MissionCoreTests.freshLogs();
             System.Func<string, byte[]> record = text =>
             {
                 byte[] bytes = new byte[StructQueue.byteArrayWidth];
@@ -162,7 +146,7 @@ namespace CPF.Tests
                 SciLogger.endSampleCycle();
                 SciLogger.clearSBDWTCPData();
             }
-            string text = readLog(sci);
+            string text = MissionCoreTests.readLog(".sci");
             Assert.Contains("  12.3456,  10.1234,  35.1234\r\n", text);
             Assert.Contains("  85.00,  9.8765,  33.1234,  20\r\n", text);
             Assert.Equal(-1, text.IndexOf('\0'));
