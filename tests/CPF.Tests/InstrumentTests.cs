@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CPF.Tests
 {
-    // Remaining instruments (issue 6): the MSC (pH and NO3 sampling, ISUS/DURA configurations) on COM7 and the OCR-504
+    // Remaining instruments: the MSC (pH and NO3 sampling, ISUS/DURA configurations) on COM7 and the OCR-504
     // radiometer on COM8, through their drivers, the MessageQueue and the science logger.
     public class InstrumentTests
     {

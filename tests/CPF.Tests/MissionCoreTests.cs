@@ -13,7 +13,7 @@ using Xunit;
 
 namespace CPF.Tests
 {
-    // Mission core (issue 3): the CTD's lines through the MessageQueue, its reply checks, the engineering and science logs,
+    // Mission core: the CTD's lines through the MessageQueue, its reply checks, the engineering and science logs,
     // the error handler and the SD card check, all through the program's own classes.
     public class MissionCoreTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace CPF.Tests
 {
-    // Jobs 10-15 of MAP (Descend, Park, Anchor, StartCPMode, DeAnchor, Ascend), each state driven as Program's loop
+    // The profile states (Descend, Park, Anchor, StartCPMode, DeAnchor, Ascend), each state driven as Program's loop
     // drives it against the stand-ins, and the Profile rules they rest on (target pressure/PV, pressure band,
     // anchor detection, false-anchor exit). Mission: Mission.createStandardMission(85f, 2, 6, 0).
     public class ProfileStateTests
@@ -134,7 +134,7 @@ namespace CPF.Tests
             drainQueue();
         }
 
-        // Job 10: the PV PID fills the bellows so the float sinks, the float glides at the descend PV, and Descend
+        // The PV PID fills the bellows so the float sinks, the float glides at the descend PV, and Descend
         // ends in Park at the park pressure.
         [Fact]
         public void descendSinksUnderPVControlGlidesAndParksAtTheParkPressure()
@@ -160,7 +160,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 11: Park holds the park pressure in band (PV set point 0 under the PID), samples the MSC, and after
+        // Park holds the park pressure in band (PV set point 0 under the PID), samples the MSC, and after
         // the park period goes on by the descend table (one entry: StartCPMode).
         [Fact]
         public void parkHoldsInBandSamplesAndEndsAfterTheParkPeriod()
@@ -230,7 +230,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 12: on the sea floor Anchor stops the CTD's command-mode sampling, samples the MSC and after the anchor
+        // On the sea floor Anchor stops the CTD's command-mode sampling, samples the MSC and after the anchor
         // period (getParkTime(): the descend table's park time after Descend, ProfileNum != 1) goes to StartCPMode.
         [Fact]
         public void anchorOnTheBottomSamplesAndEndsInStartCPMode()
@@ -272,7 +272,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 13: StartCPMode wakes the CTD (CR/LF), starts its profile, and after Anchor opens the valve for DeAnchor.
+        // StartCPMode wakes the CTD (CR/LF), starts its profile, and after Anchor opens the valve for DeAnchor.
         [Fact]
         public void startCPModeStartsTheCTDProfileAndGoesToDeAnchorAfterAnchor()
         {
@@ -297,7 +297,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 14: DeAnchor empties the bellows at DeanchorJV until the float rises off the bottom, then Ascend.
+        // DeAnchor empties the bellows at DeanchorJV until the float rises off the bottom, then Ascend.
         [Fact]
         public void deAnchorLeavesTheBottomAndGoesToAscend()
         {
@@ -319,7 +319,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 15: Ascend under the PV PID samples at each ascend-table station it passes and ends at the CP cut-off
+        // Ascend under the PV PID samples at each ascend-table station it passes and ends at the CP cut-off
         // in Init_Profile, stopping the CTD profile.
         [Fact]
         public void ascendSamplesAtStationsAndEndsAtTheCutoff()

@@ -16,7 +16,7 @@ using Xunit;
 namespace CPF.Tests
 {
     // Program.Main from power-up through Init Mission to "@@" and Exit, the run loop's exception handling,
-    // StateBase's global checks and the system data report (MAP jobs 1, 2, 3, 17, 18, 19, 20, 21).
+    // StateBase's global checks and the system data report.
     public class ProgramTests
     {
         // waits for a condition the program's own thread brings about (no queue processing here: Main does that)
@@ -91,7 +91,7 @@ namespace CPF.Tests
                 { IsBackground = true, Name = "CPF Main" };
             main.Start();
 
-            // Job 2: "$$$" in the 5 s window enters factory mode, engineering lines reach the console, "---" leaves it
+            // "$$$" in the 5 s window enters factory mode, engineering lines reach the console, "---" leaves it
             Assert.True(until(() => console.Written.Contains("Press $$$<CR> to enter factory mode. You have 5 seconds..."), 15));
             console.Type("$$$\r\n");
             Assert.True(until(() => console.Written.Contains("Factory mode. Send --- to leave."), 10));
@@ -100,12 +100,12 @@ namespace CPF.Tests
             console.Type("---\r\n");
             Assert.True(until(() => console.Written.Contains("Leaving factory mode"), 5));
 
-            // Job 1: the welcome with the build; the engineering lines no longer go to the console
+            // The welcome with the build; the engineering lines no longer go to the console
             Assert.True(until(() => console.Written.Contains("OBVAREX Coastal Profiling Float\r\nBuild " + typeof(Program).Assembly.FullName), 15));
             EngrLogger.Comment("engineering line after factory mode");
             Assert.DoesNotContain("engineering line after factory mode", console.Written);
 
-            // Job 1 and 21: the state machine runs Init Mission after the start-up documented in the .eng file
+            // The state machine runs Init Mission after the start-up documented in the .eng file
             Assert.True(until(() => read(engFile).Contains("Init Mission: Setting Execution Constraint = 900000"), 30),
                 "Init Mission did not start; thread alive: " + main.IsAlive);
             Assert.Equal(CPFStates.Init_Mission, SV.CurrentState);
@@ -124,7 +124,7 @@ namespace CPF.Tests
             Assert.True(File.Exists(science) && File.Exists(messages));
             Assert.Contains("System Check, State: Init Mission", console.Written);
 
-            // Job 3: Init Mission powers and initialises the sensors, exercises the valve, brings the bellows inside its limits
+            // Init Mission powers and initialises the sensors, exercises the valve, brings the bellows inside its limits
             // and exercises it, reads the CTD's ds/dc, initialises the MSC and starts the CTD's command-mode timer
             Assert.True(until(() => { string e = read(engFile); int t = e.IndexOf("started ctd1 comand mode timer");
                                       return t >= 0 && e.IndexOf("Normal State Exit", t) >= 0; }, 360),
@@ -136,10 +136,10 @@ namespace CPF.Tests
                 "SBE41: real-time output is PTS", "POFFSET = ", "MSC: $baud,115200,ok",
                 "Init Mission started ctd1 comand mode timer", "Normal State Exit");
 
-            // Job 17: "@@" typed as Init Mission ends is read in PreMission Delay's entry, and the program still goes to Exit
+            // "@@" typed as Init Mission ends is read in PreMission Delay's entry, and the program still goes to Exit
             console.Type("@@\r\n");
 
-            // Job 17: Exit stops the motor, closes the logs and Main returns
+            // Exit stops the motor, closes the logs and Main returns
             Assert.True(main.Join(TimeSpan.FromSeconds(30)), "Main did not return after @@");
             Assert.Null(thrown);
             Assert.False(Program.missionRun);

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace CPF.Tests
 {
-    // The surface states (issue 7, jobs 4-9 and 16), each driven as Program's loop drives it: entry actions once, then
+    // The surface states, each driven as Program's loop drives it: entry actions once, then
     // state actions, checkEvents and the message queue each cycle, against the device stand-ins and the float model.
     public class SurfaceStateTests
     {
@@ -135,7 +135,7 @@ namespace CPF.Tests
             return console;
         }
 
-        // Job 4: the pre-mission delay waits, and $GO typed on the console starts the first profile
+        // The pre-mission delay waits, and $GO typed on the console starts the first profile
         [Fact]
         public void preMissionDelayWaitsUntilGoThenInitProfile()
         {
@@ -151,7 +151,7 @@ namespace CPF.Tests
             Assert.False(SV.SurfaceOpsGo);      // taken: the next state that waits for $GO waits again
         }
 
-        // Job 5: a profile is counted and the MSC's ISUS and DURA configurations go to the science file; reaching
+        // A profile is counted and the MSC's ISUS and DURA configurations go to the science file; reaching
         // SV.MaxProfiles forces recovery, which the global check then carries out
         [Fact]
         public void initProfileCountsTheProfileCollectsMscConfigsAndForcesRecoveryAtMaxProfiles()
@@ -180,7 +180,7 @@ namespace CPF.Tests
             SV.ForceRecoveryState = false;
         }
 
-        // Job 6: the bellows are moved to the surface-ops position, then the CP data are dumped
+        // The bellows are moved to the surface-ops position, then the CP data are dumped
         [Fact]
         public void surfaceOpsSetBellowsMovesTheBellowsToItsPositionThenDumpCPData()
         {
@@ -194,7 +194,7 @@ namespace CPF.Tests
             Assert.Equal(0, FloatModel.JogVelocity);    // motor stopped at the position
         }
 
-        // Job 7: binaverage, da and dah of the profile the CTD kept; dah's bins go to the science file
+        // Binaverage, da and dah of the profile the CTD kept; dah's bins go to the science file
         [Fact]
         public void dumpCPDataUploadsTheBinnedProfileIntoTheScienceFileThenSurfaceOps()
         {
@@ -221,7 +221,7 @@ namespace CPF.Tests
             Assert.Contains(sci, line => line.StartsWith("0190"));
         }
 
-        // Job 8: surface samples, the MSC configurations at the profile's end, a GPS fix, the SBD status message sent,
+        // Surface samples, the MSC configurations at the profile's end, a GPS fix, the SBD status message sent,
         // an MT message read and acknowledged in the next SBD message; then ABD_Fast
         [Fact]
         public void surfaceOpsSamplesFixesSendsTheSbdMessageAndAcksTheMTMessage()
@@ -264,7 +264,7 @@ namespace CPF.Tests
             Assert.DoesNotContain("[ERROR]", iridium.LastMOMessage);
         }
 
-        // Job 9: ABD fast fills the inner bellows until the CTD reads the AB pressure threshold three times, then Descend;
+        // ABD fast fills the inner bellows until the CTD reads the AB pressure threshold three times, then Descend;
         // on its timeout it goes on to ABD slow, which leaves the surface the same way
         [Fact]
         public void decreaseBuoyancyFastAndSlowLeaveTheSurfaceThenDescend()
@@ -299,7 +299,7 @@ namespace CPF.Tests
             }
         }
 
-        // Job 16: Recovery holds the bellows at its position, sends an SBD message and leaves on $GO: to Init Profile before
+        // Recovery holds the bellows at its position, sends an SBD message and leaves on $GO: to Init Profile before
         // the first profile, to ABD Fast later, also when the recovery was forced
         [Fact]
         public void recoveryHoldsTheBellowsSendsAnSbdMessageAndLeavesOnGo()
