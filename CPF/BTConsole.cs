@@ -578,7 +578,6 @@ namespace CPF
         /// </summary>
         public virtual void SendFilePieces()
         {
-            int localMaxFileSize = maxFileSize;        // Determines how much of the file goes in each 'piece'
             int byteCounter = 0;                 // Keeps track of where we are in the send operation
 
             Modem.Send(null);        // Lets Modem executable know it will be another file send. No file transfer
@@ -589,19 +588,19 @@ namespace CPF
                 int bytesLeft = uploadFileLength - byteCounter;     // Number of bytes left to send
                 int bytesToSend = 0;              // Number to send this operation
 
-                if (bytesLeft < localMaxFileSize)             // Send all remaining bytes if they fit in one piece
+                if (bytesLeft < maxFileSize)             // Send all remaining bytes if they fit in one piece
                 {
                     bytesToSend = bytesLeft;             // how many remain to be sent
                 }
                 else
-                    bytesToSend = localMaxFileSize;        // otherwise send a full piece
+                    bytesToSend = maxFileSize;        // otherwise send a full piece
                 
                 byte[] byteArray = new byte[bytesToSend];
 
                 uploadFile.Seek(byteCounter, SeekOrigin.Begin);
                 uploadFile.Read(byteArray, 0, bytesToSend);
 
-                int sentBytes = Modem.AddToOutboundPacket(byteArray);
+                Modem.AddToOutboundPacket(byteArray);
 
                 if (Modem.TerminationReason == XModem.TerminationReasonEnum.TransferStillActiveNotTerminated)
                 {

@@ -19,7 +19,7 @@ namespace CPF
 		private const byte comma = (byte)',';
 		private const string evk7PUBX00Cmd = "$PUBX,00*33\r\n";  //Request current lat/lon/time
 		private const string evk7PUBX04Cmd = "$PUBX,04*37\r\n";  //Request time: hh,mm,ss (UTC) dd,mm,yyyy (gp040608 242611 030608 2012)
-		private const byte nullByte = (byte)0;
+		private const byte nullByte = 0;
 		private const byte north = (byte)'N';
 		private const byte south = (byte)'S';
 		private const byte east = (byte)'E';
@@ -219,12 +219,12 @@ namespace CPF
 		{
 			if (inSB.Length >= 23)
 			{
-				int hour = (((int)inSB[7] - (int)'0') * 10) + ((int)inSB[8] - (int)'0');
-				int min = (((int)inSB[9] - (int)'0') * 10) + ((int)inSB[10] - (int)'0');
-				int sec = (((int)inSB[11] - (int)'0') * 10) + ((int)inSB[12] - (int)'0');
-				int day = (((int)inSB[17] - (int)'0') * 10) + ((int)inSB[18] - (int)'0');
-				int mon = (((int)inSB[19] - (int)'0') * 10) + ((int)inSB[20] - (int)'0');
-				int year = 2000 + (((int)inSB[21] - (int)'0') * 10) + ((int)inSB[22] - (int)'0');
+				int hour = ((inSB[7] - '0') * 10) + (inSB[8] - '0');
+				int min = ((inSB[9] - '0') * 10) + (inSB[10] - '0');
+				int sec = ((inSB[11] - '0') * 10) + (inSB[12] - '0');
+				int day = ((inSB[17] - '0') * 10) + (inSB[18] - '0');
+				int mon = ((inSB[19] - '0') * 10) + (inSB[20] - '0');
+				int year = 2000 + ((inSB[21] - '0') * 10) + (inSB[22] - '0');
 
 				pubx04DateTime = new DateTime(year,mon,day,hour,min,sec);
 				Utility.SetLocalTime(pubx04DateTime);
@@ -240,8 +240,6 @@ namespace CPF
 		{
 			Program.g400I2C.Config = evk7I2CConfig;
 			byte[] txBytes;
-			byte[] statusCmdAddressBytes = new byte[1] { 0xFF };
-			byte[] numBytesCmdAddressBytes = new byte[2] { 0xFD, 0xFE };
 			int numBytesInBuffer = 0;
 
 			txBytes = System.Text.Encoding.UTF8.GetBytes(command);

@@ -460,7 +460,7 @@ namespace CPF
             iModemPort.DataReceived -= hdlrDataReceived;
         }
 
-        public static void AttachDataHander()
+        public static void AttachDataHandler()
         {
             iModemPort.DataReceived += hdlrDataReceived;
         }

@@ -20,7 +20,7 @@ namespace CPF
             protected set { isConnected = value; }
         }
 
-        public bool hasHandler
+        public bool HandlerReleased
         {
             get { return handlerReleased; }
             protected set { handlerReleased = value; }
@@ -46,7 +46,7 @@ namespace CPF
         public int Connect(byte[] phonenumber) //byte array prefaced with AT for IModem Class
         {
             IModem.ReleaseDataHandler();
-            hasHandler = true;
+            HandlerReleased = true;
             IModem.dialNumber(phonenumber);
             
             int modemreply;
@@ -82,9 +82,9 @@ namespace CPF
 
         public void Disconnect()
         {
-            if (hasHandler)
+            if (HandlerReleased)
             {
-                IModem.AttachDataHander();
+                IModem.AttachDataHandler();
             }
 
             this.IsConnected = false;

@@ -84,7 +84,7 @@ namespace CPF
             //Apply the mission specific values
             SV.ManualProfileMode = recoveryMode;
             SV.MaxProfiles = stdMaxProfiles;
-            SV.MissionTimeoutTS = new TimeSpan(stdMaxMissionDays, stdMaxMissionHours, 0, 0);
+            SV.MissionTimeoutTS = new TimeSpan(stdMaxMissionDays, stdMaxMissionHours, stdMaxMissionMinutes, 0);
             SV.MissionStartTime = System.DateTime.Now;
 
         }//createStandardMission

@@ -120,11 +120,9 @@ namespace CPF
             Program.g400I2C.Config = configP;
             sbTemp.Clear();
             byte[] xBytes;
-            byte[] xBytes2;
             xBytes = new Byte[] { 0x20, 0x84 };
-            xBytes2 = new Byte[] { 0x10, 0x6A };
 
-            if (Program.g400I2C.Execute(new I2CDevice.I2CTransaction[] { I2CDevice.CreateWriteTransaction(xBytes2) }, 1000) == 0)
+            if (Program.g400I2C.Execute(new I2CDevice.I2CTransaction[] { I2CDevice.CreateWriteTransaction(ipSetResolution) }, 1000) == 0)
             {
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C set resolution transaction");
@@ -370,9 +368,8 @@ namespace CPF
         }
         private static double ConvertMSBLSBToDouble(byte MSB, byte LSB)
         {
-            double LSB2Dvalue = (double)MSB + ((double)(LSB & 0xFC) / 256);  // the two low bits are status bits
-            double sensorValue = LSB2Dvalue * 256;
-            return sensorValue;
+            double LSB2Dvalue = MSB + ((double)(LSB & 0xFC) / 256);  // the two low bits are status bits
+            return LSB2Dvalue * 256;
         }
 
         //Call this method just before starting the operation that you wish to evaluate

@@ -29,10 +29,10 @@ namespace CPF
         private static StringBuilder sbTemp = new StringBuilder(512);
 
         private static bool MissionRun = true;
-        private static double f;
+        private static double MaxPressureThisProfile;
         public static int dumpCPExceptionCounter = 0;
 
-        private static StateBase[] cpfStatesArray = new StateBase[18];
+        private static StateBase[] cpfStatesArray = new StateBase[(int)CPFStates.cpfStatesLength];
 
 
         private static TimeSpan lastCGICheckTime = Utility.GetMachineTime();
@@ -52,7 +52,7 @@ namespace CPF
             }
         }
 
-        public static double maxPressureThisProfile { get => f; set => f = value; }
+        public static double maxPressureThisProfile { get => MaxPressureThisProfile; set => MaxPressureThisProfile = value; }
 
         public static void Main()
         {
@@ -107,7 +107,7 @@ namespace CPF
                 // Log that we're entering this phase
                 EngrLogger.Comment("Creating Mission");
                 // Create the standard mission
-                Mission.createStandardMission(85f, 2, 6, 0);
+                Mission.createStandardMission(Mission.stdParkDepth, Mission.stdParkSamplePeriodMinutes, Mission.stdParkTimeHours, Mission.stdParkTimeMinutes);
                 // Save a copy of the mission descriptor for reference
                 Mission.documentMission();
                 #endregion
@@ -175,8 +175,7 @@ namespace CPF
                 EngrLogger.writeToColumns(sbTemp);
                 // Enable the channel power for the buoyancy engine and ALL the sensors
                 motherboard.EnableChannelPower(2);
-                BuoyancyEngine buoyancyEngine = BuoyancyEngine.Instance;
-                buoyancyEngine.init();
+                BuoyancyEngine.Instance.init();
 
 
                 // process the queue to handle any messages from gps and st engine
@@ -355,9 +354,7 @@ namespace CPF
             }
             catch (Exception e)
             {
-                object[] sstuff = new object[1];
-                sstuff[0] = "EXCEPTION" + e.ToString();
-                EngrLogger.writeToColumns(sstuff);
+                EngrLogger.writeToColumns("EXCEPTION" + e.ToString());
             }
 
             while (factoryConsole.Enabled)
@@ -370,9 +367,7 @@ namespace CPF
                 }
                 catch (Exception e)
                 {
-                    object[] sstuff = new object[1];
-                    sstuff[0] = "EXCEPTION" + e.ToString();
-                    EngrLogger.writeToColumns(sstuff);
+                    EngrLogger.writeToColumns("EXCEPTION" + e.ToString());
                 }
 
                 Thread.Sleep(20);

@@ -55,7 +55,7 @@ namespace CPF
         public static HWModules.EnergyMonitorLTC2946.emIVWTCE hotelIVWTCEData;
         public static HWModules.EnergyMonitorLTC2946.EM_VandI batteryBusData;
         HWModules.EnergyMonitorLTC2946.EM_VICE emVICE;
-        HWModules.EnergyMonitorLTC2946.SystemVICE systemVIE;
+        HWModules.EnergyMonitorLTC2946.SystemVICE systemVICE;
         HWModules.EnergyMonitorHotel emHotel;
         HWModules.EnergyMonitorPump emPump;
         static StringBuilder systemDataHeader = new StringBuilder("System Data (dBar %full Volts mAmps): ");
@@ -91,7 +91,7 @@ namespace CPF
 
             if (SMCyclePeriod < MissionConfig.smCyclePeriod)
             {
-                SMCycleSleepPeriod = (int)((MissionConfig.smCyclePeriod.Ticks - SMCyclePeriod.Ticks) / 10000);
+                SMCycleSleepPeriod = (int)((MissionConfig.smCyclePeriod.Ticks - SMCyclePeriod.Ticks) / TimeSpan.TicksPerMillisecond);
 
                 if (SMCycleSleepPeriod < 700)
                 {
@@ -180,10 +180,9 @@ namespace CPF
             if (SV.PastState != CPFStates.Park) 
                 SV.PressureTableNum = 0;
 
-            MessageQueue messageQ = MessageQueue.Instance;
-            messageQ.processQMaxLimit();
+            MessageQueue.Instance.processQMaxLimit();
 
-            return 1;
+            return NORMAL;
 
         } //basic state entry
 
@@ -213,7 +212,7 @@ namespace CPF
                 setForceRecovery(sbTemp);
             }
 
-            return 1;
+            return NORMAL;
         }
 
 
@@ -242,7 +241,7 @@ namespace CPF
 
             // check pressure using the CTD
             // have to have this here which is an exception to not have Try up here
-            if (((SBE41CTD)ctd1).SBE41LPF.RawPressure > 100.0)
+            if (ctd1.SBE41LPF.RawPressure > 100.0)
             {
                 sbTemp.Clear().Append("Too deep. Moving to RECOVERY MODE");
                 EngrLogger.writeToColumns(sbTemp);
@@ -309,12 +308,12 @@ namespace CPF
             checkSystemData(true);
 
 
-            if (((SBE41CTD)ctd1).powerCycleCount > 3)
+            if (ctd1.powerCycleCount > 3)
             {
                 // this will transition to RECOVERY 0 and then next will be second try
                 // forceRecovery will halt resetGo for the next revisit of RECOVERY 0
                 SV.SurfaceOpsGo = false;
-                ((SBE41CTD)ctd1).powerCycleCount = 0;
+                ctd1.powerCycleCount = 0;
                 EngrLogger.Comment("[ERROR] Pressure isn't changing, power cycling CTD didn't work, moving to RECOVERY MODE");
                 return CPFStates.Recovery;
             }
@@ -556,17 +555,17 @@ namespace CPF
         private HWModules.EnergyMonitorLTC2946.SystemVICE getSystemVICE()
         {
             // initialze the variable
-            systemVIE.hotelVolts = systemVIE.hotelMilliamps = systemVIE.hotelCoulombs = systemVIE.hotelJoules = systemVIE.pumpVolts = systemVIE.pumpMilliamps = systemVIE.pumpCoulombs = systemVIE.pumpJoules = double.NaN;
+            systemVICE.hotelVolts = systemVICE.hotelMilliamps = systemVICE.hotelCoulombs = systemVICE.hotelJoules = systemVICE.pumpVolts = systemVICE.pumpMilliamps = systemVICE.pumpCoulombs = systemVICE.pumpJoules = double.NaN;
 
             emVICE.volts = double.NaN;
             emVICE.milliAmps = double.NaN;
             emVICE.milliJoules = double.NaN;
 
             emVICE = emHotel.getVICE();
-            systemVIE.hotelVolts = emVICE.volts;
-            systemVIE.hotelCoulombs = emVICE.uCoulombs;
-            systemVIE.hotelMilliamps = emVICE.milliAmps;
-            systemVIE.hotelJoules = emVICE.milliJoules;
+            systemVICE.hotelVolts = emVICE.volts;
+            systemVICE.hotelCoulombs = emVICE.uCoulombs;
+            systemVICE.hotelMilliamps = emVICE.milliAmps;
+            systemVICE.hotelJoules = emVICE.milliJoules;
             SV.busVoltage = emVICE.volts;
             SV.busAmps = emVICE.milliAmps / 1000.0;
 
@@ -575,20 +574,20 @@ namespace CPF
             emVICE.milliJoules = double.NaN;
 
             emVICE = emPump.getVICE();
-            systemVIE.pumpVolts = emVICE.volts;
-            systemVIE.pumpMilliamps = emVICE.milliAmps;
-            systemVIE.pumpCoulombs = emVICE.uCoulombs;
-            systemVIE.pumpJoules = emVICE.milliJoules;   
+            systemVICE.pumpVolts = emVICE.volts;
+            systemVICE.pumpMilliamps = emVICE.milliAmps;
+            systemVICE.pumpCoulombs = emVICE.uCoulombs;
+            systemVICE.pumpJoules = emVICE.milliJoules;   
 
             if ( SV.CurrentState != CPFStates.SM_Not_Running)
             {
-                if (systemVIE.hotelVolts < busVoltageEndMissionThreshold)
+                if (systemVICE.hotelVolts < busVoltageEndMissionThreshold)
                 {
                     underVoltageError.logError();
                 }
             }
 
-            return systemVIE;
+            return systemVICE;
         }
 
         public void resetEMAccumulators()

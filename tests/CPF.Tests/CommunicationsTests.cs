@@ -147,7 +147,7 @@ namespace CPF.Tests
             finally
             {
                 IModem.iModemPort.DiscardInBuffer();
-                IModem.AttachDataHander();
+                IModem.AttachDataHandler();
             }
         }
 
