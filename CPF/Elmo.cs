@@ -30,7 +30,6 @@ namespace CPF
         public static bool extending = false;
         public static bool retracting = false;
         static byte[] TXBytes = new byte[16];
-        static int TXBytesLength = 0;
         public static bool motorStopped = false;
         static byte LF = 0x0a;
         static byte STX = LF;
@@ -158,14 +157,14 @@ namespace CPF
         }
         public static void closeValve()
         {
-            int valveOpenWait = 0;
+            int valveCloseWait = 0;
             EngrLogger.writeToColumns(false, "Starting valve close");
             openCommand.Write(true);
             valveOpen = false;
-            while (valveOpenWait < 10 && isValveOpen())
+            while (valveCloseWait < 10 && isValveOpen())
             {
                 Thread.Sleep(200);
-                valveOpenWait++;
+                valveCloseWait++;
             }
         }
         static Boolean sendJV(int jogVelocityCPS)
@@ -183,8 +182,7 @@ namespace CPF
 
             Array.Clear(TXBytes, 0, TXBytes.Length);
             TXBytes = Encoding.UTF8.GetBytes(jogVelocityCPS.ToString());
-            TXBytesLength = TXBytes.Length;
-            ElmoPort.Write( TXBytes, 0, TXBytesLength);
+            ElmoPort.Write( TXBytes, 0, TXBytes.Length);
 
             ElmoPort.Write(semicolon, 0, semicolon.Length);
             ElmoPort.Write(ElmoBegin, 0, ElmoBegin.Length);

@@ -20,7 +20,7 @@ namespace HWModules
             }
         }
 
-        // string pot reading (mm) with the inner bellows empty and full: the stroke the older code kept the bellows in
+        // string pot reading (mm) with the inner bellows empty and full: the stroke Elmo.moveBellowsToPosition keeps the bellows in
         const double innerEmptyMM = 157.0;
         const double innerFullMM = 85.0;
 

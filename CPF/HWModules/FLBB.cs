@@ -88,7 +88,7 @@ namespace HWModules
              FLBBPort.DataReceived += new SerialDataReceivedEventHandler(FLBBDataReceived);
              sendStopCmd();
              Thread.Sleep(1000);
-             sendPktCmd(1);
+             sendPktCmd(flbbPkt);
              Thread.Sleep(1000);
              sendAveCmd(flbbAve);
         }

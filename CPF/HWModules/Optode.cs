@@ -255,7 +255,7 @@ namespace HWModules
             wakeUp();
             Thread.Sleep(500);
             Array.Clear(txBytes, 0, txBytes.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd.ToString()), txBytes, doSampleCmd.Length);
+            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd), txBytes, doSampleCmd.Length);
             optodePort.Write(txBytes, 0, doSampleCmd.Length);
         }//end sendDoSample
 
