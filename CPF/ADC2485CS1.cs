@@ -24,7 +24,7 @@ namespace CPF
         static int value;
         static double voltage;
         static double position;
-        static float volts;
+        static float adcCode;
         #endregion
 
         #region methods
@@ -60,8 +60,8 @@ namespace CPF
 
                     value = Arrays.ExtractInt32(convertBytes, 0);
                     value = (int)(value ^ 0x80000000);
-                    volts = (float)value; //~2.147 *10^9 == 2^31
-                    voltage = (2.5 + (5.0 * volts) / 0x80000000);
+                    adcCode = value; //~2.147 *10^9 == 2^31
+                    voltage = (2.5 + (5.0 * adcCode) / 0x80000000);
                     position = (voltage - 0.1) * (sensorLength / 4.8);
                     return position;
                 }

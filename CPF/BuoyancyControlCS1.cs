@@ -13,18 +13,18 @@ namespace CPF
         #region variables
         public static StringBuilder sbTemp = new StringBuilder(128);
 
-        static double _IdealBuoyancy;
+        static double _InBand;
         public static double IB
         {
-            get { return _IdealBuoyancy; }
-            private set { _IdealBuoyancy = value; }
+            get { return _InBand; }
+            private set { _InBand = value; }
         }
 
-        static double _OutsideBuoyancy;
+        static double _ApproachBand;
         public static double OB
         {
-            get { return _OutsideBuoyancy; }
-            private set { _OutsideBuoyancy = value; }
+            get { return _ApproachBand; }
+            private set { _ApproachBand = value; }
         }
         #endregion
 

@@ -41,7 +41,7 @@ namespace CPF
         public static void init()
         {
 
-            qS.byteArray = new byte[2048];
+            qS.byteArray = new byte[StructQueue.byteArrayWidth];
         }
         public static void openSciFile(StringBuilder fileName)
         {

@@ -14,21 +14,18 @@ namespace CPF
         {   
             int currentField = 0;
             int index = 0;
-            byte token;
             bool foundField = false;
             
-            token = inToken;
-
             Array.Clear(returnField, 0, returnField.Length);
             // iterate through the bytes and count when we hit the token bytes to find the sent field
             for (int i =0; i < inBytes.Length; i++){
-                if (inBytes[i] == token && !foundField)
+                if (inBytes[i] == inToken && !foundField)
                     currentField++;
                 else{
 
                     if (currentField == desiredField){
                         foundField = true;
-                        if (inBytes[i] == token||inBytes[i]=='\n'||inBytes[i]=='\r'){
+                        if (inBytes[i] == inToken||inBytes[i]=='\n'||inBytes[i]=='\r'){
                             return 1;
                         }
                         else{

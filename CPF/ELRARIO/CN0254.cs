@@ -20,7 +20,7 @@ namespace ELRARIO
                 100,                       // Clock Rate
                 SPI.SPI_module.SPI2     // SPI peripheral
                 );
-        static SPI CN2054spi = new SPI(CN0254Config);
+        static SPI CN0254spi = new SPI(CN0254Config);
         static UInt16[] txData = new UInt16[1];
         static UInt16[] rxData = new UInt16[1];
         static UInt16[] configWord = new UInt16[8];
@@ -57,10 +57,10 @@ namespace ELRARIO
 	          
 	          for(int i = 0; i < (numAverages + numBogusChannels); i++)
 	          {
-	              CN2054spi.WriteRead(txData, rxData);
+	              CN0254spi.WriteRead(txData, rxData);
 				  if(i > numBogusChannels-1)
 				  {
-	                  volt = 3.814760E-5 * (double)rxData[0] +
+	                  volt = 3.814760E-5 * rxData[0] +
 				          -0.6357826E-5;            // ADC conversion-gain
                       volt = (volt - 1.251586) * -4.99; // Final conversion-scale	
 	                  	 
@@ -68,7 +68,7 @@ namespace ELRARIO
 					  shortAccum += rxData[0];
 				  }
 	        	}//for average
-	            voltage[ch] = voltAccum/(double)numAverages; 
+	            voltage[ch] = voltAccum/numAverages; 
 				rxShort[ch] = shortAccum/numAverages;
             }//for channel
             
