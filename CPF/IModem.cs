@@ -169,7 +169,7 @@ namespace CPF
             ON();
             Array.Clear(messageBytes, 0, messageBytes.Length);
             Array.Clear(bytesRead, 0, bytesRead.Length);
-            qS.byteArray = new byte[2048];
+            qS.byteArray = new byte[StructQueue.byteArrayWidth];
             iModemPort.ReadTimeout = 5000;
             iModemPort.Open();
             iModemPort.DiscardInBuffer();
@@ -443,13 +443,12 @@ namespace CPF
         /// <returns></returns>
         public static int dialNumber(byte[] baNumber)
         {
-            int function_return_status = 0;
             if (baNumber.Length > 0)
             {
                 WriteArray(baATD);
                 WriteArray(baNumber);
                 if (baNumber[baNumber.Length - 1] != '\r') iModemPort.WriteByte((byte)'\r');
-                return function_return_status;
+                return 0;
             }
             else
                 return -1;
@@ -543,8 +542,7 @@ namespace CPF
 
         public void SelectBearerServiceType(CallSpeed speed)
         {
-            int speedInt = (int)speed;
-            WriteArray(System.Text.Encoding.UTF8.GetBytes("AT+CBST=" + speedInt.ToString() + ",0,1\r"));
+            WriteArray(System.Text.Encoding.UTF8.GetBytes("AT+CBST=" + ((int)speed).ToString() + ",0,1\r"));
         }
 
         /// <summary>

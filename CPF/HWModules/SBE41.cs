@@ -255,7 +255,7 @@ namespace HWModules
         }
 
         // the raw pressures in the LPF delay line start over from 0 (surface)
-        public void clearRawPresureDL()
+        public void clearRawPressureDL()
         {
             Array.Clear(PFilterDelayLine, 0, PFilterDelayLine.Length);
         }
@@ -271,8 +271,8 @@ namespace HWModules
             Array.Clear(bytesRead, 0, bytesRead.Length);
             Array.Clear(startProfileCommandBytes, 0, startProfileCommandBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(startProfileCommand.ToString()), startProfileCommandBytes, startProfileCommand.Length);
-            qS.byteArray = new byte[2048];
-            ehQS.byteArray = new byte[2048];
+            qS.byteArray = new byte[byteArrayWidth];
+            ehQS.byteArray = new byte[byteArrayWidth];
 
             setCommandMode();
             SBE41Port.DataReceived += new SerialDataReceivedEventHandler(portDataReceivedHandler);
@@ -390,7 +390,7 @@ namespace HWModules
 
         private static void setPressureCutoff()
         {
-            pcutoff.Append(((int)1).ToString());
+            pcutoff.Append(MissionConfig.CpPressureCutoff.ToString());
             pcutoff.Append("\r");
             EngrLogger.writeToColumns(false, pcutoff.ToString());
             SBE41Port.Write(Encoding.UTF8.GetBytes(pcutoff.ToString()), 0, pcutoff.Length);
@@ -690,8 +690,8 @@ namespace HWModules
             double tempC = double.NaN;
             int loc = -1, loc2 = -1, idx = -1;
 
-            int sa;
-            int s1 = 0;
+            int secondComma;
+            int firstComma = 0;
 
             if (Program.CurrentState == CPFStates.Dump_CP_Data) return double.NaN;
 
@@ -705,7 +705,7 @@ namespace HWModules
 
             idx = System.Array.IndexOf(inBytes, (byte)0); //get first index of 0
 
-            if ((inBytes[0] == 32) && (idx <= 10) && (idx >= 8))  // 8 num chars before 0 qualifying response
+            if ((inBytes[0] == space) && (idx <= 10) && (idx >= 8))  // 8 num chars before 0 qualifying response
             {
                 inSB.Clear();
                 inSB.Append(SafeEncoding.UTF8.GetChars(inBytes));
@@ -750,23 +750,23 @@ namespace HWModules
                 sbTemp.Append(inSB);
                 
                 try {
-                    s1 = System.Array.IndexOf(inBytes, (byte)44);  // First Comma in message
+                    firstComma = System.Array.IndexOf(inBytes, (byte)44);  // First Comma in message
                     sbTemp.Clear();
                     sbTemp.Append(inSB);
-                    sbTemp.Remove(s1, (sbTemp.Length - s1));
+                    sbTemp.Remove(firstComma, (sbTemp.Length - firstComma));
                     parsedReturnVal = double.Parse(sbTemp.ToString());
 
                     loc = System.Array.IndexOf(inBytes, (byte)44);
-                    sa = System.Array.IndexOf(inBytes, (byte)44, loc + 1);
+                    secondComma = System.Array.IndexOf(inBytes, (byte)44, loc + 1);
                     sbTemp.Clear();
                     sbTemp.Append(inSB);
-                    sbTemp.Remove(sa, (sbTemp.Length - sa));
-                    sbTemp.Remove(0, (loc + 1));  // sa is index of comma!!
+                    sbTemp.Remove(secondComma, (sbTemp.Length - secondComma));
+                    sbTemp.Remove(0, (loc + 1));  // secondComma is index of comma!!
                     counts = double.Parse(sbTemp.ToString());
 
                     sbTemp.Clear();
                     sbTemp.Append(inSB);
-                    sbTemp.Remove(0, (sa+1));  
+                    sbTemp.Remove(0, (secondComma+1));  
                     try {
                         sbTemp.Replace('\r', (char)0);
                         sbTemp.Replace('\n', (char)0);
@@ -776,7 +776,7 @@ namespace HWModules
                         sbTemp2.Append(sbTemp);
                         EngrLogger.writeToColumns(false, sbTemp2);
                     }
-                    tempC = double.Parse(sbTemp.ToString());  // sa is index of comma!!
+                    tempC = double.Parse(sbTemp.ToString());  // secondComma is index of comma!!
                 } catch {
                     ErrorHandler.incrParsePOnlyErrors();
                     qS.timeStamp = DateTime.Now;
@@ -907,7 +907,7 @@ namespace HWModules
                 while (idx < 128)
                 {
                     lpfPressureArray[idx] = SBE41LPFResults.LPFPressure;
-                    lpfPressureArrayTimeStamps[idx] = timeStamp - (double)idx * counts;
+                    lpfPressureArrayTimeStamps[idx] = timeStamp - idx * counts;
                     idx++;
                 }
             }
@@ -1013,7 +1013,7 @@ namespace HWModules
                 {
                     waitingForResponse = false;
                     numRetries = 0;
-                    return 1;
+                    return GOOD_RESPONSE;
                 }
                 else
                 {
@@ -1040,12 +1040,12 @@ namespace HWModules
                             sbTemp.Clear();
                             sbTemp.Append("SBE41 waitingForResponse try number ");
                             sbTemp.Append(numRetries);
-                            return 0;
+                            return NO_RESPONSE;
                         }
                     }
                     else
                     {
-                        return 0;
+                        return NO_RESPONSE;
                     }
                 }
             }
@@ -1106,7 +1106,7 @@ namespace HWModules
                 numRetries++;
                 gotResponse = false;
                 waitingForResponse = true;
-                return 0;
+                return NO_RESPONSE;
             }
         }
 

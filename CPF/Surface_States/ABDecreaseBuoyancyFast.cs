@@ -48,7 +48,7 @@ namespace CPF.Surface_States
             // added 6/20/2014 to get rid of bad depths waiting for pressure LPF to cross command mode threshold
             // Since the LPF won't go away we do a compensating action to make sure the depth gets set to 0
             buoyancyEngine.resetPVPID();
-            ctd1.clearRawPresureDL();
+            ctd1.clearRawPressureDL();
 
             stateEntryTime = Utility.GetMachineTime();
 
