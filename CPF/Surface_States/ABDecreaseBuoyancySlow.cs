@@ -61,7 +61,7 @@ namespace CPF.Surface_States
 
         public override CPFStates checkEvents()
         {
-            if (((SBE41CTD)ctd1).SBE41LPF.RawPressure >= MissionConfig.ABPressureThreshold)
+            if (ctd1.SBE41LPF.RawPressure >= MissionConfig.ABPressureThreshold)
                 ABRetractThresholdCount++;
             else
                 ABRetractThresholdCount = 0;

@@ -103,7 +103,7 @@ namespace CPF.Surface_States
 
         private int sendCRLFWait()
         {
-            int ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.CRLF, 5, 5); //uses event timeout as total timeout in this case
+            int ret = ctd1.waitForResponse(SBE41CTD.commands.CRLF, 5, 5); //uses event timeout as total timeout in this case
             if (ret == SBE41CTD.GOOD_RESPONSE)
             {
                 sbTemp.Clear();
@@ -128,7 +128,7 @@ namespace CPF.Surface_States
         {
             int ret;
             EngrLogger.writeToColumns("Sending dd wait command");
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.DD, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.DD, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
             {
                 sbTemp.Clear();
@@ -159,7 +159,7 @@ namespace CPF.Surface_States
         {
             int ret;
             EngrLogger.writeToColumns("Sending binaverage wait command");
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.binaverage, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.binaverage, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
             {
                 sbTemp.Clear();
@@ -190,7 +190,7 @@ namespace CPF.Surface_States
         {
             int ret;
             EngrLogger.writeToColumns("Sending da wait command");
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.DA, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.DA, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
             {
                 sbTemp.Clear();
@@ -222,7 +222,7 @@ namespace CPF.Surface_States
         {
             int ret;
             EngrLogger.writeToColumns("Sending dah wait command");
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.DAH, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.DAH, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
             {
                 sbTemp.Clear();
@@ -252,10 +252,10 @@ namespace CPF.Surface_States
         private int restartCommandTimer()
         {
             //Reset timer for SBE41 command mode operation
-            ((HWModules.SBE41CTD)ctd1).sendCRLF();
+            ctd1.sendCRLF();
             System.Threading.Thread.Sleep(1000);
             buoyancyEngine.calcPIDConstants(MissionConfig.SBE41CommandModeSamplePeriod);
-            ((HWModules.SBE41CTD)ctd1).startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
+            ctd1.startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
 
             return (int)Action.lastAction;
         }

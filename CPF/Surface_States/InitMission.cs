@@ -73,9 +73,9 @@ namespace CPF.Surface_States
             // from shore, which is the reason for the try cacth...
             try
             {
-                ((WetlabsFLBB2K)flbb1).powerUp();
+                flbb1.powerUp();
                 System.Threading.Thread.Sleep(2000);
-                ((WetlabsFLBB2K)flbb1).init();
+                flbb1.init();
                 System.Threading.Thread.Sleep(1000);    // Without this initMsc always hangs after first attempt
                 msgQ.processQMaxLimit();
             }
@@ -86,7 +86,7 @@ namespace CPF.Surface_States
 
             try
             {
-                ((NAL_A3LAR)iModem1).powerUp();
+                iModem1.powerUp();
                 msgQ.processQMaxLimit();
             }
             catch
@@ -96,10 +96,10 @@ namespace CPF.Surface_States
 
             try
             {
-                ((SBE41CTD)ctd1).powerUp();
+                ctd1.powerUp();
                 System.Threading.Thread.Sleep(2000);
                 msgQ.processQMaxLimit();
-                ((SBE41CTD)ctd1).init();
+                ctd1.init();
                 System.Threading.Thread.Sleep(1000);    // Without this initMsc always hangs after first attempt
                 msgQ.processQMaxLimit();
             }
@@ -110,7 +110,7 @@ namespace CPF.Surface_States
 
             try
             {
-                ((Aandera4330Optode)optode1).powerUp();
+                optode1.powerUp();
                 System.Threading.Thread.Sleep(2000);
                 msgQ.processQMaxLimit();
                 System.Threading.Thread.Sleep(2000);    // Without this initMsc always hangs after first attempt
@@ -127,7 +127,7 @@ namespace CPF.Surface_States
                 sbTemp.Append("Initializing Pressure, Temperature, Humidity sensor");
                 EngrLogger.writeToColumns(sbTemp);
                 System.Threading.Thread.Sleep(500);
-                ((BoschPTH)pthSensor).Initialize();
+                pthSensor.Initialize();
                 System.Threading.Thread.Sleep(2000);
                 msgQ.processQMaxLimit();
             }            
@@ -157,7 +157,7 @@ namespace CPF.Surface_States
                 EngrLogger.writeToColumns(sbTemp);
                 motherBoard.EnableChannelPower(8);
                 System.Threading.Thread.Sleep(2000);
-                ((SatlanticOCR504)radiometer1).init();
+                radiometer1.init();
                 System.Threading.Thread.Sleep(1000);
                 msgQ.processQMaxLimit();
             }
@@ -189,7 +189,7 @@ namespace CPF.Surface_States
                     break;
 
                 case Action.checkSBE41FastPressure:
-                    ((SBE41CTD)ctd1).sendFastPressure();
+                    ctd1.sendFastPressure();
                     nextAction = (int)Action.exerciseValve;
                     break;
 
@@ -252,7 +252,7 @@ namespace CPF.Surface_States
                     break;
 
                 case Action.wakeSBE41:
-                    ((SBE41CTD)ctd1).sendCRLF();
+                    ctd1.sendCRLF();
                     nextAction = (int)Action.sendSBE41_DS;
                     break;
 
@@ -325,7 +325,7 @@ namespace CPF.Surface_States
             sbTemp.Append("Sending SBE41 ds command");
             EngrLogger.writeToColumns(sbTemp);
             sbTemp.Clear();
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.DS, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.DS, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
                 return (int)Action.sendSBE41_DC;
             else if (ret == SBE41CTD.NO_RESPONSE)
@@ -347,7 +347,7 @@ namespace CPF.Surface_States
             sbTemp.Append("Sending SBE41 dc command");
             EngrLogger.writeToColumns(sbTemp);
             sbTemp.Clear();
-            ret = ((SBE41CTD)ctd1).waitForResponse(SBE41CTD.commands.DC, EC_TIMEOUT, 0);
+            ret = ctd1.waitForResponse(SBE41CTD.commands.DC, EC_TIMEOUT, 0);
             if (ret == SBE41CTD.GOOD_RESPONSE)
                 return (int)Action.initMsc;
             else if (ret == SBE41CTD.NO_RESPONSE)
@@ -366,7 +366,7 @@ namespace CPF.Surface_States
         {
             //Start timer for SBE41 command mode operation thread
             buoyancyEngine.calcPIDConstants(MissionConfig.SBE41CommandModeSamplePeriod);
-            ((HWModules.SBE41CTD)ctd1).startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
+            ctd1.startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
             EngrLogger.writeToColumns("Init Mission started ctd1 comand mode timer");
         }
 

@@ -36,10 +36,10 @@ namespace CPF.Surface_States
             Program.dumpCPExceptionCounter = 0;
             Program.maxPressureThisProfile = -100;
 
-            ((SBE41CTD)ctd1).LPFPressure(((SBE41CTD)ctd1).SBE41LPF.RawPressure, 
-                SV.PressureTimeStamp.Ticks/10000000.0, MissionConfig.SBE41CommandModeSamplePeriod, true);
-            ((MSC)msc1).powerUp();
-            ((MSC)msc1).ResetSequencers();
+            ctd1.LPFPressure(ctd1.SBE41LPF.RawPressure, 
+                SV.PressureTimeStamp.Ticks / (double)TimeSpan.TicksPerSecond, MissionConfig.SBE41CommandModeSamplePeriod, true);
+            msc1.powerUp();
+            msc1.ResetSequencers();
             resetEMAccumulators();
             return 1;
         }
@@ -49,10 +49,10 @@ namespace CPF.Surface_States
             switch (currentAction)
             {
                 case Action.initProfileActions:
-                    ((SBE41CTD)ctd1).sendStopProfile(); //make sure sbe41 isn't in profile mode
+                    ctd1.sendStopProfile(); //make sure sbe41 isn't in profile mode
                     System.Threading.Thread.Sleep(1000);
                     EngrLogger.Comment("Power cycling SBE41");
-                    ((SBE41CTD)ctd1).powerCycleSBE41();
+                    ctd1.powerCycleSBE41();
                     SV.ProfileNum++;
                     if (SV.ProfileNum >= SV.MaxProfiles)
                     {
@@ -69,12 +69,12 @@ namespace CPF.Surface_States
                     }
                     SciLogger.writeMsgHeader();
                     SciLogger.appendMscDataFileTimeStamp(DateTime.Now, false);
-                    ((MSC)msc1).StartGetConfigsSequencer();
+                    msc1.StartGetConfigsSequencer();
                     nextAction = (int)Action.collectIsusDuraConfigs;
                     break;
 
                 case Action.collectIsusDuraConfigs:
-                    if (((MSC)msc1).SequenceGetConfigs(true) != 0)
+                    if (msc1.SequenceGetConfigs(true) != 0)
                         nextAction = (int)Action.lastAction;
                     break;
 

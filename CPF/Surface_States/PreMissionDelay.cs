@@ -26,7 +26,7 @@ namespace CPF.Surface_States
         {
             stateName.Clear();
             stateName.Append(name);
-            ECTimeout = (int)((MissionConfig.PreMissionDelayPeriod.Ticks) / 10000);
+            ECTimeout = (int)(MissionConfig.PreMissionDelayPeriod.Ticks / TimeSpan.TicksPerMillisecond);
         }
 
         public override int doStateEntryActions()

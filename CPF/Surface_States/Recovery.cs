@@ -137,7 +137,7 @@ namespace CPF.Surface_States
                     StateBase.sbTemp.Append(sbdiTryNum);
                     EngrLogger.writeToColumns(StateBase.sbTemp);
                     
-                    if (sbdiTryNum >= 5)
+                    if (sbdiTryNum >= MAX_SBDIX_ATTEMPTS)
                     {
                         StateBase.sbTemp.Clear();
                         StateBase.sbTemp.Append("[ERROR] Exiting Action.sendSBDIX: sbdiTryNum:");

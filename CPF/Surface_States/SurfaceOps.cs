@@ -61,26 +61,25 @@ namespace CPF.Surface_States
             sbdiTryNum = 0;
             sbdrtTryNum = 0;
             sendAckSBD = SbdReply.OK;
-            ((NAL_A3LAR)iModem1).powerUp();
-            ((gpsUBlox)gps1).synchToGPSTime();
+            iModem1.powerUp();
+            gps1.synchToGPSTime();
             buoyancyEngine.closeMV();
-            LheBoard lheBoard = LheBoard.Instance;
             lheBoard.UpdateBatteryBank();
             currentAction = Action.getSurfaceSamples;
             sbdiTryNum = 0;
             firstGetSurfaceSamples = true;
             getSurfaceSamplesStartTime = Microsoft.SPOT.Hardware.Utility.GetMachineTime().Subtract(oneDay);      // Reset with large value
-            ((Aandera4330Optode)optode1).powerUp();
-            ((SatlanticOCR504)radiometer1).powerUp();
+            optode1.powerUp();
+            radiometer1.powerUp();
 
             sbTemp.Clear().Append("Profile Number = ").Append(SV.ProfileNum);
             EngrLogger.writeToColumns(sbTemp);
             Thread.Sleep(1000);
-            ((SBE41CTD)ctd1).startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
+            ctd1.startCommandModeTimer(MissionConfig.SBE41CommandModeSamplePeriod);
             numSurfaceSamplesGotten = 0;
 
             motherBoard.DisableChannelPower(2);
-            this.lheBoard.EnablePumpPower(false);
+            lheBoard.EnablePumpPower(false);
 
             return NORMAL;
         }
@@ -131,7 +130,7 @@ namespace CPF.Surface_States
                             if (thenGetMscConfig == true)
                             {
                                 SciLogger.appendMscDataFileTimeStamp(DateTime.Now, true); //Must set this before doing setUploadMode.
-                                ((MSC)msc1).StartGetConfigsSequencer();
+                                msc1.StartGetConfigsSequencer();
                             }
                             thenGetMscConfig = false;
                         }
@@ -140,7 +139,7 @@ namespace CPF.Surface_States
 
                 case Action.getMscConfigs:
                     {
-                        if (((MSC)msc1).SequenceGetConfigs(false) != 0)
+                        if (msc1.SequenceGetConfigs(false) != 0)
                             nextAction = (int)Action.readGpsI2C;
                     }
                     break;
@@ -149,8 +148,8 @@ namespace CPF.Surface_States
                                           //into power down mode to reduce the noise in the IM. This will
                                           //wake it up to gather a fix.
                     {
-                        numSats = ((gpsUBlox)gps1).getGPSPosition(2);
-                        SciLogger.updateLatLon(((gpsUBlox)gps1).latestPosition);
+                        numSats = gps1.getGPSPosition((int)gpsUBlox.sourceTypes.I2C);
+                        SciLogger.updateLatLon(gps1.latestPosition);
                         nextAction = (int)Action.endProfile;
                     }
                     break;
@@ -164,14 +163,14 @@ namespace CPF.Surface_States
 
                 case Action.sendSBDD2:
                     {
-                        if (((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDD2) != 0)
+                        if (iModem1.waitForResponse(NAL_A3LAR.commands.SBDD2) != 0)
                             nextAction = (int)Action.sendCREG;
                     }
                     break;
 
                 case Action.sendCREG:
                     {
-                        if (((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.CREG) != 0)
+                        if (iModem1.waitForResponse(NAL_A3LAR.commands.CREG) != 0)
                             nextAction = (int)Action.sendCSQ;
                     }
                     break;
@@ -189,7 +188,7 @@ namespace CPF.Surface_States
                 case Action.buildSBDWTMsg:
                     {
                         buildSBDMsg();
-                        ((NAL_A3LAR)iModem1).SBDWTMsg = sbdwtMessage;
+                        iModem1.SBDWTMsg = sbdwtMessage;
                         sbdiTryNum = 0;
 
                         nextAction = (int)Action.sendSBDWTCommand;
@@ -197,13 +196,13 @@ namespace CPF.Surface_States
                     break;
                 case Action.sendSBDWTCommand:
                     {
-                        if (((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDWT) != 0)
+                        if (iModem1.waitForResponse(NAL_A3LAR.commands.SBDWT) != 0)
                             nextAction = (int)Action.loadSBDWTBuffer;
                     }
                     break;
                 case Action.loadSBDWTBuffer:
                     {
-                        if (((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDWTBuffer) != 0)
+                        if (iModem1.waitForResponse(NAL_A3LAR.commands.SBDWTBuffer) != 0)
                             nextAction = (int)Action.sendSBDIX;
                     }
                     break;
@@ -211,7 +210,7 @@ namespace CPF.Surface_States
                     {
                         //Send off the command and then wait for it to return. It won't if below -90dB threshold so
                         //  intercept it after a time.
-                        wfrReturn = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDIX);
+                        wfrReturn = iModem1.waitForResponse(NAL_A3LAR.commands.SBDIX);
                         if (wfrReturn != 0)
                         {
                             sbdiTryNum++;
@@ -220,15 +219,15 @@ namespace CPF.Surface_States
                             sbTemp.Append(sbdiTryNum);
                             EngrLogger.writeToColumns(sbTemp);
 
-                            if (sbdiTryNum >= 5)
+                            if (sbdiTryNum >= MAX_SBDIX_ATTEMPTS)
                             {
                                 sbTemp.Clear();
                                 sbTemp.Append("[ERROR] Exiting Action.sendSBDIX: sbdiTryNum:");
                                 sbTemp.Append(sbdiTryNum);
                                 sbTemp.Append(" MOStatus:");
-                                sbTemp.Append(((NAL_A3LAR)iModem1).sbdixMOStatus);
+                                sbTemp.Append(iModem1.sbdixMOStatus);
                                 sbTemp.Append(" MTQueued");
-                                sbTemp.Append(((NAL_A3LAR)iModem1).sbdixMTQueued);
+                                sbTemp.Append(iModem1.sbdixMTQueued);
                                 EngrLogger.writeToColumns(sbTemp);
 
                                 nextAction = (int)Action.lastAction;
@@ -236,13 +235,13 @@ namespace CPF.Surface_States
                             }
                             sendAckSBD = SbdReply.OK;
 
-                            if (wfrReturn > 0 && ((NAL_A3LAR)iModem1).MobileOriginationSuccess() && ((NAL_A3LAR)iModem1).sbdixMTStatus == 1)
+                            if (wfrReturn > 0 && iModem1.MobileOriginationSuccess() && iModem1.sbdixMTStatus == (int)NAL_A3LAR.MT_STATUS.RECEIVED)
                             {
                                 nextAction = (int)Action.sendSBDRT;
                                 break;
                             }
 
-                            if (wfrReturn > 0 && ((NAL_A3LAR)iModem1).MobileOriginationSuccess() && ((NAL_A3LAR)iModem1).sbdixMTStatus == 0)
+                            if (wfrReturn > 0 && iModem1.MobileOriginationSuccess() && iModem1.sbdixMTStatus == (int)NAL_A3LAR.MT_STATUS.NONE_PENDING)
                             {
                                 nextAction = (int)Action.lastAction;
                                 break;
@@ -255,7 +254,7 @@ namespace CPF.Surface_States
                 case Action.sendSBDRT:
                     {
                         // Transmit status of the downloaded command
-                        wfrReturn = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.SBDRT);
+                        wfrReturn = iModem1.waitForResponse(NAL_A3LAR.commands.SBDRT);
                         if (wfrReturn != 0)
                         {
                             if (wfrReturn < 0)
@@ -297,7 +296,7 @@ namespace CPF.Surface_States
 
         public override CPFStates doTimeoutAction()
         {
-            ((NAL_A3LAR)iModem1).waitingForResponse = false;
+            iModem1.waitingForResponse = false;
             return CPFStates.ABD_Fast;
         }
 
@@ -349,11 +348,11 @@ namespace CPF.Surface_States
 
                 if (bEscapeSeqReceived == false)
                 {
-                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.escapeSeq);
+                    resp = iModem1.waitForResponse(NAL_A3LAR.commands.escapeSeq);
                 }
                 else
                 {
-                    resp = ((NAL_A3LAR)iModem1).waitForResponse(NAL_A3LAR.commands.ath0);
+                    resp = iModem1.waitForResponse(NAL_A3LAR.commands.ath0);
                 }
 
                 if (resp == 0)
@@ -520,7 +519,7 @@ namespace CPF.Surface_States
 
         private int sendSBDD2()
         {
-            if (((NAL_A3LAR)iModem1).sendSBDD2() > 0)
+            if (iModem1.sendSBDD2() > 0)
             {
                 return 6;
             }
