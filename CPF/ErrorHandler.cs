@@ -23,10 +23,10 @@ namespace CPF
 			this.label.Clear();
 			this.label.Append(label);
 		    this.errorType = errorType;
-		    qS.byteArray = new byte[2048];
+		    qS.byteArray = new byte[byteArrayWidth];
 		}
 
-		// the form StateBase uses: the critical error handler comes with the constructor
+		// also subscribes the critical error handler
 		public ErrorHandler(int maxErrors, TimeSpan timeLimit, StringBuilder label, ErrorType errorType, CriticalErrorHandler criticalHandler)
 			: this(maxErrors, timeLimit, label, errorType)
 		{
@@ -120,10 +120,10 @@ namespace CPF
 
             if (optodeEHErrors == 0)
             {
-                lastoptodeEHErrorTime = optodeEHTimeNow;
+                lastOptodeEHErrorTime = optodeEHTimeNow;
                 optodeEHErrors = 1;
             }
-            else if ((optodeEHTimeNow - lastoptodeEHErrorTime) < optodeEHErrorTimeout)
+            else if ((optodeEHTimeNow - lastOptodeEHErrorTime) < optodeEHErrorTimeout)
             {
                 optodeEHErrors = optodeEHErrors + 1;
                 if (optodeEHErrors > optodeEHErrorsLimit)
@@ -133,7 +133,7 @@ namespace CPF
             {
                 optodeEHErrors = 1;
             }
-            lastoptodeEHErrorTime = optodeEHTimeNow;
+            lastOptodeEHErrorTime = optodeEHTimeNow;
         }
 
         //#################################################################
@@ -225,7 +225,7 @@ namespace CPF
         private static int optodeEHErrors = 0;  // Count of errors
         private static int optodeEHErrorsLimit = 10;  // Count of errors  allowed in window
         private static TimeSpan optodeEHErrorTimeout = new TimeSpan(0, 10, 0);  // Window for
-        private static TimeSpan lastoptodeEHErrorTime = new TimeSpan();  // Used to determine if we're in error
+        private static TimeSpan lastOptodeEHErrorTime = new TimeSpan();  // Used to determine if we're in error
         private static TimeSpan optodeEHTimeNow = new TimeSpan();  // Used to determine if we're in error
 
         // Used to count errors encountered by Enqueue() method

@@ -163,7 +163,7 @@ namespace CPF
             RegNum[0] = (byte)(RegNum[0] & 0xf);   //Mask off bottom 4 bits
             RegNum[0] = (byte)(RegNum[0] << 3);    //Shift up 3
             byte[] bufs = { RegNum[0], RegVal[0] };     //bufs = buffer to send master write bytes
-            Debug.Print("RegWrite:  Writing " + (byte)bufs[1] + "to reg num " + (byte)bufs[0]);
+            Debug.Print("RegWrite:  Writing " + bufs[1] + "to reg num " + bufs[0]);
             xActions2[0] = I2CDevice.CreateWriteTransaction(bufs);        //Write A0: A0 sets the i2c address
             if (MyI2C.Execute(xActions2, 0x3e8) == 0)  //1000ms to complete
             {

@@ -247,10 +247,9 @@ namespace HWModules
             {
                 openFiles();
 
-                var u = resetControllerStatus.Value;
                 sbTemp.Clear();
                 sbTemp.Append("Reset Controller Status Register Value = ");
-                sbTemp.Append(u.ToString());
+                sbTemp.Append(resetControllerStatus.Value.ToString());
                 writeToColumns(false, sbTemp);
                 sbTemp.Clear();
                 sbTemp.Append("File Name = ");
@@ -268,27 +267,27 @@ namespace HWModules
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID K = ");
-            sbTemp.Append(80.0.ToString());
+            sbTemp.Append(MissionConfig.KPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID Ti = ");
-            sbTemp.Append(50000.0.ToString());
+            sbTemp.Append(MissionConfig.TiPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID Td = ");
-            sbTemp.Append(10.0.ToString());
+            sbTemp.Append(MissionConfig.TdPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID Tf = ");
-            sbTemp.Append(10.0.ToString());
+            sbTemp.Append(MissionConfig.TfPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID Tt = ");
-            sbTemp.Append(100.0.ToString());
+            sbTemp.Append(MissionConfig.TtPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID B = ");
-            sbTemp.Append(1.0.ToString());
+            sbTemp.Append(MissionConfig.BPlatVel.ToString());
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID uLow = ");
@@ -300,7 +299,7 @@ namespace HWModules
             writeToColumns(false, sbTemp);
             sbTemp.Clear();
             sbTemp.Append("PlatVel PID h = ");
-            sbTemp.Append(3.0.ToString());
+            sbTemp.Append(MissionConfig.hPlatVel.ToString());
             writeToColumns(false, sbTemp);
 
             if (SDMounted | USBMounted) return true;
@@ -377,8 +376,7 @@ namespace HWModules
                                                 columnNum == (int)ColumnNums.GPS | columnNum == (int)ColumnNums.FLBB |
                                                 columnNum == (int)ColumnNums.IModem | columnNum == (int)ColumnNums.SedTrap)
                                             {
-                                                byte[] b = (byte[])values[valueNum + 1];
-                                                sbWrite.Append(Encoding.UTF8.GetChars(b));
+                                                sbWrite.Append(Encoding.UTF8.GetChars((byte[])values[valueNum + 1]));
                                             }
                                             else
                                             {

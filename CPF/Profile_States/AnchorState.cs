@@ -137,8 +137,8 @@ namespace CPF.Profile_States
             int phAndNO3Done = 0;
             if (anchorPeriodExpired)
             {
-                instrumentTimer.Change(-1, -1);
-                anchorTimer.Change(-1, -1);
+                instrumentTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                anchorTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 phAndNO3Done = SciLogger.isPHandNO3Done();
                 if (phAndNO3Done == 0)
                 {
@@ -166,8 +166,8 @@ namespace CPF.Profile_States
 
         public override int doExitActions(bool timedOut)
         {
-            instrumentTimer.Change(-1, -1);
-            anchorTimer.Change(-1, -1);
+            instrumentTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            anchorTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (timedOut)
             {
                 // anchor can stay on w/o watchdog reset
@@ -206,8 +206,8 @@ namespace CPF.Profile_States
         private static void anchorTimerCallback(Object o)
         {
             // disable other timers
-            instrumentTimer.Change(-1, -1);
-            anchorTimer.Change(-1, -1);
+            instrumentTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            anchorTimer.Change(Timeout.Infinite, Timeout.Infinite);
             EngrLogger.writeToColumns(new Object[] { "Anchor period expired" });
             anchorPeriodExpired = true;
         }

@@ -51,9 +51,8 @@ namespace CPF.Profile_States
             // wait a bit for several intervals before turning on PVPID
             Thread.Sleep(500);
             SV.RunPVPID = true;
-            MessageQueue mq = MessageQueue.Instance;
             // assert upper limit on queue processing if going to start PVPID with initial condition from pressure
-            mq.processQMaxLimit();
+            MessageQueue.Instance.processQMaxLimit();
             SBE41CTD.runAscendPVPID = true;
             return RetState.OK;
         }

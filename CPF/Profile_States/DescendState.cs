@@ -67,7 +67,7 @@ namespace CPF.Profile_States
         {
             
             double ABSpvSP = Math.Abs(getTargetPV());
-            double ABSalpha1 = Math.Abs(ctd1.lpfResults.Diff2Velocity);
+            double absDiff2Velocity = Math.Abs(ctd1.lpfResults.Diff2Velocity);
 
             if (!glideOn)
             { 
@@ -75,7 +75,7 @@ namespace CPF.Profile_States
                 if (ctd1.lpfResults.LPFPressure > 5)
                 {
                     // ignore stuff above 5m due to bad rve data
-                    if (ABSalpha1 > 0.9 * ABSpvSP && ABSalpha1 < 1.5 * ABSpvSP)
+                    if (absDiff2Velocity > 0.9 * ABSpvSP && absDiff2Velocity < 1.5 * ABSpvSP)
                     {
                         glideOn = true;
                         buoyancyEngine.stopMotor();
@@ -88,7 +88,7 @@ namespace CPF.Profile_States
             }
             else
             {
-                if (ABSalpha1 <= 0.85 * ABSpvSP || ABSalpha1 > 1.6 * ABSpvSP)
+                if (absDiff2Velocity <= 0.85 * ABSpvSP || absDiff2Velocity > 1.6 * ABSpvSP)
                 // conditions for glide off
                 {
                     glideOn = false;

@@ -89,7 +89,7 @@ namespace CPF.Profile_States
 
             parkPeriodExpired = false;
             parkTimedout = false;
-            return 1;
+            return RetState.OK;
         }
 
         public override int doStateActions()
@@ -116,7 +116,7 @@ namespace CPF.Profile_States
 
             currentAction = (Action)checkActionReturn(nextAction, (int)currentAction);
 
-            return 1;
+            return RetState.OK;
         }
 
         public override SWModules.CPFStates checkEvents()
@@ -150,7 +150,7 @@ namespace CPF.Profile_States
 
             SciLogger.endSampleCycle();
 
-            return 1;
+            return RetState.OK;
         }
 
         //--------------------------------------------------------------------

@@ -25,7 +25,7 @@ namespace CPF.Profile_States
 
             currentAction = Action.stopSBE41Timer;
 
-            return 1;
+            return RetState.OK;
         }
 
         #region doStateActions
@@ -56,7 +56,7 @@ namespace CPF.Profile_States
             // the CASE statement. This way actions can be overlapped.
             currentAction = (Action)checkActionReturn(nextAction, (int)currentAction);
 
-            return 1;
+            return RetState.OK;
         }
 
         private int stopSBE41Timer()
@@ -169,7 +169,7 @@ namespace CPF.Profile_States
                 basicStateExit(false);  //do basic exit actions in base class
             }
             
-            return 1;
+            return RetState.OK;
         }
 
         //--------------------------------------------------------------------
