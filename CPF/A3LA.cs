@@ -26,7 +26,7 @@ namespace CPF
         public const int MO_Transferred_MT_TooBig = -1;
         public const int MO_TransferredNoLocationUpdate = -2;
         public const int MO_TransferDidNotFinishInAllowedTime = -10;
-        public const int MO_GSS_ReportsMsqQueueFull = -11;
+        public const int MO_GSS_ReportsMsgQueueFull = -11;
         public const int MO_MessageHasTooManySegments = -12;
         public const int MO_GSS_ReportsSessionDidNotComplete = -13;
         public const int MO_InvalidSegmentSize = -14;
@@ -309,7 +309,6 @@ namespace CPF
         {
             _requestLength = 0;
                         
-            Response responseCode;
             int responseLength;
             
             byte b;
@@ -321,8 +320,7 @@ namespace CPF
 
             _A3LA.SendRawData(_request, 0, _requestLength);
 
-            responseCode = WaitForResponse(null, out responseLength, null, IridiumStrings.OK, 5000);
-            return (responseCode);
+            return WaitForResponse(null, out responseLength, null, IridiumStrings.OK, 5000);
         }
 
         public Result ClearMobileOriginatedSequenceNumber()

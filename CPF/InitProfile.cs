@@ -28,7 +28,7 @@ namespace CPF
             // Clear nav strings on state entry to decrease chance of overrun during operations time by serial port overhead
             EVK7GPS.sbdwtGPS.Clear();
             InstrumentHandler.clearSBDWTCPData();
-            SBE41.LPFPressure(SV.Pressure, (double)SV.PressureTimeStamp.Ticks / 1E7, true);
+            SBE41.LPFPressure(SV.Pressure, SV.PressureTimeStamp.Ticks / 1E7, true);
             EngrLogger.writeToColumns(false, "Sending PUBX,00");
             EVK7GPS.sendI2CCmd("$PUBX,00*33\r\n");
             return (1);

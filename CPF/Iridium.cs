@@ -57,7 +57,7 @@ namespace CPF
                 _modem.ClearBuffers(A3LA.BuffersToClear.BothOriginatedAndTerminated);                 // initialize for SendReceiveSBD()
 
                 // Set up for Signal Quality check and OTA upload of GPS position.
-                _pollingThread = new Thread(AwaitSufficientSignaLQuality);
+                _pollingThread = new Thread(AwaitSufficientSignalQuality);
                 _checkSignalQuality = new AutoResetEvent(false);
                 _timeBetweenRetriesInMs = 10000;
                 _maximumRetries = 3;
@@ -76,7 +76,7 @@ namespace CPF
         /// Loop waiting for iridium position report request.
         /// </summary>
 
-        private static void AwaitSufficientSignaLQuality()
+        private static void AwaitSufficientSignalQuality()
         {
 
             while (true)
@@ -127,8 +127,7 @@ namespace CPF
             _bs.Clear();
             _bs.Append(uBlox.Last_GGA_MessageReceived());
             _bs.Append(IridiumStrings.BVMSG, IridiumStrings.BVMSG.Length);
-            string strBattery = batteryVoltage.ToString("F2");
-            _bs.Append(strBattery);
+            _bs.Append(batteryVoltage.ToString("F2"));
             _bs.Append(IridiumStrings.SILLYSUM, IridiumStrings.SILLYSUM.Length);
 
             Array.Clear(_qe.byteArray, 0, _qe.byteArray.Length);
@@ -186,7 +185,7 @@ namespace CPF
 
         public static void PowerOff()
         {
-            // Shut down AwaitSufficientSignaLQuality loop
+            // Shut down AwaitSufficientSignalQuality loop
             _pollingThread.Abort();
             _modem.PowerOff();
             _modem.Dispose();      // releases the serial port

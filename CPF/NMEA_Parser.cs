@@ -120,11 +120,11 @@ namespace CPF
 
             switch (ch)
             {
-                case 0x0d: //Carriage Return
-                case 0x0a: //Line Feed
+                case _CR: //Carriage Return
+                case _LF: //Line Feed
                 case _COMMA:
                 case _ASTERISK:
-                    if ((ch != 0x0d) && (ch != 0x0a)) _msg.Append(ch);
+                    if ((ch != _CR) && (ch != _LF)) _msg.Append(ch);
                     if (ch == _COMMA) _parity ^= ch;
                     if (_term.Available > 0) retVal = EndOfMessage();
                     _curTermNumber++;
