@@ -7,7 +7,6 @@ using Microsoft.SPOT.Hardware;
 using GHI.IO.Storage;
 using SWModules;
 using HWModules;
-using configFile = SWModules.MissionConfig;
 
 namespace CPF
 {
@@ -243,7 +242,7 @@ namespace CPF
             double bellowsPosition = double.NaN;
             sbTemp.Clear();
             sbTemp.Append("Extending Bellows");
-            Elmo.extendBellows(configFile.ABRetractJV);
+            Elmo.extendBellows(MissionConfig.ABRetractJV);
             for (int i = 0; i < 10; i++)
             {
                 timeNow = DateTime.Now;
@@ -254,7 +253,7 @@ namespace CPF
             Elmo.stopMotor();
             sbTemp.Clear();
             sbTemp.Append("Retracting Bellows");
-            Elmo.retractBellows(configFile.ABRetractJV);
+            Elmo.retractBellows(MissionConfig.ABRetractJV);
             for (int i = 0; i < 10; i++)
             {
                 timeNow = DateTime.Now;
